@@ -1,0 +1,21 @@
+using UnityEngine;
+using System.Linq;
+
+public class Destroyer : MonoBehaviour
+{
+    
+    // Start is called before the first frame update
+    void Start()
+    {
+        MarkDestroyables();
+    }
+
+    private void MarkDestroyables()
+    {
+        var tlc = (from x in FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None) where x is IDestroyable select (IDestroyable) x);
+        ConDebug.LogWarning($"Theres {tlc.Count()} objects to destroy.");
+        foreach(var d in tlc) d.MarkForDestruction();
+    }
+
+    
+}

@@ -1,0 +1,7 @@
+using System;
+using UnityEngine;
+using UnityEngine.Localization;
+using UnityEngine.Video;
+
+[Serializable]
+public class LocalizedVideoClip : LocalizedAsset<VideoClip> { }

@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using StandIn;
+using UnityEngine;
+using Xunit;
+using Yarn.Unity;
+using static GameStateMachine;
+
+// J3: input lock during dialogue.
+public class GameStateTests
+{
+    [Fact]
+    public void ADialogueRunnerLocksControlWhileItRunsAndRevertingAtDefaultIsRefused()
+    {
+        Engine.Reset();
+        DialogueRunner runner = null;
+        GameStateMachine states = null;
+        Engine.Build(() =>
+        {
+            runner = new GameObject("Dialogue Runner") { tag = "Dialogue" }.AddComponent<DialogueRunner>();
+            states = new GameObject("Game State").AddComponent<GameStateMachine>();
+        });
+        var changes = new List<GameState>();
+        states.onGameStateChanged += changes.Add;
+
+        runner.StartDialogue("Start");
+        Assert.Equal(GameState.DisabledControl, states.CheckGameState());
+        Assert.False(states.CanInteract());
+
+        runner.Stop();
+        Assert.Equal(GameState.Default, states.CheckGameState());
+
+        states.RevertGameState();
+        Assert.Equal(GameState.Default, states.CheckGameState());
+        Assert.Equal(new[] { GameState.DisabledControl, GameState.Default }, changes);
+    }
+}

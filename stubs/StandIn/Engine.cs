@@ -34,6 +34,7 @@ namespace StandIn
             Time.Step = frameStep;
             UnityEngine.Random.Seed(1);
             FMODUnity.RuntimeManager.LoadedBanks.Clear();
+            Modules.Reset();
             foreach (var m in AppDomain.CurrentDomain.GetAssemblies()
                          .Where(a => !a.IsDynamic && !a.FullName.StartsWith("System") && !a.FullName.StartsWith("Microsoft") && !a.FullName.StartsWith("xunit"))
                          .SelectMany(SafeTypes)

@@ -37,8 +37,6 @@ namespace UnityEngine
         static readonly List<Coroutine> _coroutines = new();
         static readonly List<Waiter> _waiters = new();
         static readonly List<(Object obj, double time)> _destroyQueue = new();
-        internal static readonly List<Action> FrameStartHooks = new();
-        internal static readonly List<Action> AfterUpdateHooks = new();
         static readonly Dictionary<(Type, string), MethodInfo> _messages = new();
         static int _buildDepth;
         static readonly List<GameObject> _built = new();
@@ -351,8 +349,10 @@ namespace UnityEngine
         {
             Install();
             Time.Advance();
-            foreach (var hook in FrameStartHooks.ToArray()) hook();
+            Modules.FrameStart();
             SceneManager.Tick();
+            Drain();
+            Modules.BeforeUpdate();
             Drain();
 
             foreach (var b in _pendingStart.ToArray())
@@ -377,7 +377,7 @@ namespace UnityEngine
             Drain();
 
             DG.Tweening.DOTween.Tick();
-            foreach (var hook in AfterUpdateHooks.ToArray()) hook();
+            Modules.AfterUpdate();
             CheckWaiters();
             Drain();
 
@@ -413,6 +413,32 @@ namespace UnityEngine
             Exceptions.Clear();
             Time.Reset();
         }
+    }
+
+    /// <summary>
+    /// Per-frame and reset steps of the stand-in packages; each package implements its partial methods in its own
+    /// folder (unimplemented ones compile to nothing).
+    /// </summary>
+    internal static partial class Modules
+    {
+        internal static void FrameStart() { InputFrame(); }
+        internal static void BeforeUpdate() { PhysicsFrame(); }
+        internal static void AfterUpdate() { AnimationFrame(); NavigationFrame(); AudioFrame(); VideoFrame(); UIFrame(); }
+        internal static void Reset() { ResetInput(); ResetPhysics(); ResetAudio(); ResetYarn(); ResetLocalization(); ResetUI(); ResetRendering(); }
+        static partial void InputFrame();
+        static partial void PhysicsFrame();
+        static partial void AnimationFrame();
+        static partial void NavigationFrame();
+        static partial void AudioFrame();
+        static partial void VideoFrame();
+        static partial void UIFrame();
+        static partial void ResetInput();
+        static partial void ResetPhysics();
+        static partial void ResetAudio();
+        static partial void ResetYarn();
+        static partial void ResetLocalization();
+        static partial void ResetUI();
+        static partial void ResetRendering();
     }
 
     public class YieldInstruction { }

@@ -183,7 +183,7 @@ public class VoiceOverDialoguePresenter : DialoguePresenterBase
             case EVENT_CALLBACK_TYPE.DESTROY_PROGRAMMER_SOUND:
                 {
                     PROGRAMMER_SOUND_PROPERTIES properties = (PROGRAMMER_SOUND_PROPERTIES)Marshal.PtrToStructure(parameterPtr, typeof(PROGRAMMER_SOUND_PROPERTIES));
-                    Sound voSound = new Sound(properties.sound);
+                    FMOD.Sound voSound = new FMOD.Sound(properties.sound);
                     voSound.release();
                 }
                 break;

@@ -491,7 +491,7 @@ public class AgentControllerInputPatch : MonoBehaviour
             _isSteering = false;
         }
 
-        _agentController.MoveAgent(hit.position, default, usePursuit: true).Forget();
+        _agentController.MoveAgent(hit.position, default).Forget();
 
         _lastPlacedTarget = hit.position;
         _lastPlacedDir = Vector3.zero;

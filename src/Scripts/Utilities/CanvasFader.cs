@@ -38,17 +38,17 @@ public class CanvasFader : MonoBehaviour
         _canvasGroup.interactable = toggle;
     }
 
-    public void SetUp(float fadeDuration, Ease fadeEase)
+    public void SetUp(float fadeDuration, Ease? fadeEase = null)
     {
         _fadeDuration = fadeDuration;
-        _easeType = fadeEase;
+        _easeType = fadeEase ?? _easeType;
     }
     
     /// <summary>
     /// A canvas fade: if set instant, switch off interrupts current tween
     /// </summary>
-    /// <param name="fadeSwitch">False to "fade out"</param>
-    public async YarnTask FadeCanvasGroup(bool fadeSwitch, bool instant = false, System.Threading.CancellationToken token = default)
+    /// <param name="fadeTo">False to "fade out"</param>
+    public async YarnTask FadeCanvasGroup(bool fadeTo, bool instant = false, System.Threading.CancellationToken token = default)
     {
         if (_canvasGroup == null)
         {
@@ -60,10 +60,10 @@ public class CanvasFader : MonoBehaviour
             }
         }
         
-        if (fadeSwitch == _switch) { return; };
+        if (fadeTo == _switch) { return; };
 
-        _switch = fadeSwitch;
-        var to = fadeSwitch ? 1f : 0f;
+        _switch = fadeTo;
+        var to = fadeTo ? 1f : 0f;
         if (_switch == false) 
         {
             ToggleCanvasGroup(_switch);

@@ -134,7 +134,7 @@ public class DiceRoller : MonoBehaviour
 
             if (_canvasFader != null)
             {
-                await _canvasFader.FadeCanvasGroup(true, cancellationToken: new CancellationToken());
+                await _canvasFader.FadeCanvasGroup(true, token: new CancellationToken());
             }
 
             List<int> animationRolls = CreateAnimationRolls(_die);
@@ -272,7 +272,7 @@ public class DiceRoller : MonoBehaviour
         StopRollSound();
         if (_canvasFader != null)
         {
-            await _canvasFader.FadeCanvasGroup(false, cancellationToken: new CancellationToken());
+            await _canvasFader.FadeCanvasGroup(false, token: new CancellationToken());
         }
     }
 }

@@ -84,6 +84,7 @@ public class Enums
         OnTrigger = 1,
         OnTimer = 2,
         FromCode = 3,
+        None = 4,
     }
     public enum SoundType
     {
@@ -108,6 +109,13 @@ public class Enums
         Thoughts = 2,
         Smartphone = 3,
         None = 4
+    }
+    public enum ScreenNeighbourParts
+    {
+        Left = 0,
+        Down = 1,
+        Right = 2,
+        Up = 3
     }
     public enum ClickType
     {

@@ -101,7 +101,8 @@ public class ClothingChapterManager : MonoBehaviour, IReloadable
         OldMan,
         Flirts,
         AngryMother,
-        Worker
+        Worker,
+        MC
     }
 
     [Header("Scene setup")]

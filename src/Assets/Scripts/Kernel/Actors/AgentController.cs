@@ -677,7 +677,7 @@ public class AgentController : MonoBehaviour, IResettable
         await YarnTask.WaitUntil(() => IsDestroyed() || token.IsCancellationRequested || IsAgentStopped());
     }
 
-    public bool AgentCloseToTarget(Vector3 destination, float error)
+    public bool AgentCloseToTarget(Vector3 destination, float error = 0f)
     {
         return Vector3.Distance(destination, _agent.transform.position) <= _agent.stoppingDistance + error;
     }

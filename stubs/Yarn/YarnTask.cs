@@ -17,7 +17,7 @@ namespace Yarn.Unity
         internal YarnTask(Task task) { _task = task; }
         internal Task Task => _task ?? Task.CompletedTask;
         public TaskAwaiter GetAwaiter() => Task.GetAwaiter();
-        public bool IsCompleted => Task.IsCompleted;
+        public bool IsCompleted() => Task.IsCompleted;
 
         public static YarnTask CompletedTask => default;
         public static YarnTask<T> FromResult<T>(T value) => new YarnTask<T>(System.Threading.Tasks.Task.FromResult(value));

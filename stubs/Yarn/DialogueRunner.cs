@@ -132,7 +132,7 @@ namespace Yarn.Unity
             var run = _run = new Run();
             IsDialogueRunning = true;
             Dialogue.CurrentNode = nodeName;
-            onDialogueStart.Invoke();
+            Raise(onDialogueStart);
             await ForEachPresenter(p => p.OnDialogueStartedAsync());
             if (!run.Stopping) Execute(run, nodeName).Forget();
         }
@@ -145,11 +145,7 @@ namespace Yarn.Unity
             await Finish(run);
         }
 
-        public void RequestNextLine()
-        {
-            _run?.NextLine?.Cancel();
-            _run?.HurryUp?.Cancel();
-        }
+        public void RequestNextLine() => _run?.NextLine?.Cancel();
 
         public void RequestHurryUpLine() => _run?.HurryUp?.Cancel();
 
@@ -188,8 +184,14 @@ namespace Yarn.Unity
                 IsDialogueRunning = false;
                 Dialogue.CurrentNode = null;
             }
-            onDialogueComplete.Invoke();
+            Raise(onDialogueComplete);
             run.Done.TrySetResult(true);
+        }
+
+        static void Raise(UnityEvent unityEvent)
+        {
+            try { unityEvent.Invoke(); }
+            catch (Exception e) { Loop.Report(e); }
         }
 
         /// <summary>Runs statements; returns null when they ran out, a node name to jump to, or End.</summary>
@@ -313,7 +315,7 @@ namespace Yarn.Unity
             }
         }
 
-        static Task Routine(Coroutine co) => co == null ? Task.CompletedTask : Loop.Wait(() => co._done || co._stopped, default, 0);
+        static Task Routine(Coroutine co) => co == null ? Task.CompletedTask : Loop.Wait(() => co._done || co._stopped || !co._owner.gameObject.activeInHierarchy, default, 0);
 
         object CallAttributed(List<MethodInfo> methods, string[] args, string command)
         {

@@ -85,7 +85,7 @@ namespace Yarn.Unity
     /// <summary>One option button: shows its option's text; a click (OnPointerClick) or submit while selected answers it.</summary>
     public class OptionItem : MonoBehaviour
     {
-        [SerializeField] TextMeshProUGUI text;
+        [SerializeField] TextMeshProUGUI text = null;
         DialogueOption _option;
 
         public YarnTaskCompletionSource<DialogueOption> OnOptionSelected;

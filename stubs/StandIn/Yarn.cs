@@ -1,6 +1,5 @@
 // Host-only hooks of the Yarn stand-in: make a YarnProject from Yarn source text and give a runner its presenters,
 // as the Yarn importer and the inspector would. The game's code never calls them.
-using System.Collections.Generic;
 using System.Linq;
 using Yarn.Unity;
 
@@ -18,8 +17,5 @@ namespace StandIn
         /// <summary>Sets the runner's serialized variable storage (e.g. a StoreVariables component).</summary>
         public static DialogueRunner Storage(DialogueRunner runner, VariableStorageBehaviour storage) =>
             Engine.Set(runner, "variableStorage", storage);
-
-        /// <summary>Node names of a project.</summary>
-        public static IReadOnlyCollection<string> Nodes(YarnProject project) => project.Nodes.Keys;
     }
 }

@@ -93,14 +93,10 @@ namespace Yarn.Unity
 
         // ------------------------------------------------------------ registration
 
-        public void AddCommandHandler(string commandName, Delegate handler) => _commands[commandName] = handler;
         public void AddCommandHandler(string commandName, Action handler) => _commands[commandName] = handler;
         public void AddCommandHandler<T1>(string commandName, Action<T1> handler) => _commands[commandName] = handler;
         public void AddCommandHandler<T1, T2>(string commandName, Action<T1, T2> handler) => _commands[commandName] = handler;
         public void AddCommandHandler<T1, T2, T3>(string commandName, Action<T1, T2, T3> handler) => _commands[commandName] = handler;
-        public void AddCommandHandler<T1, T2, T3, T4>(string commandName, Action<T1, T2, T3, T4> handler) => _commands[commandName] = handler;
-        public void AddCommandHandler<T1, T2, T3, T4, T5>(string commandName, Action<T1, T2, T3, T4, T5> handler) => _commands[commandName] = handler;
-        public void AddCommandHandler<T1, T2, T3, T4, T5, T6>(string commandName, Action<T1, T2, T3, T4, T5, T6> handler) => _commands[commandName] = handler;
         public void AddCommandHandler(string commandName, Func<YarnTask> handler) => _commands[commandName] = handler;
         public void AddCommandHandler<T1>(string commandName, Func<T1, YarnTask> handler) => _commands[commandName] = handler;
         public void AddCommandHandler<T1, T2>(string commandName, Func<T1, T2, YarnTask> handler) => _commands[commandName] = handler;
@@ -111,11 +107,9 @@ namespace Yarn.Unity
         public void AddCommandHandler<T1, T2, T3, T4>(string commandName, Func<T1, T2, T3, T4, Task> handler) => _commands[commandName] = handler;
         public void RemoveCommandHandler(string commandName) => _commands.Remove(commandName);
 
-        public void AddFunction(string name, Delegate implementation) => _functions[name] = implementation;
         public void AddFunction<TResult>(string name, Func<TResult> implementation) => _functions[name] = implementation;
         public void AddFunction<T1, TResult>(string name, Func<T1, TResult> implementation) => _functions[name] = implementation;
         public void AddFunction<T1, T2, TResult>(string name, Func<T1, T2, TResult> implementation) => _functions[name] = implementation;
-        public void AddFunction<T1, T2, T3, TResult>(string name, Func<T1, T2, T3, TResult> implementation) => _functions[name] = implementation;
         public void RemoveFunction(string name) => _functions.Remove(name);
 
         // ------------------------------------------------------------ starting, stopping, advancing
@@ -228,7 +222,6 @@ namespace Yarn.Unity
             return new LocalizedLine
             {
                 TextID = s.Id,
-                RawText = text,
                 Text = markup,
                 TextWithoutCharacterName = hasName ? markup.DeleteRange(character) : markup,
                 CharacterName = hasName ? character.Properties["name"].StringValue : null,
@@ -251,7 +244,6 @@ namespace Yarn.Unity
             var options = s.Options.Select((o, i) => new DialogueOption
             {
                 DialogueOptionID = i,
-                TextID = o.Id,
                 Line = MakeLine(o),
                 IsAvailable = o.Condition == null || YarnValues.Truthy(Evaluate(o.Condition)),
             }).ToArray();

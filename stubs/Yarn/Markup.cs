@@ -7,26 +7,23 @@ using System.Text;
 
 namespace Yarn.Markup
 {
-    public enum MarkupValueType { Integer, Float, String, Bool }
+    internal enum MarkupValueType { Integer, Float, String, Bool }
 
     public struct MarkupValue
     {
-        public MarkupValueType Type { get; internal set; }
+        internal MarkupValueType Type;
+        internal int IntegerValue;
         public string StringValue { get; internal set; }
-        public int IntegerValue { get; internal set; }
-        public float FloatValue { get; internal set; }
-        public bool BoolValue { get; internal set; }
-        public override string ToString() => StringValue;
 
         internal static MarkupValue Parse(string text)
         {
             if (text.Length >= 2 && text[0] == '"' && text[^1] == '"') text = text[1..^1];
             else if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i))
-                return new MarkupValue { Type = MarkupValueType.Integer, IntegerValue = i, FloatValue = i, StringValue = text };
+                return new MarkupValue { Type = MarkupValueType.Integer, IntegerValue = i, StringValue = text };
             else if (float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float f))
-                return new MarkupValue { Type = MarkupValueType.Float, FloatValue = f, IntegerValue = (int)f, StringValue = text };
+                return new MarkupValue { Type = MarkupValueType.Float, IntegerValue = (int)f, StringValue = text };
             else if (text == "true" || text == "false")
-                return new MarkupValue { Type = MarkupValueType.Bool, BoolValue = text == "true", StringValue = text };
+                return new MarkupValue { Type = MarkupValueType.Bool, StringValue = text };
             return new MarkupValue { Type = MarkupValueType.String, StringValue = text };
         }
     }
@@ -38,34 +35,19 @@ namespace Yarn.Markup
         public int Length { get; internal set; }
         public IReadOnlyDictionary<string, MarkupValue> Properties { get; internal set; }
 
-        public bool TryGetProperty(string name, out MarkupValue value)
-        {
-            value = default;
-            return Properties != null && Properties.TryGetValue(name, out value);
-        }
         public bool TryGetProperty(string name, out string value)
         {
-            bool found = TryGetProperty(name, out MarkupValue v);
-            value = found ? v.StringValue : null;
-            return found;
+            value = null;
+            if (Properties == null || !Properties.TryGetValue(name, out var v)) return false;
+            value = v.StringValue;
+            return true;
         }
-        public bool TryGetProperty(string name, out int value)
+        internal bool TryGetProperty(string name, out int value)
         {
-            bool found = TryGetProperty(name, out MarkupValue v) && v.Type is MarkupValueType.Integer or MarkupValueType.Float;
-            value = found ? v.IntegerValue : 0;
-            return found;
-        }
-        public bool TryGetProperty(string name, out float value)
-        {
-            bool found = TryGetProperty(name, out MarkupValue v) && v.Type is MarkupValueType.Integer or MarkupValueType.Float;
-            value = found ? v.FloatValue : 0;
-            return found;
-        }
-        public bool TryGetProperty(string name, out bool value)
-        {
-            bool found = TryGetProperty(name, out MarkupValue v) && v.Type == MarkupValueType.Bool;
-            value = found && v.BoolValue;
-            return found;
+            value = 0;
+            if (Properties == null || !Properties.TryGetValue(name, out var v) || v.Type is not (MarkupValueType.Integer or MarkupValueType.Float)) return false;
+            value = v.IntegerValue;
+            return true;
         }
     }
 

@@ -12,7 +12,6 @@ namespace Yarn.Unity
     public class LocalizedLine
     {
         public string TextID { get; internal set; }
-        public string RawText { get; internal set; }
         public MarkupParseResult Text { get; internal set; }
         public MarkupParseResult TextWithoutCharacterName { get; internal set; }
         public string CharacterName { get; internal set; }
@@ -22,7 +21,6 @@ namespace Yarn.Unity
     public class DialogueOption
     {
         public int DialogueOptionID { get; internal set; }
-        public string TextID { get; internal set; }
         public LocalizedLine Line { get; internal set; }
         public bool IsAvailable { get; internal set; }
     }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.UI's Graphic base classes (UIBehaviour, Graphic, MaskableGraphic): they hold colour
-// and raycast settings; nothing is drawn.
+// Stand-in for UnityEngine.UI's Graphic base classes (UIBehaviour, Graphic, MaskableGraphic): they hold colour,
+// material and raycast settings; nothing is drawn.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.EventSystems
@@ -13,6 +13,7 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
+        public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
     }
 

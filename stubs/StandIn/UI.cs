@@ -20,9 +20,21 @@ namespace StandIn
         /// <summary>Where the UI pointer is, in screen pixels.</summary>
         public static Vector2 PointerPosition => _position;
 
-        /// <summary>Raised whenever these hooks move the pointer: wire it to the Input System's pointer so the game's
-        /// own reads of the pointer position agree with the UI's.</summary>
+        /// <summary>Raised whenever these hooks move, press or release the pointer: wire them once to the Input System's
+        /// pointer so that the game's own reads of the pointer agree with the UI's.</summary>
         public static event Action<Vector2> PointerMoved;
+        public static event Action<bool> PointerPressed;
+
+        /// <summary>Makes a root screen-space overlay canvas covering a screen of the given size, as Unity sizes one,
+        /// so that its children's world positions are screen pixels and anchors follow the screen's edges.</summary>
+        public static Canvas ScreenCanvas(string name = "Canvas", float width = 1920, float height = 1080)
+        {
+            var go = Engine.UIObject(name);
+            var rt = (RectTransform)go.transform;
+            rt.sizeDelta = new Vector2(width, height);
+            rt.position = new Vector3(width / 2, height / 2, 0);
+            return go.AddComponent<Canvas>();
+        }
 
         /// <summary>The topmost UI object under a screen point (EventSystem.RaycastAll), or null.</summary>
         public static GameObject Raycast(Vector2 screenPosition) => Hit(screenPosition).gameObject;
@@ -43,18 +55,18 @@ namespace StandIn
         public static void Down(PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
             if (_press != null) Up();
+            PointerPressed?.Invoke(true);
             var over = _hovered.FirstOrDefault();
             var data = new PointerEventData(EventSystem.current)
             {
                 position = _position, pressPosition = _position, button = button,
-                pointerEnter = over, pointerCurrentRaycast = _hit, pointerPressRaycast = _hit,
+                pointerEnter = over, pointerCurrentRaycast = _hit,
             };
             var system = EventSystem.current;
             if (system != null && Events.GetEventHandler<ISelectHandler>(over) != system.currentSelectedGameObject)
                 system.SetSelectedGameObject(null, data);
             data.pointerPress = Events.ExecuteHierarchy<IPointerDownHandler>(over, h => h.OnPointerDown(data))
                                 ?? Events.GetEventHandler<IPointerClickHandler>(over);
-            data.clickCount = 1;
             data.pointerDrag = Events.GetEventHandler<IDragHandler>(over);
             _press = data;
         }
@@ -66,6 +78,7 @@ namespace StandIn
             var data = _press;
             if (data == null) return;
             _press = null;
+            PointerPressed?.Invoke(false);
             var over = _hovered.FirstOrDefault();
             data.position = _position;
             data.pointerCurrentRaycast = _hit;
@@ -113,7 +126,7 @@ namespace StandIn
         public static void Submit(GameObject target = null)
         {
             target ??= EventSystem.current?.currentSelectedGameObject;
-            Events.ExecuteHierarchy<ISubmitHandler>(target, h => h.OnSubmit(new BaseEventData(EventSystem.current)));
+            Events.Execute<ISubmitHandler>(target, h => h.OnSubmit(new BaseEventData(EventSystem.current)));
         }
 
         static RaycastResult Hit(Vector2 screenPosition)

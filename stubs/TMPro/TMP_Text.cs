@@ -1,5 +1,5 @@
 // Stand-in for TextMeshPro (TMPro): text components hold their text, colour and settings; their text info counts
-// the characters left once rich-text tags are removed, and preferred sizes come from a plain fixed-width metric
+// the characters left once rich-text tags are removed, and GetPreferredValues uses a plain fixed-width metric
 // (a character is half the font size wide, a line 1.2 font sizes high). Nothing is drawn.
 using System;
 using System.Text.RegularExpressions;
@@ -14,7 +14,6 @@ namespace TMPro
     {
         public TMP_Text textComponent;
         public int characterCount;
-        public TMP_TextInfo() { }
         public TMP_TextInfo(TMP_Text textComponent) { this.textComponent = textComponent; }
     }
 
@@ -69,9 +68,6 @@ namespace TMPro
 
         TMP_TextInfo Parse(string s) => new TMP_TextInfo(this) { characterCount = Strip(s).Length };
         internal static string Strip(string s) => string.IsNullOrEmpty(s) ? "" : Tag.Replace(s, "");
-
-        public float preferredWidth => GetPreferredValues(m_text, float.PositiveInfinity, float.PositiveInfinity).x;
-        public float preferredHeight => GetPreferredValues(m_text, rectTransform != null ? rectTransform.rect.width : float.PositiveInfinity, float.PositiveInfinity).y;
 
         public Vector2 GetPreferredValues(string text, float width, float height)
         {

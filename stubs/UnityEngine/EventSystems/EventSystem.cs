@@ -24,16 +24,11 @@ namespace UnityEngine.EventSystems
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) { }
-        public bool used { get; private set; }
-        public void Use() => used = true;
     }
 
     public struct RaycastResult
     {
         public GameObject gameObject;
-        public float distance;
-        public int depth;
-        public int sortingOrder;
         public Vector2 screenPosition;
         public Vector3 worldPosition;
     }
@@ -50,9 +45,7 @@ namespace UnityEngine.EventSystems
         public GameObject pointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
-        public RaycastResult pointerPressRaycast { get; set; }
         public bool dragging { get; set; }
-        public int clickCount { get; set; }
     }
 
     public class EventSystem : UIBehaviour
@@ -109,9 +102,7 @@ namespace UnityEngine.EventSystems
             for (int i = 0; i < hits.Count; i++)
                 raycastResults.Add(new RaycastResult
                 {
-                    gameObject = hits[i].g.gameObject, depth = hits[i].path.Count,
-                    sortingOrder = hits[i].canvas.sortingOrder, screenPosition = eventData.position,
-                    worldPosition = eventData.position,
+                    gameObject = hits[i].g.gameObject, screenPosition = eventData.position, worldPosition = eventData.position,
                 });
         }
 

@@ -39,7 +39,7 @@ namespace UnityEngine.UI
 
     public class ScrollRect : UIBehaviour
     {
-        float _vertical;
+        float _vertical = 1f;
         public bool vertical { get; set; } = true;
         public bool horizontal { get; set; } = true;
         public float verticalNormalizedPosition { get => _vertical; set => _vertical = Mathf.Clamp01(value); }

@@ -51,7 +51,7 @@ namespace UnityEngine
         }
     }
 
-    public static class RectTransformUtility
+    public static partial class RectTransformUtility
     {
         /// <summary>Screen-space overlay (no camera): the screen point in the rect's local plane.</summary>
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)

@@ -5,7 +5,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour, IPointerDownHandler
     {
         bool m_Interactable = true;
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
@@ -29,11 +29,6 @@ namespace UnityEngine.UI
             if (eventData.button == PointerEventData.InputButton.Left && IsInteractable() && EventSystem.current != null)
                 EventSystem.current.SetSelectedGameObject(gameObject, eventData);
         }
-        public virtual void OnPointerUp(PointerEventData eventData) { }
-        public virtual void OnPointerEnter(PointerEventData eventData) { }
-        public virtual void OnPointerExit(PointerEventData eventData) { }
-        public virtual void OnSelect(BaseEventData eventData) { }
-        public virtual void OnDeselect(BaseEventData eventData) { }
     }
 
     public class Button : Selectable, IPointerClickHandler, ISubmitHandler

@@ -110,10 +110,7 @@ namespace UnityEngine.EventSystems
         {
             for (; t != null; t = t.parent)
                 foreach (var group in t.gameObject.GetComponents<CanvasGroup>())
-                {
-                    if (!group.enabled) continue;
-                    if (!group.blocksRaycasts) return false;
-                }
+                    if (group.enabled && !group.blocksRaycasts) return false;
             return true;
         }
 

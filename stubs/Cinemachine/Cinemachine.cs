@@ -27,7 +27,6 @@ namespace Unity.Cinemachine
         public float OrthographicSize;
         public float NearClipPlane;
         public float FarClipPlane;
-        public float Dutch;
         public OverrideModes ModeOverride;
         public PhysicalSettings PhysicalProperties;
 
@@ -109,6 +108,5 @@ namespace Unity.Cinemachine
     public struct TrackerSettings
     {
         public Vector3 PositionDamping;
-        public float RotationDamping;
     }
 }

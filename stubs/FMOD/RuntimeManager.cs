@@ -25,11 +25,9 @@ namespace FMODUnity
 
         public static EventInstance CreateInstance(EventReference eventReference) => Create(eventReference);
         public static EventInstance CreateInstance(GUID guid) => Create(new EventReference { Guid = guid });
-        public static EventInstance CreateInstance(string path) => Create(new EventReference { Path = path });
 
         public static void PlayOneShot(EventReference eventReference, Vector3 position = default) => OneShot(eventReference, position);
         public static void PlayOneShot(GUID guid, Vector3 position = default) => OneShot(new EventReference { Guid = guid }, position);
-        public static void PlayOneShot(string path, Vector3 position = default) => OneShot(new EventReference { Path = path }, position);
 
         static EventInstance Create(EventReference eventReference)
         {
@@ -61,9 +59,6 @@ namespace FMODUnity
         {
             position = pos.ToFMODVector(), forward = Vector3.forward.ToFMODVector(), up = Vector3.up.ToFMODVector(),
         };
-
-        public static ATTRIBUTES_3D To3DAttributes(this Transform transform) => To3DAttributes(transform.position);
-        public static ATTRIBUTES_3D To3DAttributes(this GameObject go) => To3DAttributes(go.transform.position);
     }
 
     /// <summary>Plays its event at its object's place, following it while playing; stops when destroyed.</summary>

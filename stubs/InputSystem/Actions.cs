@@ -130,7 +130,7 @@ namespace UnityEngine.InputSystem
         public TValue ReadValue<TValue>() where TValue : struct
         {
             object v = typeof(TValue) == typeof(Vector2) ? _value
-                : typeof(TValue) == typeof(float) ? (type == InputActionType.Value && expectedControlType == "Vector2" ? _value.magnitude : _value.x)
+                : typeof(TValue) == typeof(float) ? _value.x
                 : typeof(TValue) == typeof(bool) ? IsPressed()
                 : default(TValue);
             return (TValue)v;

@@ -121,14 +121,15 @@ namespace UnityEngine.Localization
         public LocalizedString() { }
         public LocalizedString(Tables.TableReference tableReference, Tables.TableEntryReference entryReference) => SetReference(tableReference, entryReference);
 
-        /// <summary>Called with the string when a handler is added and whenever the selected locale or the reference changes.</summary>
+        /// <summary>Called with the string when a handler is added and whenever the selected locale or the reference
+        /// changes (not while the reference is empty: nothing is loaded).</summary>
         public event ChangeHandler StringChanged
         {
             add
             {
                 if (_changed == null) LocalizationSettings.SelectedLocaleChanged += OnLocaleChanged;
                 _changed += value;
-                value(GetLocalizedString());
+                if (!IsEmpty) value(GetLocalizedString());
             }
             remove
             {
@@ -149,7 +150,7 @@ namespace UnityEngine.Localization
             catch (FormatException) { return text; }
         }
 
-        public void RefreshString() => _changed?.Invoke(GetLocalizedString());
+        public void RefreshString() { if (!IsEmpty) _changed?.Invoke(GetLocalizedString()); }
         protected override void ForceUpdate() => RefreshString();
         void OnLocaleChanged(Locale locale) => RefreshString();
     }

@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.Threading;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Yarn.Markup;
 
 namespace Yarn.Unity
@@ -81,7 +83,7 @@ namespace Yarn.Unity
     }
 
     /// <summary>One option button: shows its option's text; a click (OnPointerClick) or submit while selected answers it.</summary>
-    public class OptionItem : MonoBehaviour
+    public class OptionItem : Selectable, IPointerClickHandler, ISubmitHandler, IPointerEnterHandler
     {
         [SerializeField] TextMeshProUGUI text = null;
         DialogueOption _option;
@@ -102,16 +104,17 @@ namespace Yarn.Unity
             }
         }
 
-        public void Select()
+        public override void Select()
         {
+            base.Select();
             foreach (var sibling in transform.parent != null ? transform.parent.GetComponentsInChildren<OptionItem>() : new[] { this })
                 sibling.IsHighlighted = false;
             IsHighlighted = true;
         }
 
-        void OnPointerClick() => Choose();
-        void OnSubmit() => Choose();
-        void OnPointerEnter() => Select();
+        public void OnPointerClick(PointerEventData eventData) => Choose();
+        public void OnSubmit(BaseEventData eventData) => Choose();
+        public void OnPointerEnter(PointerEventData eventData) => Select();
 
         void Choose()
         {

@@ -61,3 +61,12 @@ namespace UnityEngine
         }
     }
 }
+
+namespace UnityEngine
+{
+    public static partial class RectTransformUtility
+    {
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) =>
+            cam == null ? (Vector2)worldPoint : (Vector2)cam.WorldToScreenPoint(worldPoint);
+    }
+}

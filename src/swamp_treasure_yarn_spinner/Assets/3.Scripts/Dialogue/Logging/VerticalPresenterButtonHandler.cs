@@ -3,6 +3,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Yarn;
+using Yarn.Markup;
 using Yarn.Unity;
 using Yarn.Unity.ActionMarkupHandlers;
 using Yarn.Unity.Attributes;

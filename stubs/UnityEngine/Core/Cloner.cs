@@ -70,6 +70,13 @@ namespace UnityEngine
                 Loop.Message(copy, "OnEnable");
                 return copy;
             }
+            if (original is not GameObject && original is not Component)
+            {
+                var copy = (Object)Activator.CreateInstance(original.GetType(), true);
+                CopyFields(original, copy, new Dictionary<object, object>(ReferenceEqualityComparer.Instance) { [original] = copy });
+                copy.name = original.name + "(Clone)";
+                return copy;
+            }
             GameObject source = original is Component c ? c.gameObject : (GameObject)original;
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var pairs = new List<(Component from, Component to)>();

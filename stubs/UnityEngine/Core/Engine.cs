@@ -102,6 +102,12 @@ namespace UnityEngine
         }
     }
 
+    public static class AsyncOperationAwaitableExtensions
+    {
+        public static TaskAwaiter GetAwaiter(this AsyncOperation op) =>
+            (op.isDone ? Task.CompletedTask : Loop.Wait(() => op.isDone, CancellationToken.None)).GetAwaiter();
+    }
+
     [AsyncMethodBuilder(typeof(AwaitableMethodBuilder))]
     public partial class Awaitable
     {

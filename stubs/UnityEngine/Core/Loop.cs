@@ -147,7 +147,7 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- messages
 
-        static MethodInfo Find(Type type, string name)
+        internal static MethodInfo Find(Type type, string name)
         {
             if (_messages.TryGetValue((type, name), out var m)) return m;
             for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(object); t = t.BaseType)
@@ -385,6 +385,11 @@ namespace UnityEngine
                 if (b._started && b.isActiveAndEnabled && HasMessage(b, "LateUpdate")) Message(b, "LateUpdate");
             Drain();
 
+            GUI.BeginFrame();
+            foreach (var b in _behaviours.ToArray())
+                if (b._started && b.isActiveAndEnabled && HasMessage(b, "OnGUI")) Message(b, "OnGUI");
+            Drain();
+
             foreach (var entry in _destroyQueue.ToArray())
             {
                 if (entry.time > Time.timeAsDouble + 1e-6) continue;
@@ -424,7 +429,7 @@ namespace UnityEngine
         internal static void FrameStart() { InputFrame(); }
         internal static void BeforeUpdate() { PhysicsFrame(); }
         internal static void AfterUpdate() { AnimationFrame(); NavigationFrame(); AudioFrame(); VideoFrame(); UIFrame(); }
-        internal static void Reset() { ResetInput(); ResetPhysics(); ResetAudio(); ResetYarn(); ResetLocalization(); ResetUI(); ResetRendering(); }
+        internal static void Reset() { ResetInput(); ResetPhysics(); ResetAudio(); ResetYarn(); ResetLocalization(); ResetUI(); ResetRendering(); ResetPlatform(); }
         static partial void InputFrame();
         static partial void PhysicsFrame();
         static partial void AnimationFrame();
@@ -439,6 +444,7 @@ namespace UnityEngine
         static partial void ResetLocalization();
         static partial void ResetUI();
         static partial void ResetRendering();
+        static partial void ResetPlatform();
     }
 
     public class YieldInstruction { }

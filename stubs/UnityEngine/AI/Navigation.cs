@@ -276,8 +276,8 @@ namespace UnityEngine.AI
             if (updatePosition) _next = transform.position;
             if (!_hasPath) { _velocity = Vector3.zero; return; }
             var start = _next;
-            _remaining = Vector3.Distance(start, _destination);
-            if (isStopped || _remaining <= stoppingDistance + 1e-4f)
+            _remaining = Arrived(Vector3.Distance(start, _destination));
+            if (isStopped || _remaining <= stoppingDistance)
             {
                 _velocity = Vector3.zero;
                 if (!isStopped && _remaining <= 1e-4f) _hasPath = false;
@@ -285,7 +285,7 @@ namespace UnityEngine.AI
             }
             var pos = Vector3.MoveTowards(start, _destination, Mathf.Max(0, Mathf.Min(speed * dt, _remaining)));
             _next = pos;
-            _remaining = Vector3.Distance(pos, _destination);
+            _remaining = Arrived(Vector3.Distance(pos, _destination));
             _velocity = dt > 0 ? (pos - start) / dt : Vector3.zero;
             if (updatePosition) transform.position = pos;
             var flat = new Vector3(pos.x - start.x, 0, pos.z - start.z);
@@ -293,6 +293,9 @@ namespace UnityEngine.AI
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(flat), angularSpeed * dt);
             if (_remaining <= 1e-4f) _hasPath = false;
         }
+
+        // Within float error of the stopping distance counts as there, so remainingDistance <= stoppingDistance holds.
+        float Arrived(float distance) => distance <= stoppingDistance + 1e-4f ? Mathf.Min(distance, stoppingDistance) : distance;
 
         internal static void Frame()
         {

@@ -217,7 +217,6 @@ namespace UnityEngine
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1) => Play(stateName, layer);
         public void StartPlayback() => _playback = true;
         public void StopPlayback() => _playback = false;
-        public void Update(float deltaTime) => Step(deltaTime);
 
         static void Enter(Layer l, RuntimeAnimatorController.Rule rule)
         {

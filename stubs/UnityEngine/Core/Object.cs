@@ -80,6 +80,7 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object =>
             FindAll<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
+        public static Object FindAnyObjectByType(Type type) => FindAll<Component>(false).FirstOrDefault(type.IsInstanceOfType);
         public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object =>
             FindAll<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindObjectOfType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's physics queries: colliders are boxes (their world bounds); rays, lines and spheres
 // are tested against the enabled colliders of active objects, with layer masks and trigger rules; trigger
-// messages are sent when a trigger's bounds start or stop overlapping another collider's.
+// messages are sent when a trigger's bounds start or stop overlapping another collider's (not one of its own
+// hierarchy's: a parent and its children act as one body).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -211,7 +212,7 @@ namespace UnityEngine
                 {
                     Collider a = live[i], b = live[j];
                     if (!a.isTrigger && !b.isTrigger) continue;
-                    if (a.gameObject == b.gameObject) continue;
+                    if (a.transform.IsChildOf(b.transform) || b.transform.IsChildOf(a.transform)) continue;
                     if (!a.bounds.Intersects(b.bounds)) continue;
                     var pair = a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a);
                     now.Add(pair);

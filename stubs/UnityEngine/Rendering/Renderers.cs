@@ -34,6 +34,7 @@ namespace UnityEngine
         internal readonly Dictionary<string, Texture> _textures = new();
         internal readonly Dictionary<string, string> _tags = new();
         internal readonly List<string> _keywords = new();
+        internal Renderer _owner;
         int _renderQueue = -1;
 
         internal Material() { }
@@ -171,7 +172,6 @@ namespace UnityEngine
     public partial class Renderer : Component
     {
         Material[] _shared = Array.Empty<Material>();
-        readonly List<Material> _instances = new();
         Bounds? _localBounds;
 
         public bool enabled { get; set; } = true;
@@ -203,9 +203,8 @@ namespace UnityEngine
         Material Instance(int i)
         {
             var m = _shared[i];
-            if (m == null || _instances.Contains(m)) return m;
-            var copy = new Material(m) { name = m.name + " (Instance)" };
-            _instances.Add(copy);
+            if (m == null || m._owner == this) return m;
+            var copy = new Material(m) { name = m.name + " (Instance)", _owner = this };
             return _shared[i] = copy;
         }
 

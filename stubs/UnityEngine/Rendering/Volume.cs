@@ -5,8 +5,7 @@ namespace UnityEngine.Rendering
 
     public class Volume : MonoBehaviour
     {
-        float _weight = 1f;
-        public float weight { get => _weight; set => _weight = Mathf.Clamp01(value); }
+        public float weight { get; set; } = 1f;
         public float priority { get; set; }
         public bool isGlobal { get; set; } = true;
         public float blendDistance { get; set; }

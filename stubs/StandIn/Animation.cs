@@ -37,6 +37,9 @@ namespace StandIn
         /// <summary>An animation clip of the given length.</summary>
         public static AnimationClip Clip(string name, float seconds) => new AnimationClip { name = name, length = seconds };
 
+        /// <summary>Whether a trigger is set and not yet consumed (a trigger with no rule stays set until ResetTrigger).</summary>
+        public static bool TriggerSet(Animator animator, string trigger) => animator.IsTriggerSet(trigger);
+
         /// <summary>Fires an animation event on the Animator's GameObject, as a playing clip would.</summary>
         public static void Event(Animator animator, string functionName, float weight = 1f)
         {

@@ -80,6 +80,7 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object =>
             FindAll<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
+        public static Object FindAnyObjectByType(Type type) => FindAll<Component>(false).FirstOrDefault(type.IsInstanceOfType);
         public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object =>
             FindAll<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindObjectOfType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
@@ -139,6 +140,8 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine) => Loop.StopCoroutines(this, routine);
         public void StopAllCoroutines() => Loop.StopCoroutines(this, null);
         public static void print(object message) => Debug.Log(message);
+        public bool didAwake => _awakened;
+        public bool didStart => _started;
     }
 
     public partial class ScriptableObject : Object

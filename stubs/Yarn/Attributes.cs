@@ -28,7 +28,15 @@ namespace Yarn.Unity.Attributes
 
 namespace Yarn.Saliency
 {
-    internal static class NamespaceAnchor { }
+    public static class EnumerableRandomExtension
+    {
+        /// <summary>A random element of the sequence (the engine stand-in's seeded random).</summary>
+        public static T RandomElement<T>(this System.Collections.Generic.IEnumerable<T> enumerable)
+        {
+            var items = System.Linq.Enumerable.ToList(enumerable);
+            return items[UnityEngine.Random.Range(0, items.Count)];
+        }
+    }
 }
 
 namespace Yarn.Unity.ActionMarkupHandlers

@@ -9,7 +9,7 @@ using static GameStateMachine;
 public class GameStateTests
 {
     [Fact]
-    public void ADialogueRunnerLocksControlWhileItRunsAndRevertingAtDefaultIsRefused()
+    public void ADialogueRunnerLocksControlWhileItsNodeRunsAndRevertingAtDefaultIsRefused()
     {
         Engine.Reset();
         DialogueRunner runner = null;
@@ -17,6 +17,7 @@ public class GameStateTests
         Engine.Build(() =>
         {
             runner = new GameObject("Dialogue Runner") { tag = "Dialogue" }.AddComponent<DialogueRunner>();
+            runner.SetProject(StandIn.Yarn.Project("title: Start\n---\nMarie: Hello.\nMarie: Bye.\n==="));
             states = new GameObject("Game State").AddComponent<GameStateMachine>();
         });
         var changes = new List<GameState>();
@@ -26,7 +27,7 @@ public class GameStateTests
         Assert.Equal(GameState.DisabledControl, states.CheckGameState());
         Assert.False(states.CanInteract());
 
-        runner.Stop();
+        Assert.True(Engine.RunUntil(() => !runner.IsDialogueRunning, 60));
         Assert.Equal(GameState.Default, states.CheckGameState());
 
         states.RevertGameState();

@@ -8,7 +8,7 @@ using Yarn.Unity;
 
 public class Typewriter : MonoBehaviour
 {
-    public static async YarnTask RunTypewriter(TMP_Text entry, MarkupParseResult line, IEnumerable<IActionMarkupHandler> actionMarkupHandlers, float charPerSecond, CancellationToken cancellationToken)
+    public static async YarnTask RunTypewriter(TMP_Text entry, MarkupParseResult line, IEnumerable<IActionMarkupHandler> actionMarkupHandlers, float charPerSecond, CancellationToken cancellationToken, int markupOffset = 0)
     {
         if (entry == null)
         {
@@ -49,7 +49,7 @@ public class Typewriter : MonoBehaviour
 
             foreach (var handler in actionMarkupHandlers)
             {
-                await handler.OnCharacterWillAppear(currentCharacterIndex, line, cancellationToken)
+                await handler.OnCharacterWillAppear(currentCharacterIndex + markupOffset, line, cancellationToken)
                     .SuppressCancellationThrow();
             }
 

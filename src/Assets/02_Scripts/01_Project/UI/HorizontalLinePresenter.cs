@@ -510,7 +510,7 @@ public class HorizontalLinePresenter : DialoguePresenterBase
                 }
 
 
-                await Typewriter.RunTypewriter(_lineText, text, ActionMarkupHandlers, _typewriterSpeed, token.HurryUpToken);
+                await Typewriter.RunTypewriter(_lineText, text, ActionMarkupHandlers, _typewriterSpeed, token.HurryUpToken, line.Text.Text.Length - text.Text.Length);
                 _lineText.maxVisibleCharacters = text.Text.Length;
             }
             else

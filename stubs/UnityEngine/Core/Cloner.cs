@@ -171,7 +171,9 @@ namespace UnityEngine
             if (v is UnityEventBase ev)
             {
                 var copy = (UnityEventBase)Activator.CreateInstance(type);
-                copy._persistent.AddRange(ev._persistent);
+                // persistent listeners on objects inside the clone call the clone's, as Unity's serialized calls do
+                foreach (var d in ev._persistent)
+                    copy._persistent.Add(d.Target is Object t && map.TryGetValue(t, out var to) ? Delegate.CreateDelegate(d.GetType(), to, d.Method) : d);
                 return copy;
             }
             if (type.IsGenericType && v is IList list)

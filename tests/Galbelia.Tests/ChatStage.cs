@@ -15,6 +15,14 @@ static class ChatStage
         StandIn.Localization.SelectLocale("en");
     }
 
+    /// <summary>Builds the scene's objects as its file holds them and runs its first frame (Start), as before the game
+    /// starts any dialogue in it.</summary>
+    public static void Build(System.Action build)
+    {
+        Engine.Build(build);
+        Engine.RunFrames(1);
+    }
+
     /// <summary>The main camera above the stage, looking down at the origin; an EventSystem for the UI.</summary>
     public static Camera Camera()
     {

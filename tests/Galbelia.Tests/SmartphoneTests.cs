@@ -22,7 +22,7 @@ public class SmartphoneTests
     void Scene(string yarn, SmartphonePresenter.SmartphoneColorSetting colors = SmartphonePresenter.SmartphoneColorSetting.ChangeBubbleColor)
     {
         ChatStage.Reset();
-        Engine.Build(() =>
+        ChatStage.Build(() =>
         {
             ChatStage.Camera();
             var vanessa = ChatStage.Person("Vanessa", CharacterID.ID.Vanessa, VanessaColor, tag: "Player");

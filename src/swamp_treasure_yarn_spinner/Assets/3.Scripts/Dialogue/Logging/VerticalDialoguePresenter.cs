@@ -284,7 +284,7 @@ public class VerticalHistoryDialoguePresenter : DialoguePresenterBase
         // Otherwise, just set the text to normal
         if (line.CharacterName != null && _useDifferentDivider)
         {
-            currentEntry.text = line.CharacterName + _differentDivider + line.TextWithoutCharacterName;
+            currentEntry.text = line.CharacterName + _differentDivider + line.TextWithoutCharacterName.Text;
         }
         else
         {

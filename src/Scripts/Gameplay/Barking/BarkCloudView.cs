@@ -108,7 +108,7 @@ public class BarkCloudView : DialoguePresenterBase, IResettable
             }
         }
         
-        var time = Mathf.Max(lineText.Length * millisecondsPerCharacter, minDuration);
+        var time = Mathf.Max(lineText.Length * millisecondsPerCharacter, minDuration * 1000f);
         instance.ShowInstance(lineText, time, cloudPosition, barkCharacter.BarkPoint.position);
 
         if (_maxClouds <= 1)

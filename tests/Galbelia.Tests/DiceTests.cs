@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using StandIn;
 using TMPro;
@@ -60,7 +61,7 @@ title: Rigged
             Engine.Set(roller, "_failColor", Failure);
             Engine.Set(roller, "_positiveIncrement", Plus);
             var events = new GameObject("DiceEvents").AddComponent<DiceEvents>();
-            Engine.Set(events, "_dice", new System.Collections.Generic.List<DiceEvents.DieClass>
+            Engine.Set(events, "_dice", new List<DiceEvents.DieClass>
                 { new() { diceRoller = roller, dieType = DiceRoller.Die.D12 } });
         });
         (_runner, _die, _threshold, _increment, _canvas) = (runner, die, threshold, increment, canvas);
@@ -81,9 +82,16 @@ title: Rigged
         Engine.RunSeconds(0.4f);
         Assert.Contains(Fmod.Of(Roll), e => e.State == FMOD.Studio.PLAYBACK_STATE.PLAYING);
 
-        Assert.True(Engine.RunUntil(() => !_runner.IsDialogueRunning, 300));
+        var shown = new List<string>();
+        Assert.True(Engine.RunUntil(() =>
+        {
+            if (shown.LastOrDefault() != _die.text) shown.Add(_die.text);
+            return !_runner.IsDialogueRunning;
+        }, 300));
         Assert.Equal(1f, _canvas.alpha);
-        Assert.InRange(int.Parse(_die.text), 3, 14);
+        int total = int.Parse(_die.text);
+        Assert.InRange(total, 3, 14);
+        Assert.Equal((total - 2).ToString(), shown[^2]);
         Assert.Equal(Success, _die.color);
         Assert.True(Variable("$passed"));
         Assert.False(Variable("$again"));

@@ -33,11 +33,10 @@ public class StageCommandTests
         foreach (var (scene, body) in new[] { ("Ch1Intro", "<<loadMainScene>>"), ("Ch1Main", "<<loadEndingScene>>"),
                      ("Ch1Campfire", "<<loadNextScene>>"), ("Credits", "<<loadMainMenu>>") })
         {
-            var log = _log;
             Engine.AddScene(scene, () =>
             {
                 var setup = new GameObject("SceneSetup").AddComponent<SceneSetup>();
-                setup.onLoadScene = () => { log.Add($"{scene} load, black screen {Stage.DirectorScreen.CheckAlpha()}"); return YarnTask.CompletedTask; };
+                setup.onLoadScene = () => { _log.Add($"{scene} load, black screen {Stage.DirectorScreen.CheckAlpha()}"); return YarnTask.CompletedTask; };
                 Commands(body, "Credits");
             });
         }

@@ -20,8 +20,9 @@ namespace StandIn
         /// <summary>Where the UI pointer is, in screen pixels.</summary>
         public static Vector2 PointerPosition => _position;
 
-        /// <summary>Raised whenever these hooks move, press or release the pointer: wire them once to the Input System's
-        /// pointer so that the game's own reads of the pointer agree with the UI's.</summary>
+        /// <summary>Raised whenever these hooks move, press or release the pointer. A move also moves the Input System's
+        /// mouse there (from the next frame, as StandIn.Input.SetPointer does), as a player's mouse moves both, so the
+        /// game's own reads of Pointer.current agree with the UI's; presses are left to whoever wires PointerPressed.</summary>
         public static event Action<Vector2> PointerMoved;
         public static event Action<bool> PointerPressed;
 
@@ -143,6 +144,7 @@ namespace StandIn
             var delta = screenPosition - _position;
             _position = screenPosition;
             PointerMoved?.Invoke(screenPosition);
+            Input.SetPointer(screenPosition);
             _hit = nothing ? default
                 : forced != null ? new RaycastResult { gameObject = forced, screenPosition = screenPosition, worldPosition = screenPosition }
                 : Hit(screenPosition);

@@ -51,6 +51,7 @@ class ItemsStage
             Canvas = UI.ScreenCanvas();
 
             Player = new GameObject("Vanessa") { tag = "Player" }.AddComponent<AgentController>();
+            Player.gameObject.AddComponent<CapsuleCollider>();
             var model = new GameObject("Model");
             model.transform.SetParent(Player.transform, false);
             Animator = model.AddComponent<Animator>();
@@ -86,7 +87,7 @@ class ItemsStage
         return sound;
     }
 
-    GameObject Add(GameObject go) => Objects[go.name] = go;
+    public GameObject Add(GameObject go) => Objects[go.name] = go;
 
     /// <summary>An item in the world: its id, a mesh hidden when picked up, an Interactable whose single click
     /// notifies the item's inventory, and a confirmed-pick-up event the scene logs.</summary>
@@ -109,11 +110,16 @@ class ItemsStage
     public Item Mushroom(MushroomID.Mushroom mushroom, string name) =>
         WorldItem<MushroomID>(name, id => Engine.Set(id, "_id", mushroom), Inventory.InventoryID.MushroomBasket);
 
-    /// <summary>A DialogueInteraction running a node on the dialogue runner.</summary>
+    /// <summary>A DialogueInteraction running a node on the dialogue runner, on its own object or on a given one.</summary>
     public DialogueInteraction Dialogue(string name, string node, Transform parent)
     {
         var go = Add(new GameObject(name));
         go.transform.SetParent(parent, false);
+        return DialogueOn(go, node);
+    }
+
+    public DialogueInteraction DialogueOn(GameObject go, string node)
+    {
         var interaction = go.AddComponent<DialogueInteraction>();
         Engine.Set(interaction, "_dialogue", new DialogueReference(Runner.YarnProject, node));
         Engine.Set(interaction, "_waitForCamera", false);
@@ -146,11 +152,14 @@ class ItemsStage
         Add(Engine.UIObject("Rows", view.transform)).AddComponent<VerticalLayoutGroup>();
         Engine.Set(view, "_inventory", inventory);
         Engine.Set(view, "_miniGame", miniGame);
-        Engine.Set(view, "_itemUIPrefab", Engine.Prefab("Row", go => go.AddComponent<TextMeshProUGUI>()));
+        Engine.Set(view, "_itemUIPrefab", RowPrefab());
         return view;
     }
 
-    public string[] Rows => this["Rows"].GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
+    public string[] Rows(string list = "Rows") => this[list].GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
+
+    /// <summary>A row of a list: a text under a UI object, as the lists' prefabs are.</summary>
+    public static GameObject RowPrefab() => Engine.Prefab("Row", go => go.AddComponent<TextMeshProUGUI>());
 
     public bool Shown(string name) => this[name].activeInHierarchy;
 

@@ -47,7 +47,7 @@ title: Reset
     public void TheBasketThenAListedGroceryIsPickedUpAndCrossedOutAndALevelResetReturnsIt()
     {
         var s = Aisle();
-        Assert.Equal(new[] { "jandro", "čhil" }, s.Rows);
+        Assert.Equal(new[] { "jandro", "čhil" }, s.Rows());
         Assert.False(s.Shown("Basket In Hand"));
 
         s.PickUp("Basket");
@@ -58,13 +58,13 @@ title: Reset
         s.PickUp("Eggs");
         Assert.False(s.Shown("Eggs Mesh"));
         Assert.False(s.Get<Interactable>("Eggs").enabled);
-        Assert.Equal(new[] { "<s>jandro", "čhil" }, s.Rows);
+        Assert.Equal(new[] { "<s>jandro", "čhil" }, s.Rows());
         Assert.Equal(new[] { "Basket confirmed", "Eggs confirmed" }, s.Events);
 
         s.RunNode("Reset");
         Assert.True(s.Shown("Eggs Mesh"));
         Assert.True(s.Get<Interactable>("Eggs").enabled);
-        Assert.Equal(new[] { "jandro", "čhil" }, s.Rows);
+        Assert.Equal(new[] { "jandro", "čhil" }, s.Rows());
     }
 
     [Fact]
@@ -77,7 +77,7 @@ title: Reset
         Assert.Empty(s.Log.Lines);
 
         s.PickUp("Butter");
-        Assert.Equal(new[] { "<s>jandro", "<s>čhil" }, s.Rows);
+        Assert.Equal(new[] { "<s>jandro", "<s>čhil" }, s.Rows());
         Assert.True(Engine.RunUntil(() => s.Log.Lines.Count > 0, 120));
         Assert.Equal(new[] { "Vanessa: That's everything on the list." }, s.Log.Lines);
     }
@@ -93,7 +93,7 @@ title: Reset
         Engine.RunFrames(2);
         Assert.True(s.Shown("Eggs Mesh"));
         Assert.True(s.Get<Interactable>("Eggs").enabled);
-        Assert.Equal(new[] { "jandro", "čhil" }, s.Rows);
+        Assert.Equal(new[] { "jandro", "čhil" }, s.Rows());
         Assert.Empty(s.Events);
     }
 }

@@ -5,7 +5,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Selectable : UIBehaviour, IPointerDownHandler
+    public class Selectable : UIBehaviour, IPointerDownHandler, ISelectHandler, IDeselectHandler
     {
         bool m_Interactable = true;
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
@@ -23,6 +23,9 @@ namespace UnityEngine.UI
             var system = EventSystem.current;
             if (system != null) system.SetSelectedGameObject(gameObject);
         }
+
+        public virtual void OnSelect(BaseEventData eventData) { }
+        public virtual void OnDeselect(BaseEventData eventData) { }
 
         public virtual void OnPointerDown(PointerEventData eventData)
         {

@@ -60,8 +60,7 @@ class ItemsStage
                 .OnTrigger("PutDown", "PuttingDown", 0.5f).OnTrigger("PutDownBasket", "PuttingDown", 0.5f);
             Engine.Set(new GameObject("Input Handler").AddComponent<InputHandler>(), "_startAgent", Player);
 
-            var audio = new GameObject("Audio Manager").AddComponent<AudioManager>();
-            Engine.Set(audio, "_sfx", new[] { Sfx(Enums.SFXType.Drop), Sfx(Enums.SFXType.Paper) });
+            Audio(null, new[] { Enums.SFXType.Drop, Enums.SFXType.Paper });
             build(this);
         });
         Engine.RunSeconds(0.5f);
@@ -70,8 +69,19 @@ class ItemsStage
     public GameObject this[string name] => Objects[name];
     public T Get<T>(string name) => Objects[name].GetComponent<T>();
 
-    static SFX Sfx(Enums.SFXType type) =>
-        Engine.Set(Engine.Set(new SFX(), "type", type), "soundReference", new FMODUnity.EventReference { Path = "event:/SFX/" + type });
+    /// <summary>An AudioManager binding each SFX to "event:/SFX/Name" and each OST to "event:/OST/Name".</summary>
+    public static AudioManager Audio(Transform parent, Enums.SFXType[] sfx, params Enums.OSTType[] ost)
+    {
+        var go = new GameObject("Audio Manager");
+        go.transform.SetParent(parent, false);
+        var audio = go.AddComponent<AudioManager>();
+        Engine.Set(audio, "_sfx", sfx.Select(t => Bind(new SFX(), t, "SFX")).ToArray());
+        Engine.Set(audio, "_ost", ost.Select(t => Bind(new OST(), t, "OST")).ToArray());
+        return audio;
+    }
+
+    static T Bind<T>(T sound, object type, string bus) where T : Sound =>
+        Engine.Set(Engine.Set(sound, "type", type), "soundReference", new FMODUnity.EventReference { Path = $"event:/{bus}/{type}" });
 
     /// <summary>How many times an SFX has been played.</summary>
     public static int Played(Enums.SFXType type) => Fmod.Of("event:/SFX/" + type).Count();
@@ -84,6 +94,17 @@ class ItemsStage
         var sound = go.AddComponent<SoundSource>();
         sound.sfxType = type;
         sound.startOn = Enums.StartOn.FromCode;
+        return sound;
+    }
+
+    /// <summary>A SoundSource looping a soundtrack when the game asks.</summary>
+    public static SoundSource Music(Transform parent, Enums.OSTType type)
+    {
+        var sound = Sound(parent, default);
+        sound.name = type + " Music";
+        sound.soundType = Enums.SoundType.OST;
+        sound.ostType = type;
+        sound.playType = Enums.SoundPlayType.Loop;
         return sound;
     }
 
@@ -127,9 +148,11 @@ class ItemsStage
     }
 
     /// <summary>A UI object under a parent, centred at a screen point, with a raycast-target Image.</summary>
-    public GameObject Panel(string name, Transform parent, Vector2 center, Vector2 size)
+    public GameObject Panel(string name, Transform parent, Vector2 center, Vector2 size) => Add(UIPanel(name, parent, center, size));
+
+    public static GameObject UIPanel(string name, Transform parent, Vector2 center, Vector2 size)
     {
-        var go = Add(Engine.UIObject(name, parent));
+        var go = Engine.UIObject(name, parent);
         var rt = (RectTransform)go.transform;
         rt.sizeDelta = size;
         rt.position = center;

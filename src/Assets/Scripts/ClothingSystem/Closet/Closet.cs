@@ -683,9 +683,9 @@ public class Closet : MonoBehaviour
         }
 
         var oldStyle = _currentlyEquipped[id.GetClothingType()];
+        _clothesObjects[id.GetClothingType()][oldStyle].SetActive(false);
         _clothesObjects[id.GetClothingType()][id.GetClothingStyle()].SetActive(true);
         _currentlyEquipped[id.GetClothingType()] = id.GetClothingStyle();
-        _clothesObjects[id.GetClothingType()][oldStyle].SetActive(false);
 
         if (!_model.CheckAnimatorStateTag("change", 2))
         {

@@ -292,7 +292,12 @@ Vanessa: I'm wearing the blouse.
     public void ChangeClothesOpensTheClosetWhereGarmentsAreWornAndLeavingItRestoresVanessaAndRunsTheNextNode()
     {
         var position = _vanessa.transform.position;
-        OpenCloset();
+        RunNode("Bedroom");
+        Assert.True(Engine.RunUntil(() => Stage.DirectorScreen.CheckAlpha() >= 1f, 120));
+        Assert.False(_o["Closet Camera"].activeSelf);
+        Assert.True(Engine.RunUntil(_manager.IsClosetSceneActive, 60));
+        Engine.RunSeconds(1f);
+        Assert.Equal(0f, Stage.DirectorScreen.CheckAlpha());
         Assert.Same(_o["Closet Spot"].transform, _vanessa.transform.parent);
         Assert.Equal(_o["Closet Spot"].transform.position, _vanessa.transform.position);
         Assert.True(_o["Closet Camera"].activeSelf);

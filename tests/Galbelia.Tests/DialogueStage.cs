@@ -154,7 +154,11 @@ sealed class DialogueStage
 
     public float TalkingWeight => MarieAnimator.GetLayerWeight(MarieAnimator.GetLayerIndex("Talking Layer"));
 
-    public void ClickContinue() => UI.Click(Continue.gameObject);
+    public void ClickContinue()
+    {
+        UI.Click(Continue.gameObject);
+        UI.Move(Vector2.zero); // the player's pointer leaves the button again
+    }
 
     /// <summary>Enter, as the player presses it: through the Input System's UI/Submit action.</summary>
     public void PressEnter()

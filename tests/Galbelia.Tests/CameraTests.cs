@@ -5,8 +5,10 @@ using Xunit;
 using static MediaStage;
 
 // J30: camera.
-public class CameraTests
+public class CameraTests : System.IDisposable
 {
+    public void Dispose() => Assert.True(Engine.Exceptions.Count == 0, string.Join("\n", Engine.Exceptions));
+
     public CameraTests() => Engine.Reset();
 
     static Camera MainCamera(Vector3 position, Quaternion rotation)
@@ -55,7 +57,6 @@ public class CameraTests
         Run(runner, "Nowhere");
         Assert.True(door.IsLive);
         Assert.True(door.gameObject.activeSelf);
-        Assert.Empty(Engine.Exceptions);
     }
 
     [Fact]

@@ -9,8 +9,10 @@ using Yarn.Unity;
 using static MediaStage;
 
 // J31: illustrated cutscene.
-public class CutsceneTests
+public class CutsceneTests : System.IDisposable
 {
+    public void Dispose() => Assert.True(Engine.Exceptions.Count == 0, string.Join("\n", Engine.Exceptions));
+
     CutsceneAnimator _animator;
     CutsceneManager _manager;
     DialogueRunner _runner;
@@ -127,7 +129,6 @@ public class CutsceneTests
         Run(_runner, "Wave");                                   // not waited for; a shard that isn't there is skipped
         Assert.True(Time.time - start < 0.1f);
         Assert.True(_shards[1].GetCurrentAnimatorStateInfo(0).IsTag("Wave"));
-        Assert.Empty(Engine.Exceptions);
     }
 
     [Fact]

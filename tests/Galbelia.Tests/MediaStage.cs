@@ -43,16 +43,25 @@ static class MediaStage
         Enums.StartOn startOn = Enums.StartOn.FromCode, bool spatial = false) =>
         Source<SoundSource>(name, position, type, index, play, startOn, spatial);
 
-    /// <summary>The InputHandler with its start agent (tagged Player, with a body collider) at a place.</summary>
+    /// <summary>The InputHandler with its start agent (a Character tagged Player, with a body collider) at a place.</summary>
     public static AgentController Player(Vector3 position)
     {
         var agent = new GameObject("Player") { tag = "Player" };
         agent.transform.position = position;
         agent.AddComponent<BoxCollider>();
+        agent.AddComponent<Character>();
         var controller = agent.AddComponent<AgentController>();
         var handler = new GameObject("InputHandler").AddComponent<InputHandler>();
         Engine.Set(handler, "_startAgent", controller);
         return controller;
+    }
+
+    /// <summary>The main camera at a place, looking at a point.</summary>
+    public static Camera MainCamera(Vector3 position, Vector3 lookAt)
+    {
+        var go = new GameObject("Main Camera") { tag = "MainCamera" };
+        go.transform.SetPositionAndRotation(position, Quaternion.LookRotation(lookAt - position));
+        return go.AddComponent<Camera>();
     }
 
     /// <summary>The "Dialogue" runner with a project made from Yarn source; YarnEvents find it on their Start.</summary>

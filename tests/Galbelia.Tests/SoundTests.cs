@@ -11,8 +11,10 @@ using PlayType = Enums.SoundPlayType;
 using StartOn = Enums.StartOn;
 
 // J29: sound.
-public class SoundTests
+public class SoundTests : System.IDisposable
 {
+    public void Dispose() => Assert.True(Engine.Exceptions.Count == 0, string.Join("\n", Engine.Exceptions));
+
     public SoundTests()
     {
         Engine.Reset();
@@ -66,7 +68,6 @@ public class SoundTests
         Assert.True(loop.Destroyed);
         Assert.True(radio.Destroyed);
         Assert.Empty(Fmod.Playing);
-        Assert.True(Engine.Exceptions.Count == 0, string.Join("\n", Engine.Exceptions));
     }
 
     [Fact]

@@ -13,8 +13,10 @@ using Xunit;
 using static MediaStage;
 
 // J32: video cutscene with subtitles.
-public class VideoTests
+public class VideoTests : System.IDisposable
 {
+    public void Dispose() => Assert.True(Engine.Exceptions.Count == 0, string.Join("\n", Engine.Exceptions));
+
     const string Srt = "1\n00:00:01,000 --> 00:00:02,500\nIt was late.\n\n2\n00:00:03,000 --> 00:00:04,000\nToo late\nfor the bus.\n";
 
     LocalizedVideoPlayer _video;

@@ -220,10 +220,5 @@ public class DigitalClockScreen : MonoBehaviour
 
         string timeString = showClock ? $"{hours:00}:{minutes:00}:{seconds:00}" : $"{hours:00}:{minutes:00}";
         digitalText.text = timeString;
-
-        if (progress >= 1f)
-        {
-            isAnimating = false;
-        }
     }
 }

@@ -29,6 +29,13 @@ namespace DG.Tweening
                 return DOTween.To(() => { start = target.localEulerAngles; return 0f; },
                     t => target.localEulerAngles = Vector3.LerpUnclamped(start, endValue, t), 1f, duration).SetTarget(target);
             }
+            if (mode == RotateMode.LocalAxisAdd)
+            {
+                // The end value is relative: turned that far about the local axes (more than a full turn when asked).
+                Quaternion start = default;
+                return DOTween.To(() => { start = target.localRotation; return 0f; },
+                    t => target.localRotation = start * Quaternion.Euler(endValue * t), 1f, duration).SetTarget(target);
+            }
             Quaternion from = default, to = Quaternion.Euler(endValue);
             return DOTween.To(() => { from = target.localRotation; return 0f; },
                 t => target.localRotation = Quaternion.SlerpUnclamped(from, to, t), 1f, duration).SetTarget(target);

@@ -239,7 +239,7 @@ public class Clock : MonoBehaviour
             //Animate to the correct rotation
             //rotation is (passTime.hours + (passTime.minutes/60) + (passTime.seconds/3600)) * degrees per hour
             _hourHand.DOLocalRotate(GetVectorRotaion((_passTime.hours + (_passTime.minutes / 60f) + (_passTime.seconds / 3600f)) * _hoursToDegrees, _handRotationAxis),
-                                          _duration * 60, RotateMode.FastBeyond360).SetEase(Ease.Linear).OnComplete(OnFinishedClockInternal).SetId(_hourTween);
+                                          _duration * 60, RotateMode.LocalAxisAdd).SetEase(Ease.Linear).OnComplete(OnFinishedClockInternal).SetId(_hourTween);
         }
 
         if (_showMinutes == true)
@@ -249,7 +249,7 @@ public class Clock : MonoBehaviour
                 //Animate to the correct rotation
                 //rotation is ((passTime.hours*60) + passTime.minutes + (passTime.seconds/60)) * degrees per minute
                 _minuteHand.DOLocalRotate(GetVectorRotaion(((float)(_passTime.hours * 60) + _passTime.minutes + (_passTime.seconds / 60f)) * _minutesToDegrees, _handRotationAxis),
-                                          _duration * 60, RotateMode.FastBeyond360).SetEase(Ease.Linear).OnComplete(OnFinishedClockInternal).SetId(_minuteTween);
+                                          _duration * 60, RotateMode.LocalAxisAdd).SetEase(Ease.Linear).OnComplete(OnFinishedClockInternal).SetId(_minuteTween);
             }
         }
 
@@ -260,7 +260,7 @@ public class Clock : MonoBehaviour
                 //Animate to the correct rotation
                 //rotation is ((passTime.hours*60*60) + passTime.minutes*60 + passTime.seconds) * degrees per second
                 _secondHand.DOLocalRotate(GetVectorRotaion(((float)((_passTime.hours * 3600) + (_passTime.minutes * 60)) + _passTime.seconds) * _minutesToDegrees, _handRotationAxis),
-                                          _duration * 60, RotateMode.FastBeyond360).SetEase(Ease.Linear).OnComplete(OnFinishedClockInternal).SetId(_secondTween);
+                                          _duration * 60, RotateMode.LocalAxisAdd).SetEase(Ease.Linear).OnComplete(OnFinishedClockInternal).SetId(_secondTween);
             }
         }
     }

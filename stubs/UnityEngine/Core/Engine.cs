@@ -39,6 +39,7 @@ namespace UnityEngine
         static void Write(LogType type, object message, string stack = "")
         {
             string text = message?.ToString() ?? "Null";
+            if (stack == "") stack = new System.Diagnostics.StackTrace(2).ToString(); // the caller's stack, as Unity gives scripts' logs
             History.Add((type, text));
             if (StandIn.Engine.EchoLogs) Console.WriteLine($"[{type}] {text}");
             Application.Raise(text, stack, type);

@@ -1,0 +1,206 @@
+using System.Linq;
+using StandIn;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Yarn.Unity;
+
+// J12: click to move and interact.
+public class ClickToMoveTests
+{
+    static GoalIndicator Goal => Object.FindAnyObjectByType<GoalIndicator>();
+    static Animator Model(Component agent) => agent.GetComponentInChildren<Animator>();
+
+    [Fact]
+    public void AClickOnWalkableGroundWalksThePlayerThereWithTheGoalShownUntilArrival()
+    {
+        var world = new World();
+        var target = new Vector3(4, 0, 3);
+
+        world.Click(target);
+        Engine.RunFrames(3);
+
+        Assert.Equal(1, world.ClickSounds);
+        Assert.True(Goal.transform.GetChild(0).gameObject.activeSelf);
+        Assert.Equal(target.x, Goal.transform.position.x, 2);
+        Assert.True(Model(world.Player).GetBool("move"));
+
+        Assert.True(Engine.RunUntil(() => !Goal.transform.GetChild(0).gameObject.activeSelf, 300));
+        Assert.True(Vector3.Distance(world.PlayerAt, target) <= 0.25f);
+        Engine.RunFrames(2);
+        Assert.False(Model(world.Player).GetBool("move"));
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void AClickOnAnInteractableWalksToItsSpotAndStartsItsDialogueWithTheHighlightFollowing()
+    {
+        Interactable crate = null;
+        var world = new World("title: Crate\n---\nPlayer: A dusty crate.\n===\n", w =>
+        {
+            crate = World.Interactable("Crate", new Vector3(6, 0, 0), new Vector3(5, 0, 0), typeof(DialogueInteraction));
+            World.Talk(crate.gameObject, w, "Crate");
+        });
+        var highlight = Object.FindAnyObjectByType<ColorSpriteHighlight>();
+        var image = highlight.GetComponent<Image>();
+        Engine.Send(crate.gameObject, "OnMouseEnter");
+        Assert.Equal(Color.yellow, image.color);
+        Engine.Send(crate.gameObject, "OnMouseExit");
+        Assert.Equal(Color.white, image.color);
+
+        world.Click(crate.transform.position);
+        Assert.True(Engine.RunUntil(() => world.Started.Count > 0, 600));
+
+        Assert.Equal(new[] { "Crate" }, world.Started);
+        Assert.True(Vector3.Distance(world.PlayerAt, new Vector3(5, 0, 0)) <= 0.3f);
+        Assert.Equal(Color.black, image.color);
+        Engine.RunSeconds(0.3f);
+        Assert.Equal(new[] { "A dusty crate." }, world.Lines.Shown);
+        Assert.Equal(0f, highlight.GetComponent<CanvasGroup>().alpha);
+
+        world.Runner.RequestNextLine();
+        Engine.RunSeconds(0.3f);
+        Assert.False(world.Runner.IsDialogueRunning);
+        Assert.True(highlight.GetComponent<CanvasGroup>().alpha > 0f);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void AClickIsIgnoredWhileADialogueDisablesControl()
+    {
+        var world = new World("title: Start\n---\nNarrator: Hello.\n===\n");
+        world.Runner.StartDialogue("Start");
+
+        world.Click(new Vector3(4, 0, 3));
+        Engine.RunSeconds(1f);
+
+        Assert.Equal(Vector3.zero, world.PlayerAt);
+        Assert.Null(Goal);
+        Assert.Equal(0, world.ClickSounds);
+    }
+
+    [Fact]
+    public void AClickTalksToAnNpcWhileAHoldFillsTheRadialAndTakesControlOfIt()
+    {
+        AgentController friend = null;
+        Character friendCharacter = null;
+        var world = new World("title: Friend\n---\nFriend: Hi!\n===\n", w =>
+        {
+            (friend, friendCharacter) = World.Agent("Friend", new Vector3(0, 0, 8));
+            friend.gameObject.AddComponent<BoxCollider>().center = new Vector3(0, 0.5f, 0);
+            var interactable = friend.gameObject.AddComponent<Interactable>();
+            Engine.Set(interactable, "_interactSpot", friend.transform);
+            Engine.Set(interactable, "_interactorSpotAtZero", true);
+            World.Talk(friend.gameObject, w, "Friend");
+            Engine.Set(friend.gameObject.AddComponent<SwitchAgentInteraction>(), "_interactionType", Enums.ClickType.Hold);
+        });
+        var at = world.ScreenPoint(friend.transform.position + Vector3.up);
+
+        world.Click(friend.transform.position + Vector3.up);
+        Assert.True(Engine.RunUntil(() => world.Started.Count > 0, 600));
+        Assert.Equal(new[] { "Friend" }, world.Started);
+        Assert.InRange(Vector3.Distance(world.PlayerAt, friend.transform.position), 2.1f, 3.2f); // both radii plus the gap, never closer
+        Assert.Same(world.Player, world.Handler.GetActiveAgent());
+        Assert.False(world.RadialImage.enabled);
+        world.Runner.RequestNextLine();
+        Engine.RunSeconds(0.2f);
+
+        Input.SetPointer(at);
+        Input.Press();
+        Engine.RunSeconds(0.6f);
+        Assert.True(world.RadialImage.enabled);
+        Assert.InRange(world.RadialImage.fillAmount, 0.4f, 0.95f);
+        Engine.RunSeconds(0.3f);
+        Assert.False(world.RadialImage.enabled);
+        Input.Release();
+        Assert.True(Engine.RunUntil(() => world.Handler.GetActiveAgent() == friend, 600));
+
+        Assert.Same(friend.transform, world.CinCamera.Target.TrackingTarget);
+        Assert.True(friendCharacter.IsControlled());
+        Assert.False(world.PlayerCharacter.IsControlled());
+        Assert.Single(world.Started);
+        Assert.Empty(Engine.Exceptions);
+    }
+
+    [Fact]
+    public void ACooldownInteractionPlaysItsSecondaryInteractionOnTheSecondClick()
+    {
+        Interactable sign = null;
+        var world = new World("title: Read\n---\nNarrator: Closed for winter.\n===\ntitle: Again\n---\nPlayer: I read that already.\n===\n", w =>
+        {
+            sign = World.Interactable("Sign", new Vector3(4, 0, 0), null);
+            Engine.Set(sign, "_autoAppointInteractions", false);
+            var read = World.Talk(new GameObject("Read"), w, "Read");
+            var again = World.Talk(new GameObject("Again"), w, "Again");
+            var cooldown = sign.gameObject.AddComponent<CooldownInteraction>();
+            Engine.Set(cooldown, "_mainInteraction", read);
+            Engine.Set(cooldown, "_secondaryInteraction", again);
+            Engine.Set(cooldown, "_startCDAutomatically", true);
+            Engine.AddPersistentListener(Engine.Get<ExtendedUnityEvent>(sign, "_onSingleClick"), (UnityEngine.Events.UnityAction)cooldown.Interact);
+        });
+
+        foreach (var _ in new[] { 1, 2 })
+        {
+            world.Click(sign.transform.position);
+            Assert.True(Engine.RunUntil(() => world.Runner.IsDialogueRunning, 300));
+            world.Runner.RequestNextLine();
+            Engine.RunSeconds(0.5f);
+        }
+
+        Assert.Equal(new[] { "Read", "Again" }, world.Started);
+    }
+
+    [Fact]
+    public void DialogueAndActionRunsItsActionOnceItsDialogueHasEnded()
+    {
+        int acted = 0;
+        Interactable door = null;
+        var world = new World("title: Door\n---\nPlayer: Locked. I'll force it.\n===\n", w =>
+        {
+            door = World.Interactable("Door", new Vector3(-4, 0, 0), null);
+            Engine.Set(door, "_autoAppointInteractions", false);
+            World.Talk(door.gameObject, w, "Door");
+            var action = door.gameObject.AddComponent<DialogueAndAction>();
+            Engine.AddPersistentListener(Engine.Get<UnityEngine.Events.UnityEvent>(action, "_interaction"), (UnityEngine.Events.UnityAction)(() => acted++));
+            Engine.AddPersistentListener(Engine.Get<ExtendedUnityEvent>(door, "_onSingleClick"), (UnityEngine.Events.UnityAction)action.Interact);
+        });
+
+        world.Click(door.transform.position);
+        Assert.True(Engine.RunUntil(() => world.Runner.IsDialogueRunning, 300));
+        Engine.RunSeconds(0.5f);
+        Assert.Equal(0, acted);
+
+        world.Runner.RequestNextLine();
+        Engine.RunSeconds(0.2f);
+        Assert.Equal(1, acted);
+        Assert.Equal(new[] { "Door" }, world.Started);
+    }
+
+    [Fact]
+    public void AThoughtInteractionWaitsForTheRunningThoughtToEndBeforeStartingItsOwn()
+    {
+        Interactable tree = null;
+        DialogueRunner thoughts = null;
+        HeldLines thoughtLines = null;
+        var world = new World(more: w =>
+        {
+            thoughts = new GameObject("Thoughts Runner") { tag = "Thoughts" }.AddComponent<DialogueRunner>();
+            thoughts.SetProject(StandIn.Yarn.Project("title: Musing\n---\nPlayer: Nice weather.\n===\ntitle: Tree\n---\nPlayer: An old oak.\n===\n"));
+            thoughtLines = thoughts.gameObject.AddComponent<HeldLines>();
+            StandIn.Yarn.Presenters(thoughts, thoughtLines);
+            tree = World.Interactable("Tree", new Vector3(3, 0, 0), null, typeof(DialogueInteraction));
+            var talk = tree.GetComponent<DialogueInteraction>();
+            Engine.Set(talk, "_dialogueType", Enums.DialogueType.Thoughts);
+            Engine.Set(talk, "_dialogue", new DialogueReference(thoughts.YarnProject, "Tree"));
+        });
+        thoughts.StartDialogue("Musing");
+
+        world.Click(tree.transform.position);
+        Engine.RunSeconds(1f);
+        Assert.Equal(new[] { "Nice weather." }, thoughtLines.Shown);
+
+        thoughts.RequestNextLine();
+        Engine.RunSeconds(0.3f);
+        Assert.Equal(new[] { "Nice weather.", "An old oak." }, thoughtLines.Shown);
+    }
+}

@@ -176,7 +176,7 @@ namespace UnityEngine.AI
     public class NavMeshAgent : Behaviour
     {
         Vector3 _destination, _next, _velocity;
-        bool _hasPath;
+        bool _hasPath, _pending;
         float _remaining;
 
         public float speed { get; set; } = 3.5f;
@@ -199,7 +199,8 @@ namespace UnityEngine.AI
 
         public bool isOnNavMesh => isActiveAndEnabled;
         public bool isOnOffMeshLink => false;
-        public bool pathPending => false;
+        /// <summary>As in Unity, a new destination's path is pending until the agent's next navigation update.</summary>
+        public bool pathPending => _pending;
         public bool hasPath => _hasPath;
         public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathComplete;
         public float remainingDistance => _remaining;
@@ -242,7 +243,7 @@ namespace UnityEngine.AI
                 return false;
             }
             _destination = target;
-            _hasPath = true;
+            _hasPath = _pending = true;
             _remaining = Vector3.Distance(Position, target);
             return true;
         }
@@ -254,7 +255,7 @@ namespace UnityEngine.AI
         }
         public void ResetPath()
         {
-            _hasPath = false;
+            _hasPath = _pending = false;
             _remaining = 0;
             _velocity = Vector3.zero;
         }
@@ -274,6 +275,7 @@ namespace UnityEngine.AI
         internal void Step(float dt)
         {
             if (updatePosition) _next = transform.position;
+            _pending = false;
             if (!_hasPath) { _velocity = Vector3.zero; return; }
             var start = _next;
             _remaining = Arrived(Vector3.Distance(start, _destination));

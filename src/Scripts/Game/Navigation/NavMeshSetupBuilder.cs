@@ -176,7 +176,7 @@ public class NavMeshSetupBuilder : MonoBehaviour
                     }
 
                     treePart.transform.position = instances[x].position;
-                    treePart.transform.rotation = Quaternion.Euler(0, instances[x].rotation, 0);
+                    treePart.transform.rotation = Quaternion.Euler(0, instances[x].rotation * Mathf.Rad2Deg, 0);
                     treePart.transform.SetParent(terrain.transform, true);
                 }
             }

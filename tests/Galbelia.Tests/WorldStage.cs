@@ -94,7 +94,7 @@ sealed class World
             Engine.Set(Handler, "_mainCinCamera", CinCamera);
             Engine.Set(Handler, "_startAgent", Player);
             Engine.Set(Handler, "_playerStoppingDistance", 0.2f);
-            Engine.Set(Handler, "_navMask", (LayerMask)~0);
+            Engine.Set(Handler, "_navMask", (LayerMask)Physics.DefaultRaycastLayers);
             Engine.Set(Handler, "_goalIndicatorPrefab", goal.GetComponent<GoalIndicator>());
             Engine.Set(Handler, "_holdInteractionUI", radial.GetComponent<RadialFill>());
             Engine.Set(Handler, "_clickSource", clickSource);

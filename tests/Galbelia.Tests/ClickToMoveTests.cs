@@ -11,10 +11,18 @@ public class ClickToMoveTests
     static GoalIndicator Goal => Object.FindAnyObjectByType<GoalIndicator>();
     static Animator Model(Component agent) => agent.GetComponentInChildren<Animator>();
 
-    [Fact]
-    public void AClickOnWalkableGroundWalksThePlayerThereWithTheGoalShownUntilArrival()
+    static void Follow(AgentController who, AgentController whom, bool on)
     {
-        var world = new World();
+        var follow = who.gameObject.AddComponent<SimpleFollow>();
+        Engine.Set(follow, "_target", whom.GetComponent<UnityEngine.AI.NavMeshAgent>());
+        Engine.Set(follow, "_behaviourOn", on);
+    }
+
+    [Fact]
+    public void AClickOnWalkableGroundWalksThePlayerThereWithTheGoalShownUntilArrivalRunningWhenFar()
+    {
+        var world = new World(more: w => Engine.Set(w.PlayerCharacter, "_canRun", true));
+        var agent = world.Player.GetComponent<UnityEngine.AI.NavMeshAgent>();
         var target = new Vector3(4, 0, 3);
 
         world.Click(target);
@@ -27,8 +35,14 @@ public class ClickToMoveTests
 
         Assert.True(Engine.RunUntil(() => !Goal.transform.GetChild(0).gameObject.activeSelf, 300));
         Assert.True(Vector3.Distance(world.PlayerAt, target) <= 0.25f);
+        Assert.InRange(agent.speed, 2.9f, 3.1f);
         Engine.RunFrames(2);
         Assert.False(Model(world.Player).GetBool("move"));
+
+        world.Click(new Vector3(4, 0, -7));
+        Engine.RunSeconds(1f);
+        Assert.InRange(agent.speed, 3.9f, 4.1f);
+        Assert.True(world.Player.IsAgentRunning());
         Assert.Empty(Engine.Exceptions);
     }
 
@@ -86,13 +100,15 @@ public class ClickToMoveTests
         Character friendCharacter = null;
         var world = new World("title: Friend\n---\nFriend: Hi!\n===\n", w =>
         {
-            (friend, friendCharacter) = World.Agent("Friend", new Vector3(0, 0, 8));
+            (friend, friendCharacter) = World.Agent("Friend", new Vector3(0, 0, 7));
             friend.gameObject.AddComponent<BoxCollider>().center = new Vector3(0, 0.5f, 0);
             var interactable = friend.gameObject.AddComponent<Interactable>();
             Engine.Set(interactable, "_interactSpot", friend.transform);
             Engine.Set(interactable, "_interactorSpotAtZero", true);
             World.Talk(friend.gameObject, w, "Friend");
             Engine.Set(friend.gameObject.AddComponent<SwitchAgentInteraction>(), "_interactionType", Enums.ClickType.Hold);
+            Follow(friend, w.Player, on: true);
+            Follow(w.Player, friend, on: false);
         });
         var at = world.ScreenPoint(friend.transform.position + Vector3.up);
 
@@ -116,6 +132,8 @@ public class ClickToMoveTests
         Assert.True(Engine.RunUntil(() => world.Handler.GetActiveAgent() == friend, 600));
 
         Assert.Same(friend.transform, world.CinCamera.Target.TrackingTarget);
+        Assert.False(friend.GetComponent<SimpleFollow>().BehaviourOn);
+        Assert.True(world.Player.GetComponent<SimpleFollow>().BehaviourOn);
         Assert.True(friendCharacter.IsControlled());
         Assert.False(world.PlayerCharacter.IsControlled());
         Assert.Single(world.Started);

@@ -28,80 +28,84 @@ sealed class World
 
     public const string ClickSound = "event:/SFX/Click";
 
-    /// <summary>Resets the engine and builds the scene; `more` adds the test's own objects in the same build.</summary>
-    public World(string yarn = "title: Start\n---\n===\n", System.Action<World> more = null)
+    /// <summary>Resets the engine and builds the scene (`more` adds the test's own objects in the same build), or
+    /// registers it as the named scene for the Director to load.</summary>
+    public World(string yarn = "title: Start\n---\n===\n", System.Action<World> more = null, string scene = null)
     {
+        if (scene != null) { Engine.AddScene(scene, () => Populate(yarn, more)); return; }
         Engine.Reset();
-        Engine.Build(() =>
-        {
-            var cam = new GameObject("Main Camera") { tag = "MainCamera" };
-            cam.transform.position = new Vector3(0, 20, 0);
-            cam.transform.rotation = Quaternion.Euler(90, 0, 0);
-            Camera = cam.AddComponent<Camera>();
-            cam.AddComponent<CinemachineBrain>();
-            CinCamera = new GameObject("CinemachineCamera").AddComponent<CinemachineCamera>();
-
-            var ground = new GameObject("Ground") { tag = "Walkable" };
-            ground.transform.position = new Vector3(0, -0.5f, 0);
-            ground.AddComponent<BoxCollider>().size = new Vector3(60, 1, 60);
-
-            new GameObject("EventSystem").AddComponent<EventSystem>();
-            Canvas = UI.ScreenCanvas();
-
-            var runnerGo = new GameObject("Dialogue Runner") { tag = "Dialogue" };
-            Runner = runnerGo.AddComponent<DialogueRunner>();
-            Runner.SetProject(StandIn.Yarn.Project(yarn));
-            Lines = runnerGo.AddComponent<HeldLines>();
-            StandIn.Yarn.Presenters(Runner, Lines);
-            Runner.onDialogueStart.AddListener(() => Started.Add(Runner.Dialogue.CurrentNode));
-            States = new GameObject("GameStateMachine").AddComponent<GameStateMachine>();
-
-            var audio = new GameObject("AudioManager").AddComponent<AudioManager>();
-            var click = new SFX();
-            Engine.Set(click, "type", Enums.SFXType.Click);
-            Engine.Set(click, "soundReference", new EventReference { Path = ClickSound });
-            Engine.Set(audio, "_sfx", new[] { click });
-            var clickSource = new GameObject("ClickSound").AddComponent<SoundSource>();
-            clickSource.sfxType = Enums.SFXType.Click;
-            clickSource.startOn = Enums.StartOn.FromCode;
-
-            var spawner = new GameObject("Highlights").AddComponent<HighlightSpawner>();
-            Engine.Set(spawner, "_container", Canvas.transform);
-            Engine.Set(spawner, "_highlightPrefab", Engine.Prefab("Highlight", go =>
-            {
-                go.AddComponent<CanvasGroup>();
-                var h = go.AddComponent<ColorSpriteHighlight>();
-                Engine.Set(h, "_image", go.AddComponent<Image>());
-                Engine.Set(h, "_highlightedColor", Color.yellow);
-                Engine.Set(h, "_baseColor", Color.white);
-                Engine.Set(h, "_interactedColor", Color.black);
-            }));
-
-            var radial = Engine.UIObject("RadialFill", Canvas.transform);
-            RadialImage = radial.AddComponent<Image>();
-            RadialImage.raycastTarget = false;
-            Engine.Set(radial.AddComponent<RadialFill>(), "_image", RadialImage);
-
-            (Player, PlayerCharacter) = Agent("Player", Vector3.zero);
-            Player.gameObject.tag = "Player";
-
-            var goal = Engine.Prefab("GoalIndicator", go =>
-            {
-                new GameObject("Marker").transform.SetParent(go.transform);
-                go.AddComponent<GoalIndicator>();
-            });
-            Handler = new GameObject("InputHandler").AddComponent<InputHandler>();
-            Engine.Set(Handler, "_mainCinCamera", CinCamera);
-            Engine.Set(Handler, "_startAgent", Player);
-            Engine.Set(Handler, "_playerStoppingDistance", 0.2f);
-            Engine.Set(Handler, "_navMask", (LayerMask)Physics.DefaultRaycastLayers);
-            Engine.Set(Handler, "_goalIndicatorPrefab", goal.GetComponent<GoalIndicator>());
-            Engine.Set(Handler, "_holdInteractionUI", radial.GetComponent<RadialFill>());
-            Engine.Set(Handler, "_clickSource", clickSource);
-
-            more?.Invoke(this);
-        });
+        Engine.Build(() => Populate(yarn, more));
         Engine.RunSeconds(0.2f); // InputHandler takes input 0.1 s after its Start
+    }
+
+    void Populate(string yarn, System.Action<World> more)
+    {
+        var cam = new GameObject("Main Camera") { tag = "MainCamera" };
+        cam.transform.position = new Vector3(0, 20, 0);
+        cam.transform.rotation = Quaternion.Euler(90, 0, 0);
+        Camera = cam.AddComponent<Camera>();
+        cam.AddComponent<CinemachineBrain>();
+        CinCamera = new GameObject("CinemachineCamera").AddComponent<CinemachineCamera>();
+
+        var ground = new GameObject("Ground") { tag = "Walkable" };
+        ground.transform.position = new Vector3(0, -0.5f, 0);
+        ground.AddComponent<BoxCollider>().size = new Vector3(60, 1, 60);
+
+        new GameObject("EventSystem").AddComponent<EventSystem>();
+        Canvas = UI.ScreenCanvas();
+
+        var runnerGo = new GameObject("Dialogue Runner") { tag = "Dialogue" };
+        Runner = runnerGo.AddComponent<DialogueRunner>();
+        Runner.SetProject(StandIn.Yarn.Project(yarn));
+        Lines = runnerGo.AddComponent<HeldLines>();
+        StandIn.Yarn.Presenters(Runner, Lines);
+        Runner.onDialogueStart.AddListener(() => Started.Add(Runner.Dialogue.CurrentNode));
+        States = new GameObject("GameStateMachine").AddComponent<GameStateMachine>();
+
+        var audio = new GameObject("AudioManager").AddComponent<AudioManager>();
+        var click = new SFX();
+        Engine.Set(click, "type", Enums.SFXType.Click);
+        Engine.Set(click, "soundReference", new EventReference { Path = ClickSound });
+        Engine.Set(audio, "_sfx", new[] { click });
+        var clickSource = new GameObject("ClickSound").AddComponent<SoundSource>();
+        clickSource.sfxType = Enums.SFXType.Click;
+        clickSource.startOn = Enums.StartOn.FromCode;
+
+        var spawner = new GameObject("Highlights").AddComponent<HighlightSpawner>();
+        Engine.Set(spawner, "_container", Canvas.transform);
+        Engine.Set(spawner, "_highlightPrefab", Engine.Prefab("Highlight", go =>
+        {
+            go.AddComponent<CanvasGroup>();
+            var h = go.AddComponent<ColorSpriteHighlight>();
+            Engine.Set(h, "_image", go.AddComponent<Image>());
+            Engine.Set(h, "_highlightedColor", Color.yellow);
+            Engine.Set(h, "_baseColor", Color.white);
+            Engine.Set(h, "_interactedColor", Color.black);
+        }));
+
+        var radial = Engine.UIObject("RadialFill", Canvas.transform);
+        RadialImage = radial.AddComponent<Image>();
+        RadialImage.raycastTarget = false;
+        Engine.Set(radial.AddComponent<RadialFill>(), "_image", RadialImage);
+
+        (Player, PlayerCharacter) = Agent("Player", Vector3.zero);
+        Player.gameObject.tag = "Player";
+
+        var goal = Engine.Prefab("GoalIndicator", go =>
+        {
+            new GameObject("Marker").transform.SetParent(go.transform);
+            go.AddComponent<GoalIndicator>();
+        });
+        Handler = new GameObject("InputHandler").AddComponent<InputHandler>();
+        Engine.Set(Handler, "_mainCinCamera", CinCamera);
+        Engine.Set(Handler, "_startAgent", Player);
+        Engine.Set(Handler, "_playerStoppingDistance", 0.2f);
+        Engine.Set(Handler, "_navMask", (LayerMask)Physics.DefaultRaycastLayers);
+        Engine.Set(Handler, "_goalIndicatorPrefab", goal.GetComponent<GoalIndicator>());
+        Engine.Set(Handler, "_holdInteractionUI", radial.GetComponent<RadialFill>());
+        Engine.Set(Handler, "_clickSource", clickSource);
+
+        more?.Invoke(this);
     }
 
     /// <summary>An agent as the game's character prefabs hold one: NavMeshAgent, Character, AgentController, a model with an Animator.</summary>

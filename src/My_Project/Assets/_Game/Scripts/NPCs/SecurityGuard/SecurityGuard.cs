@@ -230,7 +230,7 @@ public class SecurityGuard : Behaviour {
             Quaternion targetRotation = Quaternion.LookRotation(((_targetHead != null) ? _targetHead.position : _spottingTarget.position) - _neck.position);
 
             var rot = Quaternion.Euler(0, targetRotation.eulerAngles.y, 0);
-            var dif = Quaternion.Angle(rot, transform.rotation);
+            var dif = Vector3.SignedAngle(rot * Vector3.forward, transform.forward, transform.up);
             if (dif <= _maxDegreesTurn && dif >= -_maxDegreesTurn) {
                 if (_turning) {
                     Controller.ResetAnimationTrigger("turnRight");

@@ -44,7 +44,14 @@ namespace Yarn.Unity
             return new YarnTask(source.Task);
         }
         public static YarnTask Yield() => new YarnTask(Loop.Wait(() => true, default));
-        public static YarnTask WhenAll(IEnumerable<YarnTask> tasks) => new YarnTask(System.Threading.Tasks.Task.WhenAll(tasks.Select(t => t.Task)));
+        /// <summary>Completes once every task has. The tasks are awaited one by one so that the continuation stays on the
+        /// loop (Task.WhenAll would complete on the thread pool after a task that finishes asynchronously).</summary>
+        public static YarnTask WhenAll(IEnumerable<YarnTask> tasks) => new YarnTask(All(tasks.Select(t => t.Task).ToArray()));
+        static async Task All(Task[] tasks)
+        {
+            foreach (var t in tasks) { try { await t; } catch { } }
+            await System.Threading.Tasks.Task.WhenAll(tasks);
+        }
         public static YarnTask WhenAll(params YarnTask[] tasks) => WhenAll((IEnumerable<YarnTask>)tasks);
 
         /// <summary>Runs the task without waiting for it; a failure other than cancellation is logged.</summary>

@@ -192,4 +192,42 @@ public class SecurityTests
         Assert.False(_guard._reprimandRunningTarget);
         Assert.False(watched.actionWatched);
     }
+
+    [Fact]
+    public void TheOldGuardSlowsTheWatchedPlayerAndWalksUpWhenItLosesSightRebakingItsMesh()
+    {
+        SecurityGuardOld old = null;
+        NavMeshBaker baker = null;
+        Store(new Vector3(20, 0, 20), false, more: w =>
+        {
+            Wall(new Vector3(1.25f, 0.5f, -3), new Vector3(0.5f, 3, 0.4f));
+            Engine.Set(w.PlayerCharacter, "_canRun", true);
+            baker = new GameObject("NavMeshBaker").AddComponent<NavMeshBaker>();
+            Engine.Set(baker, "_surface", new GameObject("Surface").AddComponent<Unity.AI.Navigation.NavMeshSurface>());
+            Engine.Set(baker, "_map", new GameObject("Map").transform);
+            Engine.Set(baker, "_navMeshCenter", w.Player.transform);
+            var (agent, _) = World.Agent("OldGuard", new Vector3(0, 0, -6));
+            old = agent.gameObject.AddComponent<SecurityGuardOld>();
+            Engine.Set(old, "_target", w.Player.GetComponent<UnityEngine.AI.NavMeshAgent>());
+            Engine.Set(old, "_baker", baker);
+            Engine.Set(old, "_behaviourOn", true);
+            Engine.Set(old, "_layerMask", (LayerMask)LayerMask.GetMask("Walls"));
+        });
+        var character = _world.PlayerCharacter;
+        var data = Engine.Get<UnityEngine.AI.NavMeshData>(baker, "_navMeshData");
+        Engine.RunSeconds(0.5f);
+        Assert.True(character.IsWatched());
+        Assert.False(character.CanRun());
+
+        _world.Click(new Vector3(7, 0, 0));
+        Assert.True(Engine.RunUntil(() => !character.IsWatched(), 300));
+        Assert.True(character.CanRun());
+        Assert.True(Engine.RunUntil(() => character.IsWatched(), 300));
+        Engine.RunSeconds(3f);
+
+        Assert.True(Vector3.Distance(old.transform.position, new Vector3(0, 0, -6)) > 2f); // walked up, stopped once it saw the player
+        Assert.Equal(Vector3.zero, old.GetComponent<UnityEngine.AI.NavMeshAgent>().velocity);
+        Assert.False(character.CanRun());
+        Assert.True(Platform.NavMeshBuilds(data) >= 3);
+    }
 }

@@ -46,7 +46,7 @@ public class AgentEventsTests
         return t;
     }
 
-    bool At(string line) => Engine.RunUntil(() => _world.Lines.Shown.Count > 0 && _world.Lines.Shown[^1] == line, 900);
+    bool At(string line) => _world.At(line);
     void Next() => _world.Runner.RequestNextLine();
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Linq;
 using StandIn;
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.UI;
 using Xunit;
 using Yarn.Unity;
@@ -9,12 +10,13 @@ using Yarn.Unity;
 public class ClickToMoveTests
 {
     static GoalIndicator Goal => Object.FindAnyObjectByType<GoalIndicator>();
+    static bool GoalShown => Goal.transform.GetChild(0).gameObject.activeSelf;
     static Animator Model(Component agent) => agent.GetComponentInChildren<Animator>();
 
     static void Follow(AgentController who, AgentController whom, bool on)
     {
         var follow = who.gameObject.AddComponent<SimpleFollow>();
-        Engine.Set(follow, "_target", whom.GetComponent<UnityEngine.AI.NavMeshAgent>());
+        Engine.Set(follow, "_target", whom.GetComponent<NavMeshAgent>());
         Engine.Set(follow, "_behaviourOn", on);
     }
 
@@ -22,18 +24,17 @@ public class ClickToMoveTests
     public void AClickOnWalkableGroundWalksThePlayerThereWithTheGoalShownUntilArrivalRunningWhenFar()
     {
         var world = new World(more: w => Engine.Set(w.PlayerCharacter, "_canRun", true));
-        var agent = world.Player.GetComponent<UnityEngine.AI.NavMeshAgent>();
+        var agent = world.Player.GetComponent<NavMeshAgent>();
         var target = new Vector3(4, 0, 3);
 
         world.Click(target);
         Engine.RunFrames(3);
-
         Assert.Equal(1, world.ClickSounds);
-        Assert.True(Goal.transform.GetChild(0).gameObject.activeSelf);
+        Assert.True(GoalShown);
         Assert.Equal(target.x, Goal.transform.position.x, 2);
         Assert.True(Model(world.Player).GetBool("move"));
 
-        Assert.True(Engine.RunUntil(() => !Goal.transform.GetChild(0).gameObject.activeSelf, 300));
+        Assert.True(Engine.RunUntil(() => !GoalShown, 300));
         Assert.True(Vector3.Distance(world.PlayerAt, target) <= 0.25f);
         Assert.InRange(agent.speed, 2.9f, 3.1f);
         Engine.RunFrames(2);
@@ -51,10 +52,7 @@ public class ClickToMoveTests
     {
         Interactable crate = null;
         var world = new World("title: Crate\n---\nPlayer: A dusty crate.\n===\n", w =>
-        {
-            crate = World.Interactable("Crate", new Vector3(6, 0, 0), new Vector3(5, 0, 0), typeof(DialogueInteraction));
-            World.Talk(crate.gameObject, w, "Crate");
-        });
+            World.Talk((crate = World.Interactable("Crate", new Vector3(6, 0, 0), new Vector3(5, 0, 0))).gameObject, w, "Crate"));
         var highlight = Object.FindAnyObjectByType<ColorSpriteHighlight>();
         var image = highlight.GetComponent<Image>();
         Engine.Send(crate.gameObject, "OnMouseEnter");
@@ -63,13 +61,14 @@ public class ClickToMoveTests
         Assert.Equal(Color.white, image.color);
 
         world.Click(crate.transform.position);
-        Assert.True(Engine.RunUntil(() => world.Started.Count > 0, 600));
-
+        Engine.RunSeconds(0.2f);
+        Assert.Equal(Color.green, world.Indicator.color);
+        Assert.True(world.Indicator.GetComponent<CanvasGroup>().alpha > 0f);
+        Assert.True(world.At("A dusty crate."));
         Assert.Equal(new[] { "Crate" }, world.Started);
         Assert.True(Vector3.Distance(world.PlayerAt, new Vector3(5, 0, 0)) <= 0.3f);
         Assert.Equal(Color.black, image.color);
         Engine.RunSeconds(0.3f);
-        Assert.Equal(new[] { "A dusty crate." }, world.Lines.Shown);
         Assert.Equal(0f, highlight.GetComponent<CanvasGroup>().alpha);
 
         world.Runner.RequestNextLine();
@@ -110,18 +109,17 @@ public class ClickToMoveTests
             Follow(friend, w.Player, on: true);
             Follow(w.Player, friend, on: false);
         });
-        var at = world.ScreenPoint(friend.transform.position + Vector3.up);
+        var at = friend.transform.position + Vector3.up;
 
-        world.Click(friend.transform.position + Vector3.up);
-        Assert.True(Engine.RunUntil(() => world.Started.Count > 0, 600));
-        Assert.Equal(new[] { "Friend" }, world.Started);
-        Assert.InRange(Vector3.Distance(world.PlayerAt, friend.transform.position), 2.1f, 3.2f); // both radii plus the gap, never closer
+        world.Click(at);
+        Assert.True(world.At("Hi!"));
+        Assert.InRange(Vector3.Distance(world.PlayerAt, friend.transform.position), 2.1f, 3.2f); // both radii plus the gap
         Assert.Same(world.Player, world.Handler.GetActiveAgent());
         Assert.False(world.RadialImage.enabled);
         world.Runner.RequestNextLine();
         Engine.RunSeconds(0.2f);
 
-        Input.SetPointer(at);
+        Input.SetPointer(world.ScreenPoint(at));
         Input.Press();
         Engine.RunSeconds(0.6f);
         Assert.True(world.RadialImage.enabled);
@@ -144,27 +142,22 @@ public class ClickToMoveTests
     public void ACooldownInteractionPlaysItsSecondaryInteractionOnTheSecondClick()
     {
         Interactable sign = null;
-        var world = new World("title: Read\n---\nNarrator: Closed for winter.\n===\ntitle: Again\n---\nPlayer: I read that already.\n===\n", w =>
+        var world = new World("title: Read\n---\nNarrator: Closed.\n===\ntitle: Again\n---\nPlayer: Still closed.\n===\n", w =>
         {
-            sign = World.Interactable("Sign", new Vector3(4, 0, 0), null);
-            Engine.Set(sign, "_autoAppointInteractions", false);
-            var read = World.Talk(new GameObject("Read"), w, "Read");
-            var again = World.Talk(new GameObject("Again"), w, "Again");
-            var cooldown = sign.gameObject.AddComponent<CooldownInteraction>();
-            Engine.Set(cooldown, "_mainInteraction", read);
-            Engine.Set(cooldown, "_secondaryInteraction", again);
+            var cooldown = (sign = World.Interactable("Sign", new Vector3(4, 0, 0), null)).gameObject.AddComponent<CooldownInteraction>();
+            Engine.Set(cooldown, "_mainInteraction", World.Talk(new GameObject("Read"), w, "Read"));
+            Engine.Set(cooldown, "_secondaryInteraction", World.Talk(new GameObject("Again"), w, "Again"));
             Engine.Set(cooldown, "_startCDAutomatically", true);
-            Engine.AddPersistentListener(Engine.Get<ExtendedUnityEvent>(sign, "_onSingleClick"), (UnityEngine.Events.UnityAction)cooldown.Interact);
+            World.OnClick(sign, cooldown.Interact);
         });
 
-        foreach (var _ in new[] { 1, 2 })
+        foreach (var line in new[] { "Closed.", "Still closed." })
         {
             world.Click(sign.transform.position);
-            Assert.True(Engine.RunUntil(() => world.Runner.IsDialogueRunning, 300));
+            Assert.True(world.At(line));
             world.Runner.RequestNextLine();
             Engine.RunSeconds(0.5f);
         }
-
         Assert.Equal(new[] { "Read", "Again" }, world.Started);
     }
 
@@ -173,25 +166,22 @@ public class ClickToMoveTests
     {
         int acted = 0;
         Interactable door = null;
-        var world = new World("title: Door\n---\nPlayer: Locked. I'll force it.\n===\n", w =>
+        var world = new World("title: Door\n---\nPlayer: Locked.\n===\n", w =>
         {
-            door = World.Interactable("Door", new Vector3(-4, 0, 0), null);
-            Engine.Set(door, "_autoAppointInteractions", false);
-            World.Talk(door.gameObject, w, "Door");
+            World.Talk((door = World.Interactable("Door", new Vector3(-4, 0, 0), null)).gameObject, w, "Door");
             var action = door.gameObject.AddComponent<DialogueAndAction>();
-            Engine.AddPersistentListener(Engine.Get<UnityEngine.Events.UnityEvent>(action, "_interaction"), (UnityEngine.Events.UnityAction)(() => acted++));
-            Engine.AddPersistentListener(Engine.Get<ExtendedUnityEvent>(door, "_onSingleClick"), (UnityEngine.Events.UnityAction)action.Interact);
+            World.On(action, "_interaction", () => acted++);
+            World.OnClick(door, action.Interact);
         });
 
         world.Click(door.transform.position);
-        Assert.True(Engine.RunUntil(() => world.Runner.IsDialogueRunning, 300));
+        Assert.True(world.At("Locked."));
         Engine.RunSeconds(0.5f);
         Assert.Equal(0, acted);
 
         world.Runner.RequestNextLine();
         Engine.RunSeconds(0.2f);
         Assert.Equal(1, acted);
-        Assert.Equal(new[] { "Door" }, world.Started);
     }
 
     [Fact]
@@ -199,26 +189,22 @@ public class ClickToMoveTests
     {
         Interactable tree = null;
         DialogueRunner thoughts = null;
-        HeldLines thoughtLines = null;
-        var world = new World(more: w =>
+        HeldLines shown = null;
+        new World(more: w =>
         {
             thoughts = new GameObject("Thoughts Runner") { tag = "Thoughts" }.AddComponent<DialogueRunner>();
-            thoughts.SetProject(StandIn.Yarn.Project("title: Musing\n---\nPlayer: Nice weather.\n===\ntitle: Tree\n---\nPlayer: An old oak.\n===\n"));
-            thoughtLines = thoughts.gameObject.AddComponent<HeldLines>();
-            StandIn.Yarn.Presenters(thoughts, thoughtLines);
-            tree = World.Interactable("Tree", new Vector3(3, 0, 0), null, typeof(DialogueInteraction));
-            var talk = tree.GetComponent<DialogueInteraction>();
+            thoughts.SetProject(StandIn.Yarn.Project("title: Musing\n---\nPlayer: Nice weather.\n===\ntitle: Tree\n---\nPlayer: An oak.\n===\n"));
+            StandIn.Yarn.Presenters(thoughts, shown = thoughts.gameObject.AddComponent<HeldLines>());
+            var talk = (tree = World.Interactable("Tree", new Vector3(3, 0, 0), null)).gameObject.AddComponent<DialogueInteraction>();
             Engine.Set(talk, "_dialogueType", Enums.DialogueType.Thoughts);
             Engine.Set(talk, "_dialogue", new DialogueReference(thoughts.YarnProject, "Tree"));
-        });
+        }).Click(tree.transform.position);
         thoughts.StartDialogue("Musing");
-
-        world.Click(tree.transform.position);
         Engine.RunSeconds(1f);
-        Assert.Equal(new[] { "Nice weather." }, thoughtLines.Shown);
+        Assert.Equal(new[] { "Nice weather." }, shown.Shown);
 
         thoughts.RequestNextLine();
         Engine.RunSeconds(0.3f);
-        Assert.Equal(new[] { "Nice weather.", "An old oak." }, thoughtLines.Shown);
+        Assert.Equal(new[] { "Nice weather.", "An oak." }, shown.Shown);
     }
 }

@@ -45,7 +45,7 @@ public class LightsTests
     }
 
     IEnumerable<Light> Lights => Engine.Get<List<Light>>(_switch, "_lights");
-    bool At(string line) => Engine.RunUntil(() => _world.Lines.Shown.LastOrDefault() == line, 900);
+    bool At(string line) => _world.At(line);
 
     [Fact]
     public void SceneCommandsToggleActivateDestroyAndCoolDownObjectsAndFlickerLightUpAndDimLights()
@@ -64,15 +64,12 @@ Narrator: lit
 <<dimLight Hall 0.5>>
 Narrator: dim", w =>
         {
-            crate = World.Interactable("Crate", new Vector3(3, 0, 0), null, typeof(DialogueInteraction)).gameObject;
-            World.Talk(crate, w, "Start");
+            World.Talk(crate = World.Interactable("Crate", new Vector3(3, 0, 0), null).gameObject, w, "Start");
             (barrier, poster, trash) = (new GameObject("Barrier"), new GameObject("Poster"), new GameObject("Trash"));
-            sign = World.Interactable("Sign", new Vector3(-3, 0, 0), null);
-            Engine.Set(sign, "_autoAppointInteractions", false);
-            var cooldown = sign.gameObject.AddComponent<CooldownInteraction>();
+            var cooldown = (sign = World.Interactable("Sign", new Vector3(-3, 0, 0), null)).gameObject.AddComponent<CooldownInteraction>();
             Engine.Set(cooldown, "_mainInteraction", World.Talk(new GameObject("Read"), w, "Start"));
             Engine.Set(cooldown, "_secondaryInteraction", World.Talk(new GameObject("Again"), w, "Commands"));
-            Engine.AddPersistentListener(Engine.Get<ExtendedUnityEvent>(sign, "_onSingleClick"), (UnityAction)cooldown.Interact);
+            World.OnClick(sign, cooldown.Interact);
             Engine.Set(_events, "_sceneObjects", new List<SceneEvents.SceneObject>
             {
                 new() { name = "Crate", sceneObject = crate, startState = true },
@@ -179,7 +176,7 @@ Narrator: dim", w =>
         Engine.Set(interaction, "_switch", _switch);
         Engine.Set(interaction, "_interaction", World.Talk(go, w, "Commands"));
         foreach (var (field, entry) in new[] { ("_reaction", "reaction"), ("_resetReaction", "reset"), ("_aftermath", "aftermath") })
-            Engine.AddPersistentListener(Engine.Get<UnityEvent>(interaction, field), (UnityAction)(() => log.Add(entry)));
+            World.On(interaction, field, () => log.Add(entry));
         return interaction;
     }
 
@@ -196,15 +193,13 @@ Narrator: dim", w =>
             foreach (var x in new[] { 2f, 4f })
             {
                 var mushroom = World.Interactable($"Mushroom{x}", new Vector3(x, 0, 2), null);
-                Engine.Set(mushroom, "_autoAppointInteractions", false);
                 Engine.Set(mushroom.gameObject.AddComponent<MushroomID>(), "_id", MushroomID.Mushroom.Boletus);
                 var item = mushroom.gameObject.AddComponent<Item>();
                 Engine.Set(item, "_inventoryID", Inventory.InventoryID.MushroomBasket);
-                Engine.AddPersistentListener(Engine.Get<ExtendedUnityEvent>(mushroom, "_onSingleClick"), (UnityAction)item.NotifyInventory);
+                World.OnClick(mushroom, item.NotifyInventory);
                 mushrooms.Add(mushroom);
             }
-            exit = World.Interactable("Exit", new Vector3(-4, 0, 0), null, typeof(DialogueInteraction));
-            World.Talk(exit.gameObject, w, "Start");
+            World.Talk((exit = World.Interactable("Exit", new Vector3(-4, 0, 0), null)).gameObject, w, "Start");
             var start = exit.gameObject.AddComponent<StartSecurityInteractable>();
             Engine.Set(start, "_inventory", inventory);
             Engine.Set(start, "_lightSwitch", _switch);

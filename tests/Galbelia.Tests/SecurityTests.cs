@@ -68,7 +68,7 @@ public class SecurityTests
             new GameObject("SecurityEvents").AddComponent<SecurityEvents>();
         });
         _world.Runner.StartDialogue("Start");
-        Assert.True(Engine.RunUntil(() => _world.Lines.Shown.LastOrDefault() == "Watched.", 600));
+        Assert.True(_world.At("Watched."));
         Assert.InRange(GuardToPlayer, 0.9f, 1.5f);
         _world.Runner.RequestNextLine();
         Engine.RunSeconds(0.5f);
@@ -162,7 +162,7 @@ public class SecurityTests
         {
             Resources(Resource<TimeResource>(ResourceType.Time, 60));
             new GameObject("StageEvents").AddComponent<StageEvents>();
-            Engine.AddPersistentListener(Engine.Get<UnityEvent>(_guard, "_onFirstSpotted"), (UnityAction)(() => spotted++));
+            World.On(_guard, "_onFirstSpotted", () => spotted++);
         });
         _guard.StartLookingForTarget();
         Engine.RunSeconds(0.5f);

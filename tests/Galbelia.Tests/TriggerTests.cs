@@ -26,7 +26,7 @@ public class TriggerTests
             more?.Invoke();
             w.Player.gameObject.AddComponent<CapsuleCollider>();
             made = Zone("Gate", new Vector3(0, 0, 5), new Vector3(4, 2, 1)).AddComponent<TriggerInteraction>();
-            Engine.AddPersistentListener(Engine.Get<UnityEvent>(made, "_triggerEvent"), (UnityAction)(() => onEnter()));
+            World.On(made, "_triggerEvent", () => onEnter());
             Engine.Set(made, "_destroyAfterInteracting", true);
         });
         trigger = made;

@@ -6,6 +6,7 @@ using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.EventSystems;
+using UnityEngine.Events;
 using UnityEngine.UI;
 using Yarn.Unity;
 
@@ -22,7 +23,7 @@ sealed class World
     public InputHandler Handler;
     public AgentController Player;
     public Character PlayerCharacter;
-    public Image RadialImage;
+    public Image RadialImage, Indicator;
     public Canvas Canvas;
     public readonly List<string> Started = new();
 
@@ -83,6 +84,12 @@ sealed class World
             Engine.Set(h, "_interactedColor", Color.black);
         }));
 
+        var indicator = Engine.UIObject("InteractionIndicator", Canvas.transform);
+        Indicator = indicator.AddComponent<Image>();
+        Indicator.raycastTarget = false;
+        Engine.Set(indicator.AddComponent<InteractionIndicator>(), "_selection", new InteractionIndicator.IndicatorSetup { color = Color.green });
+        Engine.Set(indicator.GetComponent<InteractionIndicator>(), "_illegalMove", new InteractionIndicator.IndicatorSetup { color = Color.red });
+
         var radial = Engine.UIObject("RadialFill", Canvas.transform);
         RadialImage = radial.AddComponent<Image>();
         RadialImage.raycastTarget = false;
@@ -137,6 +144,16 @@ sealed class World
         return interactable;
     }
 
+    /// <summary>Wires a click on the interactable to a call, as its inspector's On Single Click list would.</summary>
+    public static void OnClick(Interactable interactable, UnityAction call)
+    {
+        Engine.Set(interactable, "_autoAppointInteractions", false);
+        On(interactable, "_onSingleClick", call);
+    }
+
+    /// <summary>Adds a persistent listener to a component's serialized UnityEvent field.</summary>
+    public static void On(object target, string field, UnityAction call) => Engine.AddPersistentListener(Engine.Get<UnityEventBase>(target, field), call);
+
     public static DialogueInteraction Talk(GameObject on, World world, string node)
     {
         var talk = on.GetComponent<DialogueInteraction>() ?? on.AddComponent<DialogueInteraction>();
@@ -151,6 +168,9 @@ sealed class World
     public int ClickSounds => Fmod.Of(ClickSound).Count();
 
     public Vector3 PlayerAt => Player.transform.position;
+
+    /// <summary>Runs frames until the dialogue box shows this line.</summary>
+    public bool At(string line) => Engine.RunUntil(() => Lines.Shown.LastOrDefault() == line, 900);
 }
 
 /// <summary>Stands for the dialogue box: records each line and holds it until the runner is asked for the next line.</summary>

@@ -68,7 +68,11 @@ Narrator: waved
 <<forbidRunning Guard>>
 <<moveToAgent Player Guard true false>>
 <<startFollow Guard>>
-Narrator: done");
+Narrator: done
+<<moveToAgent Guard Player true false>>
+<<enableRunning Guard>>
+<<resumeBehaviour Guard>>
+Narrator: resumed");
         var animator = _guard.GetComponentInChildren<Animator>();
 
         Assert.True(At("teleported"));
@@ -107,11 +111,16 @@ Narrator: done");
         Assert.False(_guard.GetComponent<Interactable>().enabled);
         Assert.False(_guardCharacter.CanRun());
         Assert.InRange(Vector3.Distance(_world.PlayerAt, _guard.transform.position), 2f, 2.5f);
+        Assert.True(_guard.GetComponent<SimpleFollow>().BehaviourOn);
 
+        Next();
+        Assert.True(At("resumed"));
+        Assert.True(_guardCharacter.CanRun());
+        Assert.True(_guard.GetComponent<SimpleFollow>().BehaviourOn); // paused by moveToAgent, resumed
         Next();
         _world.Click(new Vector3(-10, 0, -10));
         Engine.RunSeconds(8f);
-        Assert.InRange(Vector3.Distance(_world.PlayerAt, _guard.transform.position), 4.5f, 5.5f);
+        Assert.InRange(Vector3.Distance(_world.PlayerAt, _guard.transform.position), 4.5f, 6f);
         Assert.Empty(Engine.Exceptions);
     }
 

@@ -61,15 +61,19 @@ public class SecurityTests
     [Fact]
     public void ActivateSecurityWalksTheGuardUpThenARunningPlayerIsStoppedAndReprimanded()
     {
-        Store(new Vector3(0, 0, -8), false, "title: Start\n---\n<<activateSecurity>>\nNarrator: Watched.\n===\ntitle: Reprimand\n---\nGuard: No running!\n===\n", w =>
+        Store(new Vector3(0, 0, -8.33f), false, "title: Start\n---\n<<walkToPlayer>>\nNarrator: Near.\n<<activateSecurity>>\nNarrator: Watched.\n===\ntitle: Reprimand\n---\nGuard: No running!\n===\n", w =>
         {
             Engine.Set(w.PlayerCharacter, "_canRun", true);
             Engine.Set(_guard, "_onTargetSpottedRunning", World.Talk(_guard.gameObject, w, "Reprimand"));
             new GameObject("SecurityEvents").AddComponent<SecurityEvents>();
         });
         _world.Runner.StartDialogue("Start");
-        Assert.True(_world.At("Watched."));
+        Assert.True(_world.At("Near."));
         Assert.InRange(GuardToPlayer, 0.9f, 1.5f);
+        Assert.True(_guard.BehaviourOn);
+        _world.Runner.RequestNextLine();
+
+        Assert.True(_world.At("Watched."));
         _world.Runner.RequestNextLine();
         Engine.RunSeconds(0.5f);
         Assert.Same(Alert, _status.sprite);

@@ -49,7 +49,7 @@ namespace Yarn.Unity
         sealed class Run
         {
             public readonly CancellationTokenSource Stop = new();
-            public readonly TaskCompletionSource<bool> Done = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            public readonly TaskCompletionSource<bool> Done = new();
             public CancellationTokenSource NextLine, HurryUp;
             public bool Finished;
             public bool Stopping => Stop.IsCancellationRequested;

@@ -39,19 +39,12 @@ namespace Yarn.Unity
         public static YarnTask WaitUntilCanceled(CancellationToken token)
         {
             if (token.IsCancellationRequested) return CompletedTask;
-            var source = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var source = new TaskCompletionSource<bool>();
             token.Register(() => source.TrySetResult(true));
             return new YarnTask(source.Task);
         }
         public static YarnTask Yield() => new YarnTask(Loop.Wait(() => true, default));
-        /// <summary>Completes once every task has. The tasks are awaited one by one so that the continuation stays on the
-        /// loop (Task.WhenAll would complete on the thread pool after a task that finishes asynchronously).</summary>
-        public static YarnTask WhenAll(IEnumerable<YarnTask> tasks) => new YarnTask(All(tasks.Select(t => t.Task).ToArray()));
-        static async Task All(Task[] tasks)
-        {
-            foreach (var t in tasks) { try { await t; } catch { } }
-            await System.Threading.Tasks.Task.WhenAll(tasks);
-        }
+        public static YarnTask WhenAll(IEnumerable<YarnTask> tasks) => new YarnTask(System.Threading.Tasks.Task.WhenAll(tasks.Select(t => t.Task)));
         public static YarnTask WhenAll(params YarnTask[] tasks) => WhenAll((IEnumerable<YarnTask>)tasks);
 
         /// <summary>Runs the task without waiting for it; a failure other than cancellation is logged.</summary>
@@ -89,7 +82,7 @@ namespace Yarn.Unity
 
     public class YarnTaskCompletionSource
     {
-        readonly TaskCompletionSource<bool> _source = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        readonly TaskCompletionSource<bool> _source = new();
         public YarnTask Task => new YarnTask(_source.Task);
         public bool TrySetResult() => _source.TrySetResult(true);
         public bool TrySetCanceled() => _source.TrySetCanceled();
@@ -98,7 +91,7 @@ namespace Yarn.Unity
 
     public class YarnTaskCompletionSource<T>
     {
-        readonly TaskCompletionSource<T> _source = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        readonly TaskCompletionSource<T> _source = new();
         public YarnTask<T> Task => new YarnTask<T>(_source.Task);
         public bool TrySetResult(T value) => _source.TrySetResult(value);
         public bool TrySetCanceled() => _source.TrySetCanceled();

@@ -293,8 +293,8 @@ Vanessa: I'm wearing the blouse.
     {
         var position = _vanessa.transform.position;
         RunNode("Bedroom");
-        Assert.True(Engine.RunUntil(() => Stage.DirectorScreen.CheckAlpha() >= 1f, 120));
-        Assert.False(_o["Closet Camera"].activeSelf);
+        Assert.True(Engine.RunUntil(() => _o["Closet Camera"].activeSelf, 180));
+        Assert.Equal(1f, Stage.DirectorScreen.CheckAlpha()); // the closet opens behind the black screen
         Assert.True(Engine.RunUntil(_manager.IsClosetSceneActive, 60));
         Engine.RunSeconds(1f);
         Assert.Equal(0f, Stage.DirectorScreen.CheckAlpha());

@@ -249,7 +249,7 @@ namespace UnityEngine
             var w = new Waiter
             {
                 Ready = ready,
-                Source = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously),
+                Source = new TaskCompletionSource<bool>(),
                 Token = token,
                 MinFrame = Time.frameCount + minFrameDelay,
             };

@@ -37,8 +37,6 @@ namespace Unity.AI.Navigation
             NavMeshBuilder.UpdateNavMeshData(navMeshData, GetBuildSettings(), Sources(), BuildBounds);
             AddData();
         }
-        public AsyncOperation UpdateNavMesh(NavMeshData data) =>
-            NavMeshBuilder.UpdateNavMeshDataAsync(data, GetBuildSettings(), Sources(), BuildBounds);
         public void AddData() { if (navMeshData != null) NavMesh.AddNavMeshData(navMeshData); }
         public void RemoveData() { if (navMeshData != null) NavMesh.Added.Remove(navMeshData); }
 

@@ -88,8 +88,6 @@ namespace Unity.Cinemachine
         }
 
         public ICinemachineCamera ActiveVirtualCamera => Live;
-        public bool IsBlending => false;
-        public Camera OutputCamera => GetComponent<Camera>();
     }
 
     public class CinemachineCameraOffset : MonoBehaviour

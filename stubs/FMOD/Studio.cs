@@ -103,14 +103,7 @@ namespace FMOD.Studio
 
         public RESULT setPaused(bool paused) => Do(e => e.Paused = paused);
 
-        public RESULT getPaused(out bool paused)
-        {
-            var e = Event;
-            paused = e?.Paused ?? false;
-            return e == null ? RESULT.ERR_INVALID_HANDLE : RESULT.OK;
-        }
 
-        public RESULT setTimelinePosition(int position) => Do(e => e.TimelinePosition = position);
 
         public RESULT getTimelinePosition(out int position)
         {

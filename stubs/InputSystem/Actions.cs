@@ -37,7 +37,6 @@ namespace UnityEngine.InputSystem
             public double startTime => _startTime;
             public double duration => time - _startTime;
             public TValue ReadValue<TValue>() where TValue : struct => _action.ReadValue<TValue>();
-            public bool ReadValueAsButton() => _action.IsPressed();
         }
 
         readonly List<(string path, string part)> _bindings = new();
@@ -137,9 +136,6 @@ namespace UnityEngine.InputSystem
         }
 
         public bool triggered => _performedFrame == Time.frameCount;
-        public bool WasPerformedThisFrame() => _performedFrame == Time.frameCount;
-        public bool WasPressedThisFrame() => _pressedFrame == Time.frameCount;
-        public bool WasReleasedThisFrame() => _releasedFrame == Time.frameCount;
         public bool IsPressed() => enabled && _value.magnitude >= 0.5f;
         public override string ToString() => actionMap != null ? $"{actionMap.name}/{name}" : name;
 
@@ -303,7 +299,6 @@ namespace UnityEngine.InputSystem
     {
         readonly List<InputActionMap> _maps = new();
 
-        public IReadOnlyList<InputActionMap> actionMaps => _maps;
         public bool enabled => _maps.Any(m => m.enabled);
 
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)

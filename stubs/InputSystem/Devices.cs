@@ -182,7 +182,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => _value >= pressPoint;
         public bool wasPressedThisFrame => _changedFrame == Time.frameCount && isPressed;
-        public bool wasReleasedThisFrame => _changedFrame == Time.frameCount && !isPressed;
         public override float ReadValue() => _value;
         internal override float Magnitude => _value;
         internal override Vector2 Vector => new Vector2(_value, 0f);

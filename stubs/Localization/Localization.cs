@@ -46,7 +46,6 @@ namespace UnityEngine.Localization
     public class Locale : ScriptableObject
     {
         public LocaleIdentifier Identifier { get; set; }
-        public string LocaleName { get => name; set => name = value; }
 
         public static Locale CreateLocale(string code) => CreateLocale(new LocaleIdentifier(code));
         public static Locale CreateLocale(LocaleIdentifier identifier)

@@ -49,11 +49,6 @@ namespace StandIn
             (right ? pad.rightStick : pad.leftStick)._raw = value;
         });
 
-        public static void SetGamepadButton(string name, bool pressed) => Queue(() =>
-        {
-            var pad = Gamepad._current ??= new Gamepad();
-            if (pad.Find(name) is ButtonControl b) b._raw = pressed ? 1f : 0f;
-        });
 
         /// <summary>Puts finger `index` down at a position, or lifts it.</summary>
         public static void Touch(int index, Vector2 screenPosition, bool down = true) => Queue(() =>
@@ -64,11 +59,6 @@ namespace StandIn
             Pointer._last = screen;
         });
 
-        /// <summary>Drives every action with this name ("Click" or "Player/Click") with a value instead of its bindings.</summary>
-        public static void SetAction(string name, Vector2 value) => Queue(() => InputAction.HostValues[name] = value);
-        public static void PressAction(string name) => SetAction(name, new Vector2(1f, 0f));
-        /// <summary>Gives the action back to its bindings.</summary>
-        public static void ReleaseAction(string name) => Queue(() => InputAction.HostValues.Remove(name));
 
         static readonly Dictionary<string, InputActionMap> _projectMaps = new();
 

@@ -10,8 +10,6 @@ namespace StandIn
 {
     public static partial class Platform
     {
-        /// <summary>Screen.width/height (1920 x 1080 unless set); cameras project onto it.</summary>
-        public static void ScreenSize(int width, int height) { Screen.width = width; Screen.height = height; }
 
         /// <summary>Application.platform and Application.isMobilePlatform.</summary>
         public static void Set(RuntimePlatform platform, bool mobile = false) { Application.platform = platform; Application.isMobilePlatform = mobile; }
@@ -25,9 +23,6 @@ namespace StandIn
         /// <summary>The value a ProfilerRecorder of that statistic reads ("Main Thread" in nanoseconds, ...).</summary>
         public static void ProfilerStat(string statName, long value) => Unity.Profiling.ProfilerRecorder.Values[statName] = value;
 
-        /// <summary>Clips played with AudioSource.PlayClipAtPoint since the last reset, and one-shots of a source.</summary>
-        public static IReadOnlyList<AudioClip> ClipsPlayedAtPoint => AudioSource.PlayedAtPoint.Select(p => p.clip).ToList();
-        public static IReadOnlyList<AudioClip> OneShots(AudioSource source) => source._oneShots;
 
         /// <summary>A video clip of the given length and frame rate; an audio clip of the given length.</summary>
         public static VideoClip Video(string name, double seconds, double frameRate = 30) => new VideoClip { name = name, length = seconds, frameRate = frameRate };

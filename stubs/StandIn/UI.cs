@@ -17,8 +17,6 @@ namespace StandIn
         static RaycastResult _hit;
         static PointerEventData _press;
 
-        /// <summary>Where the UI pointer is, in screen pixels.</summary>
-        public static Vector2 PointerPosition => _position;
 
         /// <summary>Raised whenever these hooks move, press or release the pointer. A move also moves the Input System's
         /// mouse there (from the next frame, as StandIn.Input.SetPointer does), as a player's mouse moves both, so the

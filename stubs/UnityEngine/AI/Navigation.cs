@@ -27,13 +27,6 @@ namespace UnityEngine.AI
         internal Vector3[] _corners = Array.Empty<Vector3>();
         public Vector3[] corners => (Vector3[])_corners.Clone();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public void ClearCorners() { _corners = Array.Empty<Vector3>(); status = NavMeshPathStatus.PathInvalid; }
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int n = Math.Min(results.Length, _corners.Length);
-            Array.Copy(_corners, results, n);
-            return n;
-        }
     }
 
     public struct NavMeshDataInstance
@@ -110,7 +103,6 @@ namespace UnityEngine.AI
             if (navMeshData != null && !Added.Contains(navMeshData)) Added.Add(navMeshData);
             return new NavMeshDataInstance { _data = navMeshData };
         }
-        public static void RemoveNavMeshData(NavMeshDataInstance handle) => handle.Remove();
     }
 
     public static class NavMeshBuilder
@@ -165,12 +157,6 @@ namespace UnityEngine.AI
             var copy = sources.ToList();
             return new AsyncOperation(op => UpdateNavMeshData(data, buildSettings, copy, localBounds) || true);
         }
-        public static NavMeshData BuildNavMeshData(NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds, Vector3 position, Quaternion rotation)
-        {
-            var data = new NavMeshData { position = position, rotation = rotation };
-            UpdateNavMeshData(data, buildSettings, sources, localBounds);
-            return data;
-        }
     }
 
     public class NavMeshAgent : Behaviour
@@ -184,28 +170,22 @@ namespace UnityEngine.AI
         public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
         public bool autoBraking { get; set; } = true;
-        public bool autoRepath { get; set; } = true;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float baseOffset { get; set; }
         public int areaMask { get; set; } = NavMesh.AllAreas;
         public int agentTypeID { get; set; }
         public int avoidancePriority { get; set; } = 50;
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
-        public bool updateUpAxis { get; set; } = true;
         public bool isStopped { get; set; }
 
         public bool isOnNavMesh => isActiveAndEnabled;
-        public bool isOnOffMeshLink => false;
         /// <summary>As in Unity, a new destination's path is pending until the agent's next navigation update.</summary>
         public bool pathPending => _pending;
         public bool hasPath => _hasPath;
-        public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathComplete;
         public float remainingDistance => _remaining;
         public Vector3 destination { get => _hasPath ? _destination : transform.position; set => SetDestination(value); }
-        public Vector3 steeringTarget => _hasPath ? _destination : Position;
         public Vector3 velocity { get => _velocity; set => _velocity = value; }
         public Vector3 desiredVelocity
         {
@@ -248,11 +228,6 @@ namespace UnityEngine.AI
             return true;
         }
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) => NavMesh.CalculatePath(Position, targetPosition, areaMask, path);
-        public bool SetPath(NavMeshPath path)
-        {
-            if (path._corners.Length == 0) return false;
-            return SetDestination(path._corners[^1]);
-        }
         public void ResetPath()
         {
             _hasPath = _pending = false;

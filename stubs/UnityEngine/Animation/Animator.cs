@@ -10,17 +10,12 @@ namespace UnityEngine
 {
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public enum DurationUnit { Fixed, Normalized }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
     public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
 
     public class AnimatorControllerParameter
     {
         public string name { get; set; } = "";
         public AnimatorControllerParameterType type { get; set; }
-        public int nameHash => Animator.StringToHash(name);
-        public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
-        public bool defaultBool { get; set; }
     }
 
     public partial class AnimationClip : Motion
@@ -62,9 +57,6 @@ namespace UnityEngine
         internal bool _loop;
         public bool IsName(string name) => _name != null && (name == _name || name == _layer + "." + _name);
         public bool IsTag(string tag) => _tag != null && tag == _tag;
-        public int shortNameHash => Animator.StringToHash(_name ?? "");
-        public int fullPathHash => Animator.StringToHash((_layer ?? "") + "." + (_name ?? ""));
-        public int tagHash => Animator.StringToHash(_tag ?? "");
         public float length => _length;
         public float normalizedTime => _length > 0 ? _time / _length : 0f;
         public bool loop => _loop;
@@ -92,7 +84,6 @@ namespace UnityEngine
         internal readonly List<string> _layers = new() { "Base Layer" };
         internal readonly List<AnimatorControllerParameter> _parameters = new();
         internal readonly List<Rule> _rules = new();
-        public AnimationClip[] animationClips => _rules.Select(r => r.Clip).ToArray();
     }
 
     public partial class Animator : Behaviour
@@ -124,16 +115,10 @@ namespace UnityEngine
         bool _playback;
 
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
         public Vector3 rootPosition { get => transform.position; set => transform.position = value; }
-        public Quaternion rootRotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 deltaPosition => Vector3.zero;
-        public Quaternion deltaRotation => Quaternion.identity;
         public Vector3 velocity => Vector3.zero;
-        public bool isInitialized => _controller != null;
 
         public RuntimeAnimatorController runtimeAnimatorController
         {
@@ -142,7 +127,6 @@ namespace UnityEngine
         }
 
         public AnimatorControllerParameter[] parameters => _controller?._parameters.ToArray() ?? Array.Empty<AnimatorControllerParameter>();
-        public int parameterCount => _controller?._parameters.Count ?? 0;
 
         List<Layer> Layers()
         {
@@ -179,9 +163,7 @@ namespace UnityEngine
         public void ResetTrigger(int id) => ResetTrigger(Name(id));
         internal bool IsTriggerSet(string name) => _triggers.Contains(name);
 
-        public int layerCount => Layers().Count;
         public int GetLayerIndex(string layerName) => Layers().FindIndex(l => l.Name == layerName);
-        public string GetLayerName(int layerIndex) => layerIndex >= 0 && layerIndex < Layers().Count ? _layers[layerIndex].Name : "";
         public float GetLayerWeight(int layerIndex) => layerIndex >= 0 && layerIndex < Layers().Count ? _layers[layerIndex].Weight : 0f;
         public void SetLayerWeight(int layerIndex, float weight)
         {
@@ -194,14 +176,7 @@ namespace UnityEngine
             var l = _layers[layerIndex];
             return new AnimatorStateInfo { _layer = l.Name, _name = l.State, _tag = l.Tag, _time = l.Time, _length = l.Length, _loop = l.Rule == null };
         }
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
         public AnimatorTransitionInfo GetAnimatorTransitionInfo(int layerIndex) => default;
-        public bool IsInTransition(int layerIndex) => false;
-        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
-        {
-            var rule = layerIndex >= 0 && layerIndex < Layers().Count ? _layers[layerIndex].Rule : null;
-            return rule == null ? Array.Empty<AnimatorClipInfo>() : new[] { new AnimatorClipInfo { _clip = rule.Clip, _weight = 1f } };
-        }
 
         /// <summary>Enters a state by name: a triggered clip whose tag or clip has that name, else a looping state with the default tag.</summary>
         public void Play(string stateName, int layer = -1, float normalizedTime = 0f)
@@ -214,7 +189,6 @@ namespace UnityEngine
             _layers[index].Time = normalizedTime * _layers[index].Length;
         }
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f) => Play(Name(stateNameHash), layer, normalizedTime);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1) => Play(stateName, layer);
         public void StartPlayback() => _playback = true;
         public void StopPlayback() => _playback = false;
 

@@ -22,11 +22,9 @@ namespace UnityEngine
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public float spatialBlend { get; set; }
         public bool isPlaying => _startTime >= 0 && clip != null && (loop || Time.timeAsDouble - _startTime < clip.length);
         public float time => isPlaying ? (float)(Time.timeAsDouble - _startTime) % Mathf.Max(clip.length, 1e-4f) : 0f;
 

@@ -140,7 +140,6 @@ namespace UnityEngine
         public void StopCoroutine(IEnumerator routine) => Loop.StopCoroutines(this, routine);
         public void StopAllCoroutines() => Loop.StopCoroutines(this, null);
         public static void print(object message) => Debug.Log(message);
-        public bool didAwake => _awakened;
         public bool didStart => _started;
     }
 

@@ -26,14 +26,11 @@ namespace UnityEngine
 
         public static RuntimePlatform platform { get; internal set; } = RuntimePlatform.WindowsPlayer;
         public static bool isMobilePlatform { get; internal set; }
-        public static bool isEditor => false;
         public static bool isPlaying => true;
         public static int targetFrameRate { get; set; } = -1;
         public static string unityVersion => "6000.0.40f1";
-        public static string productName { get; internal set; } = "GALBELIA";
         public static string persistentDataPath => Folder("persistent");
         public static string streamingAssetsPath => Folder("StreamingAssets");
-        public static string dataPath => Folder("Data");
         static string Folder(string name)
         {
             var path = Path.Combine(_root, name);
@@ -72,8 +69,6 @@ namespace UnityEngine
         public TextAsset() : this("") { }
         public TextAsset(string text) { _bytes = Encoding.UTF8.GetBytes(text ?? ""); }
         public string text => Encoding.UTF8.GetString(_bytes);
-        public byte[] bytes => (byte[])_bytes.Clone();
-        public long dataSize => _bytes.Length;
         public override string ToString() => text;
     }
 

@@ -53,9 +53,6 @@ namespace Unity.Profiling
         public int Capacity { get; }
         public int Count => IsRunning ? 1 : 0;
         public long LastValue => IsRunning && Values.TryGetValue(_stat, out var v) ? v : 0;
-        public long CurrentValue => LastValue;
-        public double LastValueAsDouble => LastValue;
-        public double CurrentValueAsDouble => LastValue;
         public void Start() => _running = _valid;
         public void Stop() => _running = false;
         public void Reset() { }

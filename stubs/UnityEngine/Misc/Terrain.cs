@@ -8,7 +8,6 @@ namespace UnityEngine
     public sealed class TreePrototype
     {
         public GameObject prefab { get; set; }
-        public float bendFactor { get; set; }
     }
 
     public struct TreeInstance
@@ -24,20 +23,13 @@ namespace UnityEngine
         TreePrototype[] _prototypes = Array.Empty<TreePrototype>();
         public Vector3 size { get; set; } = new Vector3(1000, 600, 1000);
         public TreeInstance[] treeInstances { get => (TreeInstance[])_trees.Clone(); set => _trees = (TreeInstance[])(value ?? Array.Empty<TreeInstance>()).Clone(); }
-        public int treeInstanceCount => _trees.Length;
         public TreePrototype[] treePrototypes { get => (TreePrototype[])_prototypes.Clone(); set => _prototypes = (TreePrototype[])(value ?? Array.Empty<TreePrototype>()).Clone(); }
-        public TreeInstance GetTreeInstance(int index) => _trees[index];
-        public void SetTreeInstance(int index, TreeInstance instance) => _trees[index] = instance;
     }
 
     public sealed class Terrain : Behaviour
     {
         public TerrainData terrainData { get; set; }
         public bool preserveTreePrototypeLayers { get; set; }
-        public bool drawTreesAndFoliage { get; set; } = true;
         public Vector3 GetPosition() => transform.position;
-        public float SampleHeight(Vector3 worldPosition) => 0f;
-        public static Terrain activeTerrain => FindAll<Terrain>(false).FirstOrDefault();
-        public static Terrain[] activeTerrains => FindAll<Terrain>(false).ToArray();
     }
 }

@@ -47,13 +47,11 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public int renderQueue
         {
             get => _renderQueue >= 0 ? _renderQueue : shader != null ? shader.renderQueue : 2000;
             set => _renderQueue = value;
         }
-        public string[] shaderKeywords { get => _keywords.ToArray(); set { _keywords.Clear(); _keywords.AddRange(value ?? Array.Empty<string>()); } }
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
@@ -70,8 +68,6 @@ namespace UnityEngine
         public bool HasProperty(string name) =>
             _colors.ContainsKey(name) || _floats.ContainsKey(name) || _textures.ContainsKey(name);
         public bool HasProperty(int nameID) => HasProperty(Shader.IdToName(nameID));
-        public bool HasColor(string name) => _colors.ContainsKey(name);
-        public bool HasFloat(string name) => _floats.ContainsKey(name);
 
         public void SetColor(string name, Color value) => _colors[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
@@ -81,17 +77,11 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
         public float GetFloat(string name) => _floats.TryGetValue(name, out var f) ? f : 0f;
         public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
-        public Texture GetTexture(string name) => _textures.TryGetValue(name, out var t) ? t : null;
 
         public void EnableKeyword(string keyword) { if (!_keywords.Contains(keyword)) _keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => _tags.TryGetValue(tag, out var v) ? v : defaultValue;
     }
 
     public partial class Texture : Object
@@ -119,8 +109,6 @@ namespace UnityEngine
                 return _white;
             }
         }
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? _pixels[y * width + x] : default;
         public void Apply() { }
     }
 
@@ -152,7 +140,6 @@ namespace UnityEngine
         Vector3[] _vertices = Array.Empty<Vector3>();
         public Bounds bounds { get; set; }
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = value ?? Array.Empty<Vector3>(); RecalculateBounds(); } }
-        public int vertexCount => _vertices.Length;
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = default; return; }
@@ -175,13 +162,11 @@ namespace UnityEngine
         Bounds? _localBounds;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
 
         public Material sharedMaterial
         {
@@ -221,7 +206,6 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
         internal override Bounds? OwnBounds => sharedMesh?.bounds;
         public void BakeMesh(Mesh mesh)
         {
@@ -231,21 +215,16 @@ namespace UnityEngine
         }
     }
 
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
 
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get; set; } = Vector2.one;
         internal override Bounds? OwnBounds => sprite?.bounds;
     }
 
     public enum LightType { Spot, Directional, Point, Rectangle, Disc }
-    public enum LightShadows { None, Hard, Soft }
 
     public sealed class Light : Behaviour
     {
@@ -253,8 +232,6 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
@@ -262,7 +239,6 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
-        public bool isEmitting => isPlaying;
         public bool isStopped => !isPlaying;
         public void Play(bool withChildren = true) => Each(withChildren, p => p.isPlaying = true);
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) =>

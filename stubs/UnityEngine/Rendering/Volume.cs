@@ -7,8 +7,6 @@ namespace UnityEngine.Rendering
     {
         public float weight { get; set; } = 1f;
         public float priority { get; set; }
-        public bool isGlobal { get; set; } = true;
-        public float blendDistance { get; set; }
         public VolumeProfile sharedProfile { get; set; }
         public VolumeProfile profile
         {

@@ -28,11 +28,6 @@ namespace UnityEngine.SceneManagement
         public int buildIndex => _data?.buildIndex ?? -1;
         public int handle => _data?.handle ?? 0;
         public bool IsValid() => _data != null;
-        public GameObject[] GetRootGameObjects()
-        {
-            var data = _data;
-            return Loop.LiveGameObjects().Where(g => g._transform._parent == null && g._scene == data).ToArray();
-        }
         public static bool operator ==(Scene a, Scene b) => a._data == b._data;
         public static bool operator !=(Scene a, Scene b) => a._data != b._data;
         public override bool Equals(object o) => o is Scene s && s == this;
@@ -65,7 +60,6 @@ namespace UnityEngine.SceneManagement
             SceneData.DontDestroy = new SceneData { name = "DontDestroyOnLoad", isLoaded = true };
         }
 
-        public static int sceneCount => Loaded.Count;
         public static Scene GetActiveScene() => new Scene(Active);
         public static Scene GetSceneByName(string name) => new Scene(Loaded.FirstOrDefault(s => s.name == name));
         public static bool SetActiveScene(Scene scene)

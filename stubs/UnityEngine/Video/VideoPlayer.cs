@@ -17,7 +17,6 @@ namespace UnityEngine.Video
         public ulong frameCount => (ulong)Math.Round(length * frameRate);
         public uint width { get; internal set; } = 1920;
         public uint height { get; internal set; } = 1080;
-        public string originalPath { get; internal set; } = "";
     }
 
     public sealed class VideoPlayer : Behaviour
@@ -40,12 +39,8 @@ namespace UnityEngine.Video
         public VideoSource source { get; set; }
         public VideoRenderMode renderMode { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
-        public Texture targetTexture { get; set; }
-        public Camera targetCamera { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool waitForFirstFrame { get; set; } = true;
         public bool isLooping { get; set; }
-        public bool skipOnDrop { get; set; } = true;
         public float playbackSpeed { get; set; } = 1f;
         public bool sendFrameReadyEvents { get; set; }
         public bool isPrepared { get; private set; }

@@ -18,7 +18,6 @@ namespace UnityEngine.InputSystem
     public sealed class InputAction
     {
         internal static readonly List<InputAction> Enabled = new();
-        internal static readonly Dictionary<string, Vector2> HostValues = new();
 
         public struct CallbackContext
         {
@@ -139,10 +138,9 @@ namespace UnityEngine.InputSystem
         public bool IsPressed() => enabled && _value.magnitude >= 0.5f;
         public override string ToString() => actionMap != null ? $"{actionMap.name}/{name}" : name;
 
-        /// <summary>The value of the strongest binding, or the one the host set for this action's name.</summary>
+        /// <summary>The value of the strongest binding.</summary>
         void Read()
         {
-            if (HostValues.TryGetValue(ToString(), out var forced) || HostValues.TryGetValue(name, out forced)) { _value = forced; return; }
             Vector2 best = Vector2.zero;
             Vector2 composite = Vector2.zero;
             foreach (var (path, part) in _bindings)

@@ -90,7 +90,6 @@ namespace StandIn
             _pending.Clear();
             _projectMaps.Clear();
             InputAction.Enabled.Clear();
-            InputAction.HostValues.Clear();
             InputDevice.All.Clear();
             Mouse._current = null;
             Keyboard._current = null;

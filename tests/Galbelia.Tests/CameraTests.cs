@@ -49,6 +49,8 @@ public class CameraTests : System.IDisposable
         Run(runner, "Closeup");
         Assert.True(closeup.IsLive);
         Assert.False(main.gameObject.activeSelf);
+        Run(runner, "Closeup"); // switching to the live camera keeps it live
+        Assert.True(closeup.IsLive);
 
         Run(runner, "Door");
         Assert.True(door.IsLive);

@@ -32,6 +32,11 @@ public class ResourceTests
 <<startDepleting Endurance 20>>
 <<startDepletingDefault Time>>
 ===
+title: Restart
+---
+<<stopDepleting Endurance>>
+<<startDepleting Endurance 10>>
+===
 title: StopOne
 ---
 <<stopDepleting Endurance>>
@@ -149,10 +154,14 @@ title: Bad
         Assert.Equal(80f, _endurance.GetResourceValue(), 0.5f);
         Assert.Equal(299f, _time.GetResourceValue(), 0.05f);
 
+        Run("Restart");
+        Engine.RunSeconds(1f);
+        Assert.Equal(70f, _endurance.GetResourceValue(), 0.5f); // the restarted loop alone, at its new rate
+
         Run("StopOne");
         Engine.RunSeconds(1f);
-        Assert.Equal(80f, _endurance.GetResourceValue(), 0.5f);
-        Assert.Equal(298f, _time.GetResourceValue(), 0.05f);
+        Assert.Equal(70f, _endurance.GetResourceValue(), 0.5f);
+        Assert.Equal(297f, _time.GetResourceValue(), 0.05f);
 
         Run("StopAll");
         float stopped = _time.GetResourceValue();
@@ -210,6 +219,7 @@ title: Bad
     public void DepletionPausesWhileADialogueRunsAndResumesAfter()
     {
         _intro.StartTicking();
+        _intro.StartTicking(); // a second start replaces the running loop
         Engine.RunSeconds(1f);
         Assert.Equal(299f, _time.GetResourceValue(), 0.05f);
 

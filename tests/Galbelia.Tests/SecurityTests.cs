@@ -61,7 +61,7 @@ public class SecurityTests
     [Fact]
     public void ActivateSecurityWalksTheGuardUpThenARunningPlayerIsStoppedAndReprimanded()
     {
-        Store(new Vector3(0, 0, -8.33f), false, "title: Start\n---\n<<walkToPlayer>>\nNarrator: Near.\n<<activateSecurity>>\nNarrator: Watched.\n===\ntitle: Reprimand\n---\nGuard: No running!\n===\n", w =>
+        Store(new Vector3(0, 0, -5f), false, "title: Start\n---\n<<walkToPlayer>>\nNarrator: Near.\n<<activateSecurity>>\nNarrator: Watched.\n===\ntitle: Reprimand\n---\nGuard: No running!\n===\n", w =>
         {
             Engine.Set(w.PlayerCharacter, "_canRun", true);
             Engine.Set(_guard, "_onTargetSpottedRunning", World.Talk(_guard.gameObject, w, "Reprimand"));
@@ -112,6 +112,8 @@ public class SecurityTests
         Engine.RunSeconds(4f);
         Assert.Equal(0f, hit.color.a);
         Assert.Equal(2f, guardAgent.stoppingDistance);
+        _world.Click(new Vector3(0, 0, 12.5f)); // the guard heads for a moving player only
+        Engine.RunSeconds(3f);
         Assert.True(GuardToPlayer < fresh - 2f);
     }
 

@@ -94,7 +94,7 @@ Vanessa: Where is the map?
         ChatStage.Until(() => Entries.Length == 2, "the next line");
         Engine.RunSeconds(0.25f);
         Assert.InRange(Last.maxVisibleCharacters, 8, 12); // 40 characters a second
-        Assert.EndsWith("Where is the map?", Last.text);
+        Assert.Equal("Vanessa—Where is the map?", Last.text); // the divider stays while typing
         Assert.Equal(VanessaColor, Last.color);
         Assert.Equal(0.85f, narration.alpha, 3);
         ChatStage.Until(() => Typed(Last), "the whole line typed");

@@ -73,8 +73,8 @@ public class CameraEvents : YarnEvents
 		}
 
         CinemachineCamera cinemachineCamera = _brain.ActiveVirtualCamera as CinemachineCamera;
-        _cinCamera.gameObject.SetActive(true);
         if (cinemachineCamera != null) cinemachineCamera.gameObject.SetActive(false);
+        _cinCamera.gameObject.SetActive(true);
     }
 
     private void FindCamera(string camTag, out CinemachineCamera camera)

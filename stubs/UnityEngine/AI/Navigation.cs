@@ -253,7 +253,7 @@ namespace UnityEngine.AI
             _pending = false;
             if (!_hasPath) { _velocity = Vector3.zero; return; }
             var start = _next;
-            _remaining = Arrived(Vector3.Distance(start, _destination));
+            _remaining = Vector3.Distance(start, _destination);
             if (isStopped || _remaining <= stoppingDistance)
             {
                 _velocity = Vector3.zero;
@@ -262,7 +262,7 @@ namespace UnityEngine.AI
             }
             var pos = Vector3.MoveTowards(start, _destination, Mathf.Max(0, Mathf.Min(speed * dt, _remaining)));
             _next = pos;
-            _remaining = Arrived(Vector3.Distance(pos, _destination));
+            _remaining = Vector3.Distance(pos, _destination);
             _velocity = dt > 0 ? (pos - start) / dt : Vector3.zero;
             if (updatePosition) transform.position = pos;
             var flat = new Vector3(pos.x - start.x, 0, pos.z - start.z);
@@ -270,9 +270,6 @@ namespace UnityEngine.AI
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(flat), angularSpeed * dt);
             if (_remaining <= 1e-4f) _hasPath = false;
         }
-
-        // Within float error of the stopping distance counts as there, so remainingDistance <= stoppingDistance holds.
-        float Arrived(float distance) => distance <= stoppingDistance + 1e-4f ? Mathf.Min(distance, stoppingDistance) : distance;
 
         internal static void Frame()
         {

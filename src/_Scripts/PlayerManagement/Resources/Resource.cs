@@ -136,9 +136,10 @@ public abstract class Resource : MonoBehaviour, IResettable
 
     public async Yarn.Unity.YarnTask DepleteResourceOverTime()
     {
-        _cancellationToken =
+        StopDepletingResourceOverTime();
+        var cancellationToken = _cancellationToken =
             CancellationTokenSource.CreateLinkedTokenSource(destroyCancellationToken);
-        while (!_cancellationToken.IsCancellationRequested
+        while (!cancellationToken.IsCancellationRequested
                && _resource > 0)
         {
             await Yarn.Unity.YarnTask.Yield();

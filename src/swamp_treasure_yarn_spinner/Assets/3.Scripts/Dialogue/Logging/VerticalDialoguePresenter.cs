@@ -609,7 +609,6 @@ public class VerticalHistoryDialoguePresenter : DialoguePresenterBase
         }
 
         entry.maxVisibleCharacters = 0;
-        entry.text = line.Text;
 
         // Pass the line's markup into the OnLineDisplayBegin methods of our marker processors, in case they want
         // to inspect the line as it begins to appear.
@@ -630,7 +629,7 @@ public class VerticalHistoryDialoguePresenter : DialoguePresenterBase
         }
 
         // tmp caches the raw text. line text contains {pauses} that won't be counted by startindex :((((
-        var visibleCharacterCount = (int)entry.GetTextInfo(line.Text).characterCount;
+        var visibleCharacterCount = (int)entry.GetTextInfo(entry.text).characterCount;
 
         // Add NS to the initial delay to immediately show the first char
         double accumulatedDelay = secondsPerCharacter;

@@ -19,7 +19,7 @@ namespace Unity.AI.Navigation
         public int defaultArea { get; set; }
         public NavMeshData navMeshData { get; set; }
 
-        public NavMeshBuildSettings GetBuildSettings() => new NavMeshBuildSettings { agentTypeID = agentTypeID, agentRadius = 0.5f, agentHeight = 2f, agentSlope = 45f, agentClimb = 0.75f };
+        public NavMeshBuildSettings GetBuildSettings() => new NavMeshBuildSettings { agentTypeID = agentTypeID };
 
         List<NavMeshBuildSource> Sources()
         {

@@ -23,11 +23,11 @@ namespace DG.Tweening
     {
         internal object _id, _target;
         internal Ease _ease = Ease.OutQuad;
-        internal float _duration, _delay, _elapsed;
+        internal float _duration, _elapsed;
         internal int _loops = 1, _completedLoops;
         internal bool _started, _playing = true, _killed, _complete, _inSequence;
         internal GameObject _link;
-        internal TweenCallback _onComplete, _onStart, _onKill, _onUpdate;
+        internal TweenCallback _onComplete, _onStart;
 
         internal virtual void Begin() { }
         internal virtual void Rewind() { }
@@ -39,20 +39,18 @@ namespace DG.Tweening
             if (!_started) { _started = true; Begin(); _onStart?.Invoke(); }
             float t = Duration <= 0 ? 1f : Mathf.Clamp01(localTime / Duration);
             Apply(t);
-            _onUpdate?.Invoke();
         }
 
         internal void Step(float dt)
         {
             _elapsed += dt;
-            float local = _elapsed - _delay;
-            if (local < 0) return;
+            float local = _elapsed;
             if (Duration > 0 && local < Duration) { Evaluate(local); return; }
             Evaluate(Duration);
             _completedLoops++;
             if (_loops < 0 || _completedLoops < _loops)
             {
-                _elapsed = _delay + (Duration > 0 ? local - Duration : 0);
+                _elapsed = Duration > 0 ? local - Duration : 0;
                 Rewind();
                 return;
             }
@@ -72,7 +70,6 @@ namespace DG.Tweening
             if (_killed) return;
             _killed = true;
             DOTween.Active.Remove(this);
-            _onKill?.Invoke();
         }
     }
 
@@ -102,7 +99,7 @@ namespace DG.Tweening
     {
         internal readonly List<(float at, Tween tween)> _items = new();
         internal float _lastStart;
-        internal override float Duration => _items.Count == 0 ? 0 : _items.Max(i => i.at + i.tween._delay + i.tween.Duration);
+        internal override float Duration => _items.Count == 0 ? 0 : _items.Max(i => i.at + i.tween.Duration);
         internal Sequence() { _ease = Ease.Linear; }
         internal void Add(float at, Tween t)
         {
@@ -119,7 +116,7 @@ namespace DG.Tweening
             float time = t * Duration;
             foreach (var (at, tween) in _items)
             {
-                float local = time - at - tween._delay;
+                float local = time - at;
                 if (local < 0 || tween._complete) continue;
                 tween.Evaluate(Math.Min(local, tween.Duration));
                 if (local >= tween.Duration) { tween._complete = true; tween._onComplete?.Invoke(); }
@@ -249,13 +246,10 @@ namespace DG.Tweening
         public static T SetEase<T>(this T t, Ease ease) where T : Tween { t._ease = ease; return t; }
         public static T SetId<T>(this T t, object id) where T : Tween { t._id = id; return t; }
         public static T SetTarget<T>(this T t, object target) where T : Tween { t._target = target; return t; }
-        public static T SetDelay<T>(this T t, float delay) where T : Tween { t._delay = delay; return t; }
         public static T SetLoops<T>(this T t, int loops) where T : Tween { t._loops = loops == 0 ? 1 : loops; return t; }
         public static T SetLink<T>(this T t, GameObject gameObject) where T : Tween { t._link = gameObject; return t; }
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween { t._onComplete = action; return t; }
         public static T OnStart<T>(this T t, TweenCallback action) where T : Tween { t._onStart = action; return t; }
-        public static T OnKill<T>(this T t, TweenCallback action) where T : Tween { t._onKill = action; return t; }
-        public static T OnUpdate<T>(this T t, TweenCallback action) where T : Tween { t._onUpdate = action; return t; }
         public static Sequence Append(this Sequence s, Tween t) { s._lastStart = s.Duration; s.Add(s._lastStart, t); return s; }
         public static Sequence Join(this Sequence s, Tween t) { s.Add(s._lastStart, t); return s; }
         public static Sequence Insert(this Sequence s, float atPosition, Tween t) { s.Add(atPosition, t); return s; }

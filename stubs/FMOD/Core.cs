@@ -10,9 +10,7 @@ namespace FMOD
     [Flags]
     public enum MODE : uint
     {
-        DEFAULT = 0, LOOP_OFF = 0x1, LOOP_NORMAL = 0x2, LOOP_BIDI = 0x4, _2D = 0x8, _3D = 0x10,
-        CREATESTREAM = 0x80, CREATESAMPLE = 0x100, CREATECOMPRESSEDSAMPLE = 0x200, OPENMEMORY = 0x800,
-        NONBLOCKING = 0x10000,
+        LOOP_NORMAL = 1, CREATECOMPRESSEDSAMPLE = 2, NONBLOCKING = 4,
     }
 
     [Serializable]
@@ -66,7 +64,6 @@ namespace FMOD
         }
 
         public RESULT release() => Names.Remove(handle) ? RESULT.OK : RESULT.ERR_INVALID_HANDLE;
-        public bool hasHandle() => handle != IntPtr.Zero;
         public void clearHandle() => handle = IntPtr.Zero;
     }
 

@@ -18,9 +18,7 @@ namespace FMOD.Studio
     [Flags]
     public enum EVENT_CALLBACK_TYPE : uint
     {
-        CREATED = 0x1, DESTROYED = 0x2, STARTING = 0x4, STARTED = 0x8, RESTARTED = 0x10, STOPPED = 0x20,
-        START_FAILED = 0x40, CREATE_PROGRAMMER_SOUND = 0x80, DESTROY_PROGRAMMER_SOUND = 0x100,
-        TIMELINE_MARKER = 0x800, TIMELINE_BEAT = 0x1000, SOUND_PLAYED = 0x2000, SOUND_STOPPED = 0x4000,
+        DESTROYED = 1, STARTED = 2, STOPPED = 4, CREATE_PROGRAMMER_SOUND = 8, DESTROY_PROGRAMMER_SOUND = 16,
         ALL = 0xFFFFFFFF,
     }
 
@@ -50,7 +48,6 @@ namespace FMOD.Studio
         FmodEvent Event => Events.Live.TryGetValue(handle, out var e) ? e : null;
 
         public bool isValid() => Event != null;
-        public bool hasHandle() => handle != IntPtr.Zero;
         public void clearHandle() => handle = IntPtr.Zero;
 
         public RESULT start() => Do(e =>

@@ -116,9 +116,6 @@ namespace UnityEngine.InputSystem
         public StickControl rightStick { get; }
         public ButtonControl buttonSouth { get; }
         public ButtonControl buttonEast { get; }
-        public ButtonControl buttonWest { get; }
-        public ButtonControl buttonNorth { get; }
-        public ButtonControl startButton { get; }
 
         internal Gamepad() : base("Gamepad")
         {
@@ -126,9 +123,6 @@ namespace UnityEngine.InputSystem
             rightStick = Add("rightStick", new StickControl());
             buttonSouth = Add("buttonSouth", new ButtonControl());
             buttonEast = Add("buttonEast", new ButtonControl());
-            buttonWest = Add("buttonWest", new ButtonControl());
-            buttonNorth = Add("buttonNorth", new ButtonControl());
-            startButton = Add("start", new ButtonControl());
             All.Add(this);
         }
     }

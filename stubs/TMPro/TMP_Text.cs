@@ -38,7 +38,7 @@ namespace TMPro
             set { var c = color; c.a = value; color = c; }
         }
 
-        /// <summary>Raised when the text is regenerated (on ForceMeshUpdate and on the frame after a change).</summary>
+        /// <summary>Raised when the text is regenerated (on the frame after a change).</summary>
         public event Action<TMP_TextInfo> OnPreRenderText;
 
         public TMP_TextInfo textInfo
@@ -51,12 +51,6 @@ namespace TMPro
         }
 
         public TMP_TextInfo GetTextInfo(string text) => Parse(text);
-
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
-        {
-            _dirty = true;
-            Regenerate();
-        }
 
         internal void Regenerate()
         {

@@ -51,10 +51,6 @@ namespace UnityEngine.AI
     public struct NavMeshBuildSettings
     {
         public int agentTypeID { get; set; }
-        public float agentRadius { get; set; }
-        public float agentHeight { get; set; }
-        public float agentSlope { get; set; }
-        public float agentClimb { get; set; }
     }
 
     public struct NavMeshBuildSource

@@ -52,15 +52,12 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        internal string _layer, _name, _tag;
-        internal float _time, _length;
+        internal string _tag;
+        internal float _length;
         internal bool _loop;
-        public bool IsName(string name) => _name != null && (name == _name || name == _layer + "." + _name);
         public bool IsTag(string tag) => _tag != null && tag == _tag;
         public float length => _length;
-        public float normalizedTime => _length > 0 ? _time / _length : 0f;
         public bool loop => _loop;
-        public float speed => 1f;
     }
 
     public struct AnimatorTransitionInfo
@@ -153,10 +150,6 @@ namespace UnityEngine
         public void SetBool(int id, bool value) => SetBool(Name(id), value);
         public bool GetBool(string name) => Get<bool>(name);
         public bool GetBool(int id) => GetBool(Name(id));
-        public void SetInteger(string name, int value) => _values[name] = value;
-        public void SetInteger(int id, int value) => SetInteger(Name(id), value);
-        public int GetInteger(string name) => Get<int>(name);
-        public int GetInteger(int id) => GetInteger(Name(id));
         public void SetTrigger(string name) { if (!_triggers.Contains(name)) _triggers.Add(name); }
         public void SetTrigger(int id) => SetTrigger(Name(id));
         public void ResetTrigger(string name) => _triggers.Remove(name);
@@ -174,7 +167,7 @@ namespace UnityEngine
         {
             if (layerIndex < 0 || layerIndex >= Layers().Count) return default;
             var l = _layers[layerIndex];
-            return new AnimatorStateInfo { _layer = l.Name, _name = l.State, _tag = l.Tag, _time = l.Time, _length = l.Length, _loop = l.Rule == null };
+            return new AnimatorStateInfo { _tag = l.Tag, _length = l.Length, _loop = l.Rule == null };
         }
         public AnimatorTransitionInfo GetAnimatorTransitionInfo(int layerIndex) => default;
 

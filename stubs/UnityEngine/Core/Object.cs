@@ -83,7 +83,6 @@ namespace UnityEngine
         public static Object FindAnyObjectByType(Type type) => FindAll<Component>(false).FirstOrDefault(type.IsInstanceOfType);
         public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object =>
             FindAll<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T FindObjectOfType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false).ToArray();
     }
 
@@ -97,12 +96,10 @@ namespace UnityEngine
         public bool CompareTag(string t) => _gameObject.CompareTag(t);
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => _gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => _gameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public partial class Behaviour : Component
@@ -225,7 +222,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (var c in _components) if (c is T t && !c._destroyed) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in _components) if (type.IsInstanceOfType(c) && !c._destroyed) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => _components.Where(c => !c._destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)

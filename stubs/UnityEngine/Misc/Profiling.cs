@@ -8,8 +8,7 @@ namespace Unity.Profiling
     [Flags]
     public enum ProfilerRecorderOptions
     {
-        None = 0, StartImmediately = 1, KeepAliveDuringDomainReload = 2, CollectOnlyOnCurrentThread = 4,
-        WrapAroundWhenCapacityReached = 8, SumAllSamplesInFrame = 16, GpuRecorder = 64,
+        StartImmediately = 1, WrapAroundWhenCapacityReached = 2, SumAllSamplesInFrame = 4,
         Default = WrapAroundWhenCapacityReached | SumAllSamplesInFrame | StartImmediately,
     }
 
@@ -19,12 +18,8 @@ namespace Unity.Profiling
         public ProfilerCategory(string categoryName) { _name = categoryName; }
         public string Name => _name ?? "";
         public static ProfilerCategory Render => new("Render");
-        public static ProfilerCategory Scripts => new("Scripts");
         public static ProfilerCategory Memory => new("Memory");
         public static ProfilerCategory Internal => new("Internal");
-        public static ProfilerCategory Physics => new("Physics");
-        public static ProfilerCategory Audio => new("Audio");
-        public static ProfilerCategory Gui => new("GUI");
         public override string ToString() => Name;
     }
 

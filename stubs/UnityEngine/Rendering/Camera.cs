@@ -80,12 +80,10 @@ namespace UnityEngine
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        public static float dpi { get; internal set; } = 96f;
-        public static bool fullScreen { get; set; } = true;
         public static Resolution currentResolution => new Resolution
         {
             width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 },
         };
-        internal static void Reset() { width = 1920; height = 1080; dpi = 96f; fullScreen = true; }
+        internal static void Reset() { width = 1920; height = 1080; }
     }
 }

@@ -77,8 +77,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
         public float GetFloat(string name) => _floats.TryGetValue(name, out var f) ? f : 0f;
         public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
-        public void SetTexture(string name, Texture value) => _textures[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
 
         public void EnableKeyword(string keyword) { if (!_keywords.Contains(keyword)) _keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);

@@ -256,7 +256,7 @@ public class AgentEvents : YarnEvents
 
     public async Task MoveAgentToAgent(string agentToMove, string agentDest, bool shouldWait, bool resumeBehaviour)
     {
-        if (!_agentsDictionary.ContainsKey(agentToMove) && agentToMove == "Player")
+        if (!_agentsDictionary.ContainsKey(agentToMove) && agentToMove == "player")
         {
             GameObject player = GameObject.FindGameObjectWithTag("Player");
             if (player != null && player.GetComponent<AgentController>() != null)
@@ -265,7 +265,7 @@ public class AgentEvents : YarnEvents
             }
         }
 
-        if (!_agentsDictionary.ContainsKey(agentDest) && agentDest == "Player")
+        if (!_agentsDictionary.ContainsKey(agentDest) && agentDest == "player")
         {
             GameObject player = GameObject.FindGameObjectWithTag("Player");
             if (player != null && player.GetComponent<AgentController>() != null)

@@ -44,13 +44,12 @@ namespace DG.Tweening
         internal void Step(float dt)
         {
             _elapsed += dt;
-            float local = _elapsed;
-            if (Duration > 0 && local < Duration) { Evaluate(local); return; }
+            if (Duration > 0 && _elapsed < Duration) { Evaluate(_elapsed); return; }
             Evaluate(Duration);
             _completedLoops++;
             if (_loops < 0 || _completedLoops < _loops)
             {
-                _elapsed = Duration > 0 ? local - Duration : 0;
+                _elapsed = Duration > 0 ? _elapsed - Duration : 0;
                 Rewind();
                 return;
             }

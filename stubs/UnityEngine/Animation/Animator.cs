@@ -87,7 +87,7 @@ namespace UnityEngine
     {
         sealed class Layer
         {
-            public string Name, State, Tag;
+            public string Name, Tag;
             public float Weight, Time, Length = 1f;
             public RuntimeAnimatorController.Rule Rule;
         }
@@ -137,7 +137,7 @@ namespace UnityEngine
             _triggers.Clear();
             if (_controller == null) return;
             for (int i = 0; i < _controller._layers.Count; i++)
-                _layers.Add(new Layer { Name = _controller._layers[i], Weight = i == 0 ? 1f : 0f, State = _controller._defaultTag, Tag = _controller._defaultTag });
+                _layers.Add(new Layer { Name = _controller._layers[i], Weight = i == 0 ? 1f : 0f, Tag = _controller._defaultTag });
         }
 
         T Get<T>(string name) => _values.TryGetValue(name, out var v) && v is T t ? t : default;
@@ -178,7 +178,7 @@ namespace UnityEngine
             if (index >= Layers().Count) return;
             var rule = _controller._rules.FirstOrDefault(r => r.Layer == index && (r.Tag == stateName || r.Clip.name == stateName));
             if (rule != null) Enter(_layers[index], rule);
-            else { var l = _layers[index]; l.State = stateName; l.Tag = _controller._defaultTag; l.Rule = null; l.Time = 0; l.Length = 1f; }
+            else { var l = _layers[index]; l.Tag = _controller._defaultTag; l.Rule = null; l.Time = 0; l.Length = 1f; }
             _layers[index].Time = normalizedTime * _layers[index].Length;
         }
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f) => Play(Name(stateNameHash), layer, normalizedTime);
@@ -188,7 +188,6 @@ namespace UnityEngine
         static void Enter(Layer l, RuntimeAnimatorController.Rule rule)
         {
             l.Rule = rule;
-            l.State = rule.Clip.name;
             l.Tag = rule.Tag;
             l.Length = Math.Max(rule.Clip.length, 1e-4f);
             l.Time = 0;
@@ -215,7 +214,7 @@ namespace UnityEngine
                 var rule = l.Rule;
                 var info = GetCurrentAnimatorStateInfo(layers.IndexOf(l));
                 l.Rule = null;
-                l.State = l.Tag = _controller._defaultTag;
+                l.Tag = _controller._defaultTag;
                 l.Time = 0;
                 l.Length = 1f;
                 foreach (var e in rule.Clip._events) Fire(e, rule.Clip, info);

@@ -31,7 +31,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, Color> _colors = new();
         internal readonly Dictionary<string, float> _floats = new();
-        internal readonly Dictionary<string, Texture> _textures = new();
         internal readonly Dictionary<string, string> _tags = new();
         internal readonly List<string> _keywords = new();
         internal Renderer _owner;
@@ -59,14 +58,13 @@ namespace UnityEngine
             _renderQueue = mat._renderQueue;
             foreach (var kv in mat._colors) _colors[kv.Key] = kv.Value;
             foreach (var kv in mat._floats) _floats[kv.Key] = kv.Value;
-            foreach (var kv in mat._textures) _textures[kv.Key] = kv.Value;
             foreach (var kv in mat._tags) _tags[kv.Key] = kv.Value;
             _keywords.Clear();
             _keywords.AddRange(mat._keywords);
         }
 
         public bool HasProperty(string name) =>
-            _colors.ContainsKey(name) || _floats.ContainsKey(name) || _textures.ContainsKey(name);
+            _colors.ContainsKey(name) || _floats.ContainsKey(name);
         public bool HasProperty(int nameID) => HasProperty(Shader.IdToName(nameID));
 
         public void SetColor(string name, Color value) => _colors[name] = value;

@@ -21,7 +21,7 @@ public class Endurance : Resource
     [SerializeField] private float _depletionRateWhenWatched;
 
     [Header("Text settings")]
-    [SerializeField] private Color _lowEnduranceTextColor = Color.HSVToRGB(255, 97, 122);
+    [SerializeField] private Color _lowEnduranceTextColor = new Color(1f, 97f / 255f, 122f / 255f);
     [SerializeField] private Color _startEnduranceTextColor = Color.white;
     [SerializeField] private int _colorThresholdPercent = 20;
 

@@ -131,7 +131,12 @@ public abstract class Resource : MonoBehaviour, IResettable
 
     public void StopDepletingResourceOverTime()
     {
-        if (_cancellationToken != null) _cancellationToken.Cancel();
+        if (_cancellationToken != null)
+        {
+            _cancellationToken.Cancel();
+            _cancellationToken.Dispose();
+            _cancellationToken = null;
+        }
     }
 
     public async Yarn.Unity.YarnTask DepleteResourceOverTime()

@@ -9,6 +9,7 @@ public class ResourceTracker : MonoBehaviour
     #endregion
     private void Awake()
     {
+        _resourcesByType = new Dictionary<ResourceType, Resource>();
         ResourceTracker[] tempTrackers = FindObjectsByType<ResourceTracker>(FindObjectsSortMode.InstanceID);
         if (tempTrackers.Length > 1 && tempTrackers[0] != this)
         {
@@ -24,8 +25,6 @@ public class ResourceTracker : MonoBehaviour
             enabled = false;
             return;
         }
-
-        _resourcesByType = new Dictionary<ResourceType, Resource>();
 
         foreach (Resource res in tempResources)
         {

@@ -288,7 +288,7 @@ public class StageEvents : YarnEvents
 
     public bool EnoughSceneTimeForReset()
     {
-       return _resourceTracker.GetMaxResourceValue(ResourceType.Time) <=
+       return _resourceTracker == null || _resourceTracker.GetMaxResourceValue(ResourceType.Time) <=
                  _resourceTracker.GetResourceValue(ResourceType.ChapterTime);
     }
     

@@ -126,7 +126,13 @@ public class SecurityGuard : Behaviour {
         }
 
         if (BehaviourOn) {
-            UpdateGuardBehaviour();
+            UpdateGuardBehaviour(destroyCancellationToken);
+        }
+    }
+
+    private void OnDestroy() {
+        if (_resourceTracker != null && _resourceTracker.GetResource(ResourceType.Endurance) != null) {
+            _resourceTracker.GetResource(ResourceType.Endurance).onResourceChanged -= OnPlayerEnduranceChanged;
         }
     }
 
@@ -136,7 +142,7 @@ public class SecurityGuard : Behaviour {
     /// </summary>
     public void StartLookingForTarget() {
         if (!BehaviourOn && _onFirstSpotted.GetPersistentEventCount() > 0) {
-            LookForPlayer(_onFirstSpotted);
+            LookForPlayer(_onFirstSpotted, destroyCancellationToken);
         }
     }
 
@@ -164,7 +170,7 @@ public class SecurityGuard : Behaviour {
     private async YarnTask UpdateGuardBehaviourLoop(CancellationToken token) {
         while (!token.IsCancellationRequested) {
             if (!BehaviourOn) {
-                await YarnTask.WaitUntil(() => BehaviourOn);
+                await YarnTask.WaitUntil(() => BehaviourOn, token);
             }
 
             if (_target == null) {
@@ -208,7 +214,7 @@ public class SecurityGuard : Behaviour {
                     } else {
                         if (_waitBeforePursuing) {
                             _waiting = true;
-                            await YarnTask.Delay(TimeSpan.FromSeconds(UnityEngine.Random.Range(_minWaitTime, _maxWaitTime)));
+                            await YarnTask.Delay(TimeSpan.FromSeconds(UnityEngine.Random.Range(_minWaitTime, _maxWaitTime)), token);
                             _waiting = false;
                         }
                         Controller.SetStoppingDistance(_currMaxDistance);
@@ -300,7 +306,7 @@ public class SecurityGuard : Behaviour {
         await WalkUpToPlayer();
 
         _guardStarted = true;
-        UpdateGuardBehaviour();
+        UpdateGuardBehaviour(destroyCancellationToken);
     }
 
     public async YarnTask WalkUpToPlayer() {

@@ -81,6 +81,15 @@ public class SecurityGuardOld : Behaviour
             _targetHead = _targetAgent.GetHeadTransform();
         }
 
+        _tracker = FindAnyObjectByType<ResourceTracker>();
+
+        _spottingTarget = _target.transform.Find("SecurityTarget");
+        if (_spottingTarget == null)
+        {
+            ConDebug.Log("Tracking target is missing security target with name SecurityTarget, setting spotting target to target transform instead.");
+            _spottingTarget = _target.transform;
+        }
+
         if (_baker == null)
         {
             ConDebug.LogWarning("Missing NavMeshBaker from security guard.");
@@ -103,17 +112,9 @@ public class SecurityGuardOld : Behaviour
         }
         else if (!BehaviourOn && _onFirstSpotted.GetPersistentEventCount() > 0)
         {
-            LookForPlayer(_onFirstSpotted);
+            LookForPlayer(_onFirstSpotted, destroyCancellationToken);
         }
 
-        _tracker = FindAnyObjectByType<ResourceTracker>();
-
-        _spottingTarget = _target.transform.Find("SecurityTarget");
-        if (_spottingTarget == null)
-        {
-            ConDebug.Log("Tracking target is missing security target with name SecurityTarget, setting spotting target to target transform instead.");
-            _spottingTarget = _target.transform;
-        }
         if (_neck == null)
         {
             _faceTarget = false;
@@ -141,7 +142,7 @@ public class SecurityGuardOld : Behaviour
     {
         if (BehaviourOn && _target != null)
         {
-            if (Controller.GetAgentMagnitude() > 0 && LookForTarget(_target.transform))
+            if (Controller.GetAgentMagnitude() > 0 && LookForTarget(_spottingTarget))
             {
                 Controller.SetStoppingDistance(_distance);
                 Controller.MoveAgent(_target.transform.position).Forget();
@@ -199,7 +200,7 @@ public class SecurityGuardOld : Behaviour
                     {
                         Controller.ResetAnimationTrigger("turnRight");
                         Controller.ResetAnimationTrigger("turnLeft");
-                        transform.rotation = Quaternion.RotateTowards(transform.rotation, targetRotation, Time.deltaTime * _bodyTurnRate);
+                        transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.Euler(0, targetRotation.eulerAngles.y, 0), Time.deltaTime * _bodyTurnRate);
                     }
                     else
                     {
@@ -239,7 +240,7 @@ public class SecurityGuardOld : Behaviour
                 return;
             }
 
-            if (LookForTarget(_target.transform))
+            if (LookForTarget(_spottingTarget))
             {
                 if (_reprimandRunningTarget && _targetAgent.IsAgentRunning())
                 {
@@ -300,7 +301,7 @@ public class SecurityGuardOld : Behaviour
                 return;
             }
 
-            if (LookForTarget(_target.transform))
+            if (LookForTarget(_spottingTarget))
             {
                 if (_tracker == null || _tracker.GetResourceValue(ResourceType.Time) > 0f)
                 {

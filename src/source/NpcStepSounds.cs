@@ -73,7 +73,7 @@ public class NpcStepSounds : MonoBehaviour
 
         if (_source != null && _muteInScenes != null)
         {
-            if (_muteInScenes.Contains(gameObject.scene.name))
+            if (_muteInScenes.Contains(SceneManager.GetActiveScene().name)) // Same rule as Step: the active scene
             {
                 _source.enabled = false;
             }

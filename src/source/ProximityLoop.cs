@@ -49,10 +49,7 @@ public class ProximityLoop : MonoBehaviour
             return;
         }
 
-        if (_target == null)
-        {
-            _target = FindTarget();
-        }
+        _target = FindTarget(); // The active agent can change at any time
 
         float target = 0f;
 

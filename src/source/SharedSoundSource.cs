@@ -84,6 +84,8 @@ public class SharedSoundSource : SoundSource, IDestroyable
         {
             ConDebug.LogError($"{name}: is a SharedSoundSource, which persists throughout multiple scenes and should only be used for music and ambiance.");
             ConDebug.LogError($"Destroying shared sound source...");
+            SceneManager.sceneUnloaded -= OnSceneUnloaded;
+            SceneManager.sceneLoaded -= OnSceneLoaded;
             Destroy(this);
             return;
         }
@@ -92,6 +94,8 @@ public class SharedSoundSource : SoundSource, IDestroyable
         {
             ConDebug.LogError($"{name} is a SharedSoundSource, which persists throughout multiple scenes and should only be used on looped audio.");
             ConDebug.LogError($"Destroying shared sound source...");
+            SceneManager.sceneUnloaded -= OnSceneUnloaded;
+            SceneManager.sceneLoaded -= OnSceneLoaded;
             Destroy(this);
             return;
         }
@@ -132,6 +136,7 @@ public class SharedSoundSource : SoundSource, IDestroyable
         switch (playType)
         {
             case Enums.SoundPlayType.Loop: // For loops, currently always play as non positional.
+                StopSound(); // Stop and release the previous instance before starting a new one
                 _event = _audioManager.PlayLoopIndependent(soundType, _soundIdx);
 
                 ApplyStoredParameters();

@@ -134,6 +134,7 @@ public class SoundSource : MonoBehaviour
                 }
                 else
                 {
+                    StopSound(); // Stop and release the previous instance before starting a new one
                     _event = _audioManager.PlayLoop(soundType, _soundIdx); // Not positional, use instance and store it for later calls (e.g. pausing/resuming sound)
                 }
 

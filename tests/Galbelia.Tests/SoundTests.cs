@@ -62,6 +62,13 @@ public class SoundTests : System.IDisposable
         var loop = Last("event:/Rain");
         Assert.Equal(PLAYBACK_STATE.PLAYING, loop.State);
         Assert.True(rain.IsPlaying);
+        player.transform.position = new Vector3(5, 0, 0);   // out of the zone and back in: the loop restarts, not doubles
+        Engine.RunFrames(3);
+        player.transform.position = new Vector3(20, 0, 0);
+        Engine.RunFrames(3);
+        Assert.True(loop.Destroyed);
+        loop = Last("event:/Rain");
+        Assert.Single(Fmod.Playing, e => e.Path == "event:/Rain");
 
         SceneManager.LoadScene("Empty");
         Engine.RunFrames(3);
@@ -183,10 +190,14 @@ public class SoundTests : System.IDisposable
         Assert.Single(Fmod.Of("event:/Camp"));
         Assert.Equal(PLAYBACK_STATE.PLAYING, music.State);
         Assert.Equal(PLAYBACK_STATE.PLAYING, wind.State);
+        GameObject.Find("Music").GetComponent<SharedSoundSource>().PlaySound(); // played again: the old instance goes
+        Engine.RunFrames(3);
+        Assert.True(music.Destroyed);
+        Assert.Single(Fmod.Playing, e => e.Path == "event:/Store");
 
         SceneManager.LoadScene("Street");
         Engine.RunFrames(3);
-        Assert.True(music.Destroyed);
+        Assert.True(Last("event:/Store").Destroyed);
         Assert.Null(GameObject.Find("Music"));
         Assert.Equal(PLAYBACK_STATE.PLAYING, wind.State);
 

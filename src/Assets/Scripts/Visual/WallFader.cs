@@ -171,6 +171,10 @@ public class WallFader : MonoBehaviour
 		{
 			tween.OnComplete(() => SetIgnoreRaycast(false));
 		}
+		else if (!fade)
+		{
+			SetIgnoreRaycast(false); // Nothing to fade: restore raycasts now
+		}
 	}
 
 	/// <summary>
@@ -226,6 +230,12 @@ public class WallFader : MonoBehaviour
 					_renderer.sharedMaterials = _originalSharedMaterials;
 					SetIgnoreRaycast(false);
 				});
+			}
+			else
+			{
+				// Nothing to fade: restore the originals now.
+				_renderer.sharedMaterials = _originalSharedMaterials;
+				SetIgnoreRaycast(false);
 			}
 		}
 	}

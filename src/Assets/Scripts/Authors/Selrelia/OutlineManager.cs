@@ -160,7 +160,7 @@ public class OutlineManager : MonoBehaviour
         foreach (MeshRenderer mr in meshRenderers)
         {
             MeshFilter mf = mr.GetComponent<MeshFilter>();
-            if (mf == null || mf.sharedMesh == null)
+            if (mf == null || mf.sharedMesh == null || mr.name.EndsWith("_outline")) // Skip outline copies still fading out
             {
                 continue;
             }
@@ -286,13 +286,13 @@ public class OutlineManager : MonoBehaviour
             return;
         }
 
+        if (e.materialInstance != null)
+        {
+            DestroyImmediate(e.materialInstance);
+            e.materialInstance = null;
+        }
         if (e.copyGameObject != null)
         {
-            if (e.materialInstance != null)
-            {
-                DestroyImmediate(e.materialInstance);
-                e.materialInstance = null;
-            }
             DestroyImmediate(e.copyGameObject);
             e.copyGameObject = null;
         }

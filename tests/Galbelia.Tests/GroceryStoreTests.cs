@@ -29,6 +29,10 @@ title: TakeButter
 ---
 <<OpenGroceryBasket GroceryBasket Butter>>
 ===
+title: TakeMilk
+---
+<<OpenGroceryBasket MilkBasket Milk>>
+===
 title: ListDone
 ---
 Vanessa: Everything's in the basket.
@@ -200,6 +204,49 @@ title: CloseBasket
         Assert.Equal(new[] { "<s>thud", "<s>siros" }, _s.Rows("Checklist Rows"));
         Assert.Equal(new[] { "checklist finished" }, _s.Events);
         Assert.Equal(3, ItemsStage.Played(Enums.SFXType.Drop));
+    }
+
+    [Fact]
+    public void AChecklistStartsClosedAndOneWithoutRowsStillCountsItsGroceries()
+    {
+        Engine.Build(() =>
+        {
+            var panel = _s.Panel("Notes", _s.Canvas.transform, new Vector2(600, 200), new Vector2(300, 300));
+            var notes = panel.AddComponent<Checklist>();
+            Engine.Set(notes, "_checklistConstructor", new[] { Entry(Groceries.Milk, 1, "thud") });
+            Engine.Set(notes, "_canvasGroup", panel.AddComponent<CanvasGroup>());
+            Engine.AddPersistentListener(Engine.Get<UnityEvent>(notes, "_onFinished"), (UnityAction)(() => _s.Events.Add("notes finished")));
+        });
+        Engine.RunFrames(1);
+        var group = _s.Get<CanvasGroup>("Notes");
+        Assert.Equal((0f, false, false), (group.alpha, group.interactable, group.blocksRaycasts));
+
+        Object.FindAnyObjectByType<GroceryStoreEvents>().AddItemToChecklist((int)Groceries.Milk, "Notes");
+        Assert.Equal(new[] { "notes finished" }, _s.Events);
+    }
+
+    [Fact]
+    public void ABasketWhoseSizeReferencesListItsSlotsGroceryStillSetsUpItsListAndHand()
+    {
+        ItemsStage.Sprite("Sprites/Groceries/Milk");
+        Engine.Build(() =>
+        {
+            var slot = _s.Panel("Milk Slot", _s.Canvas.transform, new Vector2(700, 500), new Vector2(90, 90));
+            var basket = _s.Panel("MilkBasket", _s.Canvas.transform, new Vector2(960, 500), new Vector2(1000, 600));
+            slot.transform.SetParent(basket.transform);
+            basket.AddComponent<CanvasGroup>();
+            Engine.Set(slot.AddComponent<GrocerySlot>(), "_groceryId", Groceries.Milk);
+            var game = basket.AddComponent<GroceryDragNDrop>();
+            Engine.Set(game, "_itemToAssign", _s.Panel("Milk Hand", basket.transform, new Vector2(1300, 300), new Vector2(80, 80)).AddComponent<DraggableItem>());
+            Engine.Set(game, "_spriteSizesRef", new[] { new GroceryDragNDrop.GrocerySpriteSize { id = Groceries.Milk, size = new Vector2(40, 40) } });
+            Engine.Set(game, "_checklist", new[] { Entry(Groceries.Milk, 1, "thud") });
+            Engine.Set(game, "_list", _s.Add(Engine.UIObject("Milk List", basket.transform)).transform);
+            Engine.Set(game, "_itemUIPrefab", ItemsStage.RowPrefab());
+        });
+        Assert.Equal(new[] { "thud" }, _s.Rows("Milk List"));
+        _s.RunNode("TakeMilk");
+        Assert.True(_s.Shown("Milk Hand"));
+        Assert.Equal(new Vector2(90, 90), ((RectTransform)_s["Milk Hand"].transform).sizeDelta);
     }
 
     [Fact]

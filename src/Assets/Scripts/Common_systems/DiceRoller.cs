@@ -258,11 +258,11 @@ public class DiceRoller : MonoBehaviour
         trans.DOComplete();
 
         DOTween.To(() => trans.localScale, x => trans.localScale = x, new Vector3(enlargeSize, enlargeSize, enlargeSize), _enlargeDieInSeconds)
-            .SetEase(_enlargeEase);
+            .SetEase(_enlargeEase).SetTarget(trans);
         await YarnTask.WaitUntil(() => trans.localScale.x == enlargeSize);
 
         DOTween.To(() => trans.localScale, x => trans.localScale = x, new Vector3(1f, 1f, 1f), _shrinkDieInSeconds)
-            .SetEase(_shrinkEase);
+            .SetEase(_shrinkEase).SetTarget(trans);
         await YarnTask.WaitUntil(() => trans.localScale.x ==1f);
     }
 

@@ -126,7 +126,7 @@ public class GroceryDragNDrop : MonoBehaviour, IPointerEnterHandler, IPointerExi
             }
 
             if (slot.transform is RectTransform trans) {
-                _spriteSizes.Add(slot.GroceryId, new Vector2(trans.rect.width, trans.rect.height));
+                _spriteSizes[slot.GroceryId] = new Vector2(trans.rect.width, trans.rect.height);
             }
         }
 

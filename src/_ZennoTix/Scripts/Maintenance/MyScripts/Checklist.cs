@@ -84,6 +84,7 @@ public class Checklist : MonoBehaviour, IInventory
             }
             float fdur = _fadeDuration;
             _fadeDuration = 0f;
+            _open = true;
             CloseInventory();
             _fadeDuration = fdur;
         }
@@ -114,6 +115,7 @@ public class Checklist : MonoBehaviour, IInventory
         }
 
         _open = false;
+        _canvasGroup.DOKill();
         _canvasGroup.DOFade(0f, _fadeDuration).SetEase(_fadeEase);
         PlayPaperSound();
         _canvasGroup.interactable = false;
@@ -146,9 +148,9 @@ public class Checklist : MonoBehaviour, IInventory
             _checklist[key] += 1;
             result = true;
 
-            if (_checklist[key] >= _checklistRef[key])
+            if (_checklist[key] == _checklistRef[key] && _itemsUI.TryGetValue(key, out TMP_Text txt) && txt != null)
             {
-                _itemsUI[key].text = _pickedUpTag + _itemsUI[key].text;
+                txt.text = _pickedUpTag + txt.text;
             }
         }
 
@@ -203,6 +205,10 @@ public class Checklist : MonoBehaviour, IInventory
         bool result = false;
         if (_checklist.ContainsKey((Groceries)id) && _checklist[(Groceries)id] > 0)
         {
+            if (_checklist[(Groceries)id] == _checklistRef[(Groceries)id] && _itemsUI.TryGetValue((Groceries)id, out TMP_Text txt) && txt != null)
+            {
+                txt.text = txt.text.Substring(_pickedUpTag.Length);
+            }
             _checklist[(Groceries)id] -= 1;
             result = true;
         }

@@ -36,7 +36,7 @@ public class GrocerySlot : MonoBehaviour, IDropHandler, IPointerEnterHandler, IR
     // The max distortion we can depict
     private float _maxDistortionVal = 15;
     /// <summary>
-    /// The original material we have + the sprite mat.
+    /// This slot's own copy of the original material + the sprite mat.
     /// </summary>
     /// <value></value>
     [SerializeField]
@@ -69,7 +69,8 @@ public class GrocerySlot : MonoBehaviour, IDropHandler, IPointerEnterHandler, IR
 
         if(_shaderDistortion)
         {
-            _material = _image.material;
+            _material = new Material(_image.material);
+            _image.material = _material;
         }
 
         _nameTMP = GetComponentInChildren<TMP_Text>();

@@ -19,7 +19,8 @@ public class SmartphoneTests
 
     /// <summary>A scene with the player (Vanessa, tagged Player, her Animator below), Marie, a CharacterTracker,
     /// and the "Smartphone" runner whose presenter fills the phone's bubbles container.</summary>
-    void Scene(string yarn, SmartphonePresenter.SmartphoneColorSetting colors = SmartphonePresenter.SmartphoneColorSetting.ChangeBubbleColor)
+    void Scene(string yarn, SmartphonePresenter.SmartphoneColorSetting colors = SmartphonePresenter.SmartphoneColorSetting.ChangeBubbleColor,
+        bool tracker = true, bool optionsContainer = true)
     {
         ChatStage.Reset();
         ChatStage.Build(() =>
@@ -29,13 +30,13 @@ public class SmartphoneTests
             _player = new GameObject("Model").AddComponent<Animator>();
             _player.transform.SetParent(vanessa.transform);
             ChatStage.Person("Marie", CharacterID.ID.Marie, MarieColor);
-            new GameObject("CharacterTracker").AddComponent<CharacterTracker>();
+            if (tracker) new GameObject("CharacterTracker").AddComponent<CharacterTracker>();
 
             var canvas = UI.ScreenCanvas();
             var screen = Engine.UIObject("Phone", canvas.transform);
             var fader = screen.AddComponent<CanvasFader>();
             _bubbles = (RectTransform)Engine.UIObject("Bubbles", screen.transform).transform;
-            _options = (RectTransform)Engine.UIObject("Options", _bubbles).transform;
+            _options = optionsContainer ? (RectTransform)Engine.UIObject("Options", _bubbles).transform : null;
             var phone = screen.AddComponent<SmartphonePresenter>();
             Engine.Set(phone, "_canvasFader", fader);
             Engine.Set(phone, "_bubblesContainer", _bubbles);
@@ -115,7 +116,7 @@ Marie: Are you coming?
     }
 
     [Fact]
-    public void OnlyATrackedFriendGetsTheFriendsBubbleAndNameColour()
+    public void AnyFriendGetsTheFriendsBubbleButOnlyATrackedOneItsNameAndColour()
     {
         Scene(@"title: Chat
 ---
@@ -130,10 +131,29 @@ Unknown number: Who is this?
         var (friend, stranger) = (Shown[0], Shown[1]);
         Assert.StartsWith("FriendBubble", friend.name);
         Assert.Equal(("Marie", MarieColor, Color.white), (Name(friend).text, Name(friend).color, Background(friend)));
-        Assert.StartsWith("PlayerBubble", stranger.name);
+        Assert.StartsWith("FriendBubble", stranger.name);
         Assert.Equal(("Who is this?", "", Color.white, Color.white),
             (stranger.TextView.text, Name(stranger).text, Name(stranger).color, Background(stranger)));
-        Assert.Equal(new[] { Received, Sent }, Fmod.Instances.Select(e => e.Path));
+        Assert.Equal(new[] { Received, Received }, Fmod.Instances.Select(e => e.Path));
+    }
+
+    [Fact]
+    public void WithoutTrackerOrOptionsContainerBubblesKeepTheirOrderAndSide()
+    {
+        Scene(@"title: Chat
+---
+Marie: Hi!
+Vanessa: Hello.
+Marie: Bye.
+===", tracker: false, optionsContainer: false);
+        _runner.StartDialogue("Chat");
+        for (var n = 1; n <= 3; n++)
+        {
+            ChatStage.Until(() => Shown.Length == n && Alpha(Shown[n - 1]) == 1f, "bubble " + n);
+            _runner.RequestNextLine();
+        }
+        Assert.Equal(new[] { "FriendBubble:Hi!", "PlayerBubble:Hello.", "FriendBubble:Bye." },
+            Shown.Select(b => b.name[..12] + ":" + b.TextView.text));
     }
 
     static TMPro.TMP_Text Name(SmartphoneChatBubble b) => Engine.Get<TMPro.TMP_Text>(b, "_nameView");

@@ -19,7 +19,7 @@ public class StoryLogTests
 
     /// <summary>The story log on a screen canvas: history and options inside a scroll view, a continue button with
     /// its VerticalPresenterButtonHandler, and the "Dialogue" runner presenting through it.</summary>
-    void Scene(string yarn, bool typewriter = true, int entries = 10, float fadeStep = 0.15f)
+    void Scene(string yarn, bool typewriter = true, int entries = 10, float fadeStep = 0.15f, bool history = true)
     {
         ChatStage.Reset();
         ChatStage.Build(() =>
@@ -55,6 +55,7 @@ public class StoryLogTests
             Engine.Set(_log, "_basicStorytellerColor", Narrator);
             Engine.Set(_log, "_useTypewriterEffect", typewriter);
             Engine.Set(_log, "_numHistoryEntries", entries);
+            Engine.Set(_log, "_useHistory", history);
             Engine.Set(_log, "_historyEntryOpacityLowerPercentage", fadeStep);
             Engine.Set(_log, "eventHandlers", new System.Collections.Generic.List<ActionMarkupHandler> { handler });
             _runner = ChatStage.Runner("Dialogue Runner", "Dialogue", yarn, _log);
@@ -139,5 +140,23 @@ Vanessa: Five.
         Assert.Equal(new[] { "Vanessa—Three.", "Marie—Four.", "Vanessa—Five." }, Entries.Select(e => e.text));
         Assert.Equal(3, _history.childCount);
         Assert.Equal(new[] { 0.2f, 0.5f, 1f }, Entries.Select(e => e.alpha));
+    }
+
+    [Fact]
+    public void WithoutHistoryEachDismissedLineLeavesNoEntry()
+    {
+        Scene(@"title: Log
+---
+Vanessa: One.
+Marie: Two.
+===", typewriter: false, history: false);
+        _runner.StartDialogue("Log");
+        foreach (var line in new[] { "One.", "Two." })
+        {
+            ChatStage.Until(() => _continue.isActiveAndEnabled && Last?.text.EndsWith(line) == true, line);
+            UI.Click(_continue.gameObject);
+        }
+        ChatStage.Until(() => !_runner.IsDialogueRunning, "the end");
+        Assert.Equal(0, _history.childCount);
     }
 }

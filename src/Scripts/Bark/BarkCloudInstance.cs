@@ -33,7 +33,7 @@ public class BarkCloudInstance : MonoBehaviour
         return true;
     }
 
-    public void ShowInstance(string text, float forSeconds, Vector3 pos, Vector3 attachmentPos)
+    public void ShowInstance(string text, float forMilliseconds, Vector3 pos, Vector3 attachmentPos)
     {
         if (_active)
         {
@@ -59,7 +59,7 @@ public class BarkCloudInstance : MonoBehaviour
         _ui.SetUpAndActivateText(text, _cloud.barkAttachmentPoint);
         _cloud.Activate();
         
-        CountdownBeforeDeactivating(forSeconds);
+        CountdownBeforeDeactivating(forMilliseconds);
     }
 
     private async void CountdownBeforeDeactivating(float timeInMilliseconds)

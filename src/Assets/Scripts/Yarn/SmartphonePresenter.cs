@@ -172,7 +172,7 @@ public class SmartphonePresenter : DialoguePresenterBase
                 _curCharacter = _charTracker.RequestCharacter(line.CharacterName);
             }
         }
-        if (_curCharacter != null)
+        if (line.CharacterName != null)
         {
             if (line.CharacterName != _playerName)
             {
@@ -203,7 +203,7 @@ public class SmartphonePresenter : DialoguePresenterBase
         }
         else
         {
-            optionsIndex = _bubblesContainer.childCount - 1;
+            optionsIndex = _bubblesContainer.childCount;
         }
         
         // Create a new line view as a child of the line container

@@ -115,7 +115,7 @@ public class BarkCloudView : DialoguePresenterBase, IResettable
         {
             try
             {
-                await YarnTask.WaitUntil(() => instance.Active == false);
+                await YarnTask.WaitUntil(() => instance.Active == false, token.NextLineToken);
             }
             catch(OperationCanceledException)
             {

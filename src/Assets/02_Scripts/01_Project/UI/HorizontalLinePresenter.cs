@@ -189,7 +189,7 @@ public class HorizontalLinePresenter : DialoguePresenterBase
         
         if (_changeCameraToSpeaker && _cinCamera != null && _cachedCameraTarget != null)
         {
-            ConDebug.Log(name + ": Changing cincam " + _cinCamera.name + " tracking target back to " + _cachedCameraTarget.name + ", " + _cachedCameraTarget.parent.name + ".");
+            ConDebug.Log(name + ": Changing cincam " + _cinCamera.name + " tracking target back to " + _cachedCameraTarget.name + ", " + _cachedCameraTarget.parent?.name + ".");
             _cinCamera.Target.TrackingTarget = _cachedCameraTarget;
         }
 
@@ -200,7 +200,7 @@ public class HorizontalLinePresenter : DialoguePresenterBase
             {
                 _cameraOffset.DOComplete();
                 DOTween.To(() => _cameraOffset.Offset, x => _cameraOffset.Offset = x, Vector3.zero, _offsetChangeDuration)
-                    .SetEase(_offsetChangeEaseOut);
+                    .SetEase(_offsetChangeEaseOut).SetTarget(_cameraOffset);
             }
         }
 
@@ -266,7 +266,7 @@ public class HorizontalLinePresenter : DialoguePresenterBase
             {
                 _cameraOffset.DOComplete();
                 DOTween.To(() => _cameraOffset.Offset, x => _cameraOffset.Offset = x , _dialogueCameraOffset, _offsetChangeDuration)
-                    .SetEase(_offsetChangeEaseIn);
+                    .SetEase(_offsetChangeEaseIn).SetTarget(_cameraOffset);
             }
         }
 
@@ -329,7 +329,7 @@ public class HorizontalLinePresenter : DialoguePresenterBase
             if (_cameraTargets.ContainsKey(character))
             {
 
-                ConDebug.Log(name + ": Setting dialogue camera target to " + _cameraTargets[character].name + ", " + _cameraTargets[character].parent.name);
+                ConDebug.Log(name + ": Setting dialogue camera target to " + _cameraTargets[character].name + ", " + _cameraTargets[character].parent?.name);
                 _dialogueTarget.SetCameraTarget(_cameraTargets[character]);
             }
             else
@@ -340,7 +340,7 @@ public class HorizontalLinePresenter : DialoguePresenterBase
                 }
                 else
                 {
-                    ConDebug.Log(name + ": Setting dialogue camera target to cached " + _cachedCameraTarget.name + ", " + _cachedCameraTarget.parent.name);
+                    ConDebug.Log(name + ": Setting dialogue camera target to cached " + _cachedCameraTarget.name + ", " + _cachedCameraTarget.parent?.name);
                 }
                 _dialogueTarget.SetCameraTarget(_cachedCameraTarget);
             }

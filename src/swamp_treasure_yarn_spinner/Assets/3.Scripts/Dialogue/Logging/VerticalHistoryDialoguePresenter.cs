@@ -339,7 +339,7 @@ public class VerticalHistoryDialoguePresenter : DialoguePresenterBase
 
         if (!_useHistory && _lastEntry != null)
         {
-            Destroy(_lastEntry);
+            Destroy(_lastEntry.transform.parent.gameObject);
         }
     }
 

@@ -129,6 +129,29 @@ Narrator: dim", w =>
     }
 
     [Fact]
+    public void ALightsOwnAnimationHoldsWhileTheLightsAreOffAndRunsOnceTheyAreLitAgain()
+    {
+        Stage("<<flickerOff Hall>>\nNarrator: dark\n<<lightUpLight Hall 1>>\nNarrator: lit", w =>
+        {
+            foreach (var l in Lights)
+                l.gameObject.AddComponent<Animator>().runtimeAnimatorController = Animators.Controller().OnTrigger("Flicker", "Flickering", 0.5f);
+        });
+        var animators = Lights.Select(l => l.GetComponent<Animator>()).ToList();
+        string Tags() => string.Join(",", animators.Select(a => a.GetCurrentAnimatorStateInfo(0).IsTag("Idle") ? "Idle" : "Flickering"));
+
+        _world.Runner.StartDialogue("Commands");
+        Assert.True(At("dark"));
+        animators.ForEach(a => a.SetTrigger("Flicker"));
+        Engine.RunSeconds(1f);
+        Assert.Equal("Flickering,Flickering", Tags());
+
+        _world.Runner.RequestNextLine();
+        Assert.True(At("lit"));
+        Engine.RunSeconds(1f);
+        Assert.Equal("Idle,Idle", Tags());
+    }
+
+    [Fact]
     public void TheLightSwitchInteractionFlickersTheLightsOffRunsItsDialogueThenItsAftermath()
     {
         var log = new List<string>();

@@ -86,6 +86,23 @@ public class NpcTests
     }
 
     [Fact]
+    public void ADestroyedFollowerLeavesNoHandlerOnTheGameStateMachine()
+    {
+        SimpleFollow follow = null;
+        var world = new World(more: w =>
+        {
+            follow = World.Agent("Follower", new Vector3(-1, 0, -1)).Item1.gameObject.AddComponent<SimpleFollow>();
+            Engine.Set(follow, "_behaviourOn", true);
+            Engine.Set(follow, "_target", w.Player.GetComponent<NavMeshAgent>());
+            Engine.Set(follow, "_walkUpToTargetWhenDisabledControl", true);
+        });
+        Assert.NotNull(world.States.onGameStateChanged);
+        Object.Destroy(follow.gameObject);
+        Engine.RunFrames(1);
+        Assert.Null(world.States.onGameStateChanged);
+    }
+
+    [Fact]
     public void ALevelResetPutsAWalkedAwayAgentBackInItsStartPoseAndRestartsItsBehaviour()
     {
         WanderBehaviour wander = null;

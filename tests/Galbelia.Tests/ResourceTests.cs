@@ -202,6 +202,18 @@ title: Bad
     }
 
     [Fact]
+    public void ASecondHitEndsTheRunningFlashAndFlashesAfreshFromClear()
+    {
+        Run("Hit");
+        float first = _hit.color.a;
+        Engine.RunFrames(1);
+        Run("Hit");
+        Assert.Equal(first, _hit.color.a, 0.001f);
+        Engine.RunSeconds(0.5f);
+        Assert.Equal(0f, _hit.color.a);
+    }
+
+    [Fact]
     public void PercentEventsFireOnceEachInOrderAndDepletedFiresAtZero()
     {
         Run("Drain");

@@ -29,7 +29,11 @@ public class Hiker : Behaviour
             BehaviourOn = false;
         }
 
-        if (!BehaviourOn) return;
+        if (!BehaviourOn)
+        {
+            _finishedSetup = true;
+            return;
+        }
 
         var character = GetComponent<Character>();
         if (character == null)
@@ -55,6 +59,7 @@ public class Hiker : Behaviour
     public async YarnTask Register()
     {
         await YarnTask.WaitUntil(() => _finishedSetup);
+        if (_trail == null) return;
 
         if (!await _trail.RegisterHiker(_hikerName, this.gameObject.transform))
         {
@@ -71,6 +76,7 @@ public class Hiker : Behaviour
         if (!BehaviourOn) return;
 
         Transform waypoint = null;
+        _hikingSource?.Dispose();
         _hikingSource = CancellationTokenSource.CreateLinkedTokenSource(token);
 
         int counter = 0;

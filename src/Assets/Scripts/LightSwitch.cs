@@ -57,7 +57,7 @@ public class LightSwitch : MonoBehaviour
             {
                 if (_animators == null) _animators = new List<Animator>();
                 _animators.Add(a);
-                if (!_startingState) a.StopPlayback();
+                if (!_startingState) a.StartPlayback();
 			}
             _lights[i].enabled = _startingState;
             _presetIntensities.Add(_lights[i].intensity);
@@ -75,7 +75,7 @@ public class LightSwitch : MonoBehaviour
 		{
             foreach(var a in _animators)
             {
-                a.StartPlayback();
+                a.StopPlayback();
 			}
 		}
 
@@ -96,7 +96,7 @@ public class LightSwitch : MonoBehaviour
         {
             foreach(var a in _animators)
             {
-                a.StopPlayback();
+                a.StartPlayback();
 			}
         }
 
@@ -136,11 +136,11 @@ public class LightSwitch : MonoBehaviour
                 // when turning them off, stop it.
                 if (_startingState)
                 {
-                    animator.StartPlayback();
+                    animator.StopPlayback();
                 }
                 else
                 {
-                    animator.StopPlayback();
+                    animator.StartPlayback();
                 }
             }
         }
@@ -180,7 +180,7 @@ public class LightSwitch : MonoBehaviour
 		{
             foreach(var a in _animators)
             {
-                a.StartPlayback();
+                a.StopPlayback();
 			}
 		}
 	}
@@ -191,7 +191,7 @@ public class LightSwitch : MonoBehaviour
         {
             foreach (var a in _animators)
             {
-                a.StopPlayback();
+                a.StartPlayback();
             }
         }
 

@@ -117,8 +117,7 @@ public class Trail : MonoBehaviour
 
     private Vector3 GetPointOnNavmesh(Vector3 pos)
     {
-        pos.y += 50;
-        if (UnityEngine.Physics.Raycast(pos, -Vector3.up, out RaycastHit hit, 200, _navMeshMask))
+        if (UnityEngine.Physics.Raycast(pos + Vector3.up * 50, -Vector3.up, out RaycastHit hit, 200, _navMeshMask))
         {
             return hit.point;
         }

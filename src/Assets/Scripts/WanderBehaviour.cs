@@ -133,6 +133,7 @@ public class WanderBehaviour : Behaviour
                 continue;
             }
             // Set up cachedsource to cancel MoveTask when needed
+            _cachedCancellationTokenSourceSingleTarget?.Dispose();
             _cachedCancellationTokenSourceSingleTarget = CancellationTokenSource.CreateLinkedTokenSource(token);
 
             // Now wander.
@@ -166,7 +167,7 @@ public class WanderBehaviour : Behaviour
         Controller.MoveAgent(target.trans.position, OnFinishedMoving).Forget(); // We don't need to cancel.
 
         await YarnTask.WaitUntilCanceled(token);
-        return true;
+        return BehaviourOn;
 
     }
 

@@ -276,7 +276,7 @@ public class Character: MonoBehaviour, IResettable
             return;
         }
         
-        _debugText.text += $"{name} speed: {_speedModifier}.";
+        _debugText.text = $"{name} speed: {_speedModifier}.";
 
         if (change) _debugText.text += $" {changeTxt}";
     }

@@ -56,7 +56,7 @@ public class HitScreen : MonoBehaviour
         ConDebug.Log($"Intensity of hit screen is {intensity}");
         _image.DOComplete();
 
-        var sequence = DOTween.Sequence();
+        var sequence = DOTween.Sequence().SetTarget(_image);
 
         sequence.Append(_image.DOFade(intensity, _fadeInTime).SetEase(_fadeInEase));
         sequence.Append(_image.DOFade(0, _fadeOutTime).SetEase(_fadeOutEase));

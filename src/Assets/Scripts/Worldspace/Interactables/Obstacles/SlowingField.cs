@@ -76,7 +76,7 @@ public class SlowingField : MonoBehaviour
             transform.localScale = new Vector3(constScale, constScale, constScale);
         }
 
-        _spriteRenderer.color = new Color(_spriteRenderer.color.r, _spriteRenderer.color.g, _spriteRenderer.color.b, 0f);
+        if (_spriteRenderer != null) _spriteRenderer.color = new Color(_spriteRenderer.color.r, _spriteRenderer.color.g, _spriteRenderer.color.b, 0f);
     }
 
     public void Activate()
@@ -120,8 +120,19 @@ public class SlowingField : MonoBehaviour
                 if (_playerInside)
                 {
                     _cachedCharacter.ExitObstacle(_slow);
+                    _playerInside = false;
                 }
             });
+        }
+        else
+        {
+            ToggleField(false);
+
+            if (_playerInside)
+            {
+                _cachedCharacter.ExitObstacle(_slow);
+                _playerInside = false;
+            }
         }
     }
 

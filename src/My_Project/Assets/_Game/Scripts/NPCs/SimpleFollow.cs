@@ -39,6 +39,15 @@ public class SimpleFollow : Behaviour
         }
     }
 
+    private void OnDestroy()
+    {
+        GameStateMachine gameStateMachine = FindFirstObjectByType<GameStateMachine>();
+        if (gameStateMachine != null)
+        {
+            gameStateMachine.onGameStateChanged -= WalkUpToTargetOnDisabledControl;
+        }
+    }
+
     private void OnValidate()
     {
         if (Controller != null)

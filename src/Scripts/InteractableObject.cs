@@ -34,7 +34,9 @@ public class InteractableObject : MonoBehaviour
             {
                 animator.SetTrigger("FadeOut");
             }
-            StartCoroutine(DestroyAfterDelay(selectionDecalInstance, selectionDecalFadeDuration));
+            // an inactive object (deselected from OnDisable) can't run the coroutine, so the decal goes at once
+            if (gameObject.activeInHierarchy) StartCoroutine(DestroyAfterDelay(selectionDecalInstance, selectionDecalFadeDuration));
+            else Destroy(selectionDecalInstance);
             selectionDecalInstance = null;
         }
         if (currentSelected == this)

@@ -60,9 +60,16 @@ public class TopDownNavMeshController : MonoBehaviour
         controls.Player.Disable();
     }
 
+    private void OnDestroy()
+    {
+        controls?.Dispose();
+    }
+
     public void ToggleCharacterControl(bool enable)
     {
         isCharacterControlledByPlayer = enable;
+        // a release while control is off is ignored, so don't keep the held direction
+        if (!enable) moveInput = Vector2.zero;
     }
 
     private void OnMovePerformed(InputAction.CallbackContext context)

@@ -115,6 +115,11 @@ public class InputHandler : MonoBehaviour
         _playerControls.Player.Click.canceled -= OnClickCancelled;
     }
 
+    private void OnDestroy()
+    {
+        _playerControls?.Dispose();
+    }
+
     /// <summary>
     /// Gets the agent that is currently controlled by this script.
     /// </summary>
@@ -240,6 +245,8 @@ public class InputHandler : MonoBehaviour
                 }
 
                 MoveAgent(hit.point);
+                // after MoveAgent, which puts back the distance an unfinished NPC approach kept for arrival
+                _controlledAgent.SetStoppingDistance(_playerStoppingDistance);
                 return;
             }
             

@@ -279,7 +279,7 @@ public class AgentEvents : YarnEvents
 
         AgentController agentMover = _agentsDictionary[agentToMove];
 
-        Transform agentDestTransform = _agentsDictionary[agentDest].transform;
+        Transform agentDestTransform = _agentsDictionary[agentDest] != null ? _agentsDictionary[agentDest].transform : null;
 
         if (agentDestTransform == null)
         {

@@ -59,7 +59,7 @@ public class InteractionIndicator : MonoBehaviour
         _canvasGroup.DOComplete();
         _canvasGroup.alpha = 0;
         transform.localScale = Vector3.one;
-        var seq = DOTween.Sequence();
+        var seq = DOTween.Sequence().SetTarget(transform); // so DOComplete above ends the previous one
 
         seq.Join(_canvasGroup.DOFade(1, _fadeInTimeInSeconds).SetEase(_fadeInEase));
         seq.Join(transform.DOScale(1.2f, _scaleUpInSeconds).SetEase(_scaleUpEase));

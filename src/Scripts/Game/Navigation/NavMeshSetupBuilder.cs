@@ -44,8 +44,8 @@ public class NavMeshSetupBuilder : MonoBehaviour
         }
     }
 
-    // Only one rebuild in flight at a time; a second call during an active rebuild is ignored.
-    private static bool _rebuilding;
+    // Only one rebuild in flight at a time per builder; a second call during its active rebuild is ignored.
+    private bool _rebuilding;
 
     public async YarnTask RebuildNavmesh()
     {

@@ -176,6 +176,14 @@ public class ColorSpriteHighlight : InteractableUI
         }
         Vector3 screenPosition = _camera.WorldToScreenPoint(_objectInWorld.position);
 
+        //Behind the camera the projection mirrors the object onto the screen, so hide the highlight instead.
+        if (screenPosition.z < 0)
+        {
+            _cachedPos = screenPosition;
+            UpdateVisibility(0);
+            return false;
+        }
+
         //The position hasn't changed, no need to change the screen position.
         if (_cachedPos == screenPosition)
         {

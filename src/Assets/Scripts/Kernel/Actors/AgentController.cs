@@ -332,6 +332,7 @@ public class AgentController : MonoBehaviour, IResettable
     {
         if (!shouldMove)
         {
+            if (_arrivalBrakingStop >= 0f) SetStoppingDistance(_arrivalBrakingStop);
             _arrivalBrakingStop = -1f;
 
             if (locomotion <= _stopAtSpeed && _stopAtSpeed > 0)
@@ -605,13 +606,13 @@ public class AgentController : MonoBehaviour, IResettable
 
         await YarnTask.WaitUntil(() =>
             IsDestroyed() || token.IsCancellationRequested || !_agent.pathPending);
-        if (IsDestroyed() || token.IsCancellationRequested) return;
+        if (IsDestroyed() || token.IsCancellationRequested) { SetStoppingDistance(sd); return; }
 
         if (_agent.remainingDistance > stoppingDst)
         {
             await YarnTask.WaitUntil(() =>
                 IsDestroyed() || token.IsCancellationRequested || !IsAgentStopped() || !_agent.hasPath);
-            if (IsDestroyed() || token.IsCancellationRequested) return;
+            if (IsDestroyed() || token.IsCancellationRequested) { SetStoppingDistance(sd); return; }
         }
 
         await YarnTask.WaitUntil(() =>
@@ -625,7 +626,7 @@ public class AgentController : MonoBehaviour, IResettable
 
             return IsAgentStopped();
         });
-        if (IsDestroyed() || token.IsCancellationRequested) return;
+        if (IsDestroyed() || token.IsCancellationRequested) { SetStoppingDistance(sd); return; }
 
         if (holdPositionOnArrival)
         {
@@ -835,7 +836,8 @@ public class AgentController : MonoBehaviour, IResettable
             {
                 await StopAgentWait();
                 ClearAgentPath();
-                await YarnTask.WaitUntil(() => !_agent.pathPending || IsDestroyed());
+                await YarnTask.WaitUntil(() => IsDestroyed() || !_agent.pathPending);
+                if (IsDestroyed()) return;
                 if (_agent.isOnNavMesh)
                 {
                     _agent.Warp(_startingPosition);

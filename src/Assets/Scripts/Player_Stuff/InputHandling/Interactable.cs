@@ -233,7 +233,7 @@ public class Interactable : MonoBehaviour, IResettable
 
                             if (_highlight.EasePow() > 1)
                             {
-                                alpha = MathUtils.EaseInPow(alpha, _highlight.EasePow());
+                                interpAlpha = MathUtils.EaseInPow(interpAlpha, _highlight.EasePow());
                             }
                             
                             interpAlpha = MathUtils.Map(interpAlpha, 0, 1, _highlight.LowestAlpha(), 1);
@@ -358,14 +358,16 @@ public class Interactable : MonoBehaviour, IResettable
             {
                 GetComponent<AgentController>().RotateAgentTowards(_interactor.transform.position, interacted).Forget();
             }
+            else interacted.Cancel();
 
-            if (_turnInteractor && _interactor.GetComponent<AgentController>() != null)
+            if (_turnInteractor && _interactSpot != null && _interactor.GetComponent<AgentController>() != null)
             {
                 if (_interactorSpotAtZero)
                     _interactor.GetComponent<AgentController>().RotateAgentTowards(_interactSpot.position, interactor).Forget();
                 else
                     _interactor.GetComponent<AgentController>().RotateAgent(_interactSpot.transform.rotation, interactor).Forget();
             }
+            else interactor.Cancel();
 
             await YarnTask.WaitUntil(() =>
             {

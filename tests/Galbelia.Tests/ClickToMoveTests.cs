@@ -139,6 +139,58 @@ public class ClickToMoveTests
     }
 
     [Fact]
+    public void AGroundClickDuringAnNpcApproachWalksAllTheWayToTheClickedPoint()
+    {
+        AgentController friend = null;
+        var world = new World("title: Friend\n---\nFriend: Hi!\n===\n", w =>
+        {
+            friend = World.Agent("Friend", new Vector3(0, 0, 9)).Item1;
+            friend.gameObject.AddComponent<BoxCollider>().center = new Vector3(0, 0.5f, 0);
+            var interactable = friend.gameObject.AddComponent<Interactable>();
+            Engine.Set(interactable, "_interactSpot", friend.transform);
+            Engine.Set(interactable, "_interactorSpotAtZero", true);
+            World.Talk(friend.gameObject, w, "Friend");
+        });
+        world.Click(friend.transform.position + Vector3.up);
+        Engine.RunSeconds(0.5f);
+
+        world.Click(new Vector3(5, 0, 0));
+        Assert.True(Engine.RunUntil(() => !GoalShown, 600));
+        Assert.True(Vector3.Distance(world.PlayerAt, new Vector3(5, 0, 0)) <= 0.25f);
+        Assert.Empty(world.Started);
+    }
+
+    [Fact]
+    public void AnObjectWithoutAnAgentSetToTurnToThePlayerStillPlaysItsInteraction()
+    {
+        Interactable sign = null;
+        var world = new World("title: Sign\n---\nPlayer: Keep out.\n===\n", w =>
+        {
+            World.Talk((sign = World.Interactable("Sign", new Vector3(4, 0, 0), new Vector3(3, 0, 0))).gameObject, w, "Sign");
+            Engine.Set(sign, "_turnToInteractor", true);
+            Engine.Set(sign, "_turnInteractor", true);
+        });
+        world.Click(sign.transform.position);
+        Assert.True(world.At("Keep out."));
+    }
+
+    [Fact]
+    public void AHighlightIsHiddenWhileItsObjectIsBehindTheCameraAndShownAgainAfter()
+    {
+        var world = new World("title: Crate\n---\n===\n", w => World.Talk(World.Interactable("Crate", new Vector3(3, 0, 2), null).gameObject, w, "Crate"));
+        var group = Object.FindAnyObjectByType<ColorSpriteHighlight>().GetComponent<CanvasGroup>();
+        Assert.True(group.alpha > 0f);
+
+        world.Camera.transform.rotation = Quaternion.Euler(-90, 0, 0);
+        Engine.RunFrames(2);
+        Assert.Equal(0f, group.alpha);
+
+        world.Camera.transform.rotation = Quaternion.Euler(90, 0, 0);
+        Engine.RunFrames(2);
+        Assert.True(group.alpha > 0f);
+    }
+
+    [Fact]
     public void ACooldownInteractionPlaysItsSecondaryInteractionOnTheSecondClick()
     {
         Interactable sign = null;

@@ -68,6 +68,34 @@ public class NavigationTests
     }
 
     [Fact]
+    public void TwoBuildersInOneSceneEachRebuildTheirOwnSurfaceOnLoad()
+    {
+        Engine.Reset();
+        var surfaces = new NavMeshSurface[2];
+        Stage.MainMenu();
+        Engine.AddScene("Twin", () =>
+        {
+            new GameObject("SceneSetup").AddComponent<SceneSetup>();
+            var map = new GameObject("Map");
+            new GameObject("Rock").AddComponent<BoxCollider>().transform.SetParent(map.transform);
+            for (int i = 0; i < 2; i++)
+            {
+                surfaces[i] = new GameObject($"Surface{i}").AddComponent<NavMeshSurface>();
+                surfaces[i].useGeometry = NavMeshCollectGeometry.PhysicsColliders;
+                surfaces[i].navMeshData = new NavMeshData();
+                var builder = new GameObject($"Builder{i}").AddComponent<NavMeshSetupBuilder>();
+                Engine.Set(builder, "_map", map.transform);
+                Engine.Set(builder, "_navmeshesToRebuild", new[] { surfaces[i] });
+            }
+        });
+        SceneManager.LoadScene("MainMenu");
+        Engine.RunSeconds(0.5f);
+
+        Director.instance.LoadScene("Twin");
+        Assert.True(Engine.RunUntil(() => surfaces.All(s => s != null && Platform.NavMeshBuilds(s.navMeshData) == 1), 600));
+    }
+
+    [Fact]
     public void TheBakerRebuildsItsMeshAroundTheCentreOnceItMovesPastTheThreshold()
     {
         Engine.Reset();

@@ -93,4 +93,27 @@ public class TopDownTests
         Assert.True(decal == null);
         Assert.Empty(Engine.Exceptions);
     }
+
+    [Fact]
+    public void TurningControlOrTheSelectedObjectOffAndOnLeavesNoStaleMoveOrDecal()
+    {
+        var controller = _player.GetComponent<TopDownNavMeshController>();
+        Input.Press(Key.W);
+        Engine.RunFrames(5);
+        controller.ToggleCharacterControl(false);
+        Input.Release(Key.W);
+        Engine.RunFrames(2);
+        controller.ToggleCharacterControl(true);
+        float z = _player.position.z;
+        Engine.RunSeconds(0.5f);
+        Assert.Equal(z, _player.position.z, 2);
+
+        _player.GetComponent<NavMeshAgent>().Warp(new Vector3(-5, 0, 0));
+        Engine.RunFrames(2);
+        _chest.gameObject.SetActive(false);
+        Engine.RunFrames(2);
+        _chest.gameObject.SetActive(true);
+        Engine.RunFrames(2);
+        Assert.Single(_chest.transform.Cast<Transform>(), t => t.name == "Decal(Clone)");
+    }
 }

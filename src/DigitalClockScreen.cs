@@ -34,6 +34,8 @@ public class DigitalClockScreen : MonoBehaviour
 
     float animationStartTime;
     bool isAnimating;
+    bool isPaused;
+    float pauseStartTime;
 
     public enum DisplayMode
     {
@@ -59,7 +61,7 @@ public class DigitalClockScreen : MonoBehaviour
     {
         if (isAnimating)
         {
-            UpdateAnimatedDigitalDisplay();
+            if (!isPaused) UpdateAnimatedDigitalDisplay();
             return;
         }
 
@@ -116,6 +118,7 @@ public class DigitalClockScreen : MonoBehaviour
 
         animationStartTime = Time.time;
         isAnimating = true;
+        isPaused = false;
     }
 
     void CalculateTimePassed()
@@ -168,6 +171,8 @@ public class DigitalClockScreen : MonoBehaviour
 
     public void PauseClock()
     {
+        if (!isPaused) pauseStartTime = Time.time;
+        isPaused = true;
         DOTween.Pause(_hourTween);
         if (_showMinutes)
         {
@@ -181,6 +186,8 @@ public class DigitalClockScreen : MonoBehaviour
 
     public void ResumeClock()
     {
+        if (isPaused) animationStartTime += Time.time - pauseStartTime;
+        isPaused = false;
         DOTween.Play(_hourTween);
         if (_showMinutes)
         {
@@ -220,5 +227,10 @@ public class DigitalClockScreen : MonoBehaviour
 
         string timeString = showClock ? $"{hours:00}:{minutes:00}:{seconds:00}" : $"{hours:00}:{minutes:00}";
         digitalText.text = timeString;
+
+        if (progress >= 1f)
+        {
+            OnFinishedClockInternal();
+        }
     }
 }

@@ -181,6 +181,10 @@ public class CameraZoom : MonoBehaviour
                     prevPinchDistance = dist;
                     hadPinchLastFrame = true;
                 }
+                else
+                {
+                    hadPinchLastFrame = false; // a lifted finger ends the pinch; the touch array is always full
+                }
             }
             else
             {
@@ -334,7 +338,7 @@ public class CameraZoom : MonoBehaviour
     }
 
     /// <summary>
-    /// Directly set zoom. If cinemachine present, sets lens properties.
+    /// Directly set zoom. If cinemachine present (not on the Camera's own object), sets lens properties.
     /// - For orthographic cameras: size -> orthographicSize (clamped to minZoom..maxZoom)
     /// - For perspective + cinemachine physical: size -> focalLength (clamped to minFocalLength..maxFocalLength)
     /// - For perspective + cinemachine non-physical: size -> fieldOfView (clamped to minFov..maxFov)
@@ -353,7 +357,7 @@ public class CameraZoom : MonoBehaviour
             if (immediate)
             {
                 sizeVelocity = 0f;
-                if (_cinCamera != null)
+                if (_cinCamera != null && !_brokenCinCam)
                 {
                     _cinCamera.Lens.OrthographicSize = targetSize;
                 }
@@ -366,7 +370,7 @@ public class CameraZoom : MonoBehaviour
         }
         else
         {
-            bool cinPhysical = _cinCamera != null ? _cinCamera.Lens.IsPhysicalCamera : _isPhysicalCamera;
+            bool cinPhysical = _cinCamera != null && !_brokenCinCam ? _cinCamera.Lens.IsPhysicalCamera : _isPhysicalCamera;
             _isSettled = false;
 
             if (cinPhysical)
@@ -375,7 +379,7 @@ public class CameraZoom : MonoBehaviour
                 if (immediate)
                 {
                     focalLengthVelocity = 0f;
-                    if (_cinCamera != null)
+                    if (_cinCamera != null && !_brokenCinCam)
                     {
                         _cinCamera.Lens.FieldOfView = Camera.FocalLengthToFieldOfView(targetFocalLength, _cinCamera.Lens.PhysicalProperties.SensorSize.y);
                     }
@@ -392,7 +396,7 @@ public class CameraZoom : MonoBehaviour
                 if (immediate)
                 {
                     fovVelocity = 0f;
-                    if (_cinCamera != null)
+                    if (_cinCamera != null && !_brokenCinCam)
                     {
                         _cinCamera.Lens.FieldOfView = targetFov;
                     }
@@ -419,7 +423,7 @@ public class CameraZoom : MonoBehaviour
         if (immediate && !_isOrthographic)
         {
             fovVelocity = 0f;
-            if (_cinCamera != null) _cinCamera.Lens.FieldOfView = targetFov;
+            if (_cinCamera != null && !_brokenCinCam) _cinCamera.Lens.FieldOfView = targetFov;
             else _camera.fieldOfView = targetFov;
             _isSettled = true;
         }
@@ -438,7 +442,7 @@ public class CameraZoom : MonoBehaviour
         if (immediate && !_isOrthographic)
         {
             focalLengthVelocity = 0f;
-            if (_cinCamera != null)
+            if (_cinCamera != null && !_brokenCinCam)
             {
                 _cinCamera.Lens.FieldOfView = Camera.FocalLengthToFieldOfView(targetFocalLength, _cinCamera.Lens.PhysicalProperties.SensorSize.y);
             }
@@ -463,7 +467,7 @@ public class CameraZoom : MonoBehaviour
         if (immediate && _isOrthographic)
         {
             sizeVelocity = 0f;
-            if (_cinCamera != null) _cinCamera.Lens.OrthographicSize = targetSize;
+            if (_cinCamera != null && !_brokenCinCam) _cinCamera.Lens.OrthographicSize = targetSize;
             else _camera.orthographicSize = targetSize;
             _isSettled = true;
         }

@@ -99,6 +99,31 @@ public class CameraTests : System.IDisposable
         StandIn.Input.Touch(1, new Vector2(1900, 500));          // fingers apart: zoom in by 800 * 0.005
         Engine.RunSeconds(2f);
         Assert.Equal(1.5f, map.orthographicSize, 2);              // minZoom
+
+        StandIn.Input.Touch(0, new Vector2(100, 500), down: false);
+        StandIn.Input.Touch(1, new Vector2(1900, 500), down: false);
+        Engine.RunFrames(1);
+        StandIn.Input.Touch(0, new Vector2(900, 500));
+        StandIn.Input.Touch(1, new Vector2(1000, 500));          // a new pinch: no zoom until the fingers move
+        Engine.RunSeconds(1f);
+        Assert.Equal(1.5f, map.orthographicSize, 2);
+    }
+
+    [Fact]
+    public void SetZoomOnACameraCarryingItsOwnCinemachineCameraZoomsTheCamera()
+    {
+        Camera camera = null;
+        CameraZoom zoom = null;
+        Engine.Build(() =>
+        {
+            camera = new GameObject("Closeup").AddComponent<Camera>();
+            camera.orthographic = true;
+            camera.gameObject.AddComponent<CinemachineCamera>();
+            zoom = camera.gameObject.AddComponent<CameraZoom>();
+        });
+        zoom.SetZoom(2f, immediate: true);
+        Engine.RunFrames(2);
+        Assert.Equal(2f, camera.orthographicSize, 2);
     }
 
     [Fact]

@@ -107,6 +107,15 @@ public class DevToolTests : System.IDisposable
     }
 
     [Fact]
+    public void SustainedMemoryGrowthWritesOneReportNotOneEverySample()
+    {
+        Engine.Build(() => new GameObject("PerformanceAnalyzer").AddComponent<PerformanceAnalyzer>());
+        for (int s = 0; s < 45; s++) { Platform.ProfilerStat("Total Reserved Memory", (200 + 3L * s) << 20); Engine.RunSeconds(1f); }
+        Assert.Single(Engine.Logs, l => l.message.StartsWith("[PerformanceAnalyzer] Report written: "));
+        Assert.Contains("- Trigger: memory-growth", Report());
+    }
+
+    [Fact]
     public void TheColourTesterListsEveryCharactersColourAndTheMouseDebugShowsThePointer()
     {
         TMP_Text first = null, mouse = null;

@@ -231,6 +231,13 @@ public class WidgetTests : System.IDisposable
         At(15f, hour);                               // 12:30
         At(180f, minute);
         Assert.Equal(1, finished);
+
+        Engine.Set(clock, "_showMinutes", false);
+        clock.SetUpClock(new ClockTime { hours = 3 }, new BasicTime(0, 40, 0), 1f, true, () => finished++);
+        clock.StartClock();
+        Engine.RunSeconds(61f);
+        At(110f, hour);                              // 3:40
+        Assert.Equal(2, finished);
     }
 
     [Fact]
@@ -255,5 +262,29 @@ public class WidgetTests : System.IDisposable
         Assert.Equal("22:05", shortScreen.text);
         Engine.RunSeconds(32f);
         Assert.Equal("22:20:05", screen.text);
+    }
+
+    [Fact]
+    public void APausedDigitalClockScreenHoldsItsTimeAndCallsBackWhenItsDurationHasRun()
+    {
+        TextMeshPro text = null;
+        DigitalClockScreen digital = null;
+        int finished = 0;
+        Engine.Build(() =>
+        {
+            text = new GameObject("Microwave").AddComponent<TextMeshPro>();
+            digital = text.gameObject.AddComponent<DigitalClockScreen>();
+            Engine.Set(digital, "digitalText", text);
+            digital.SetUpClock(new ClockTime { hours = 21 }, new BasicTime(0, 30, 0), 1f, true, () => finished++);
+        });
+        Engine.RunSeconds(30f);
+        digital.PauseClock();
+        Engine.RunSeconds(20f);
+        Assert.Equal("21:15:00", text.text);
+        digital.ResumeClock();
+        Engine.RunSeconds(29f);
+        Assert.Equal(0, finished);
+        Engine.RunSeconds(2f);
+        Assert.Equal(("21:30:00", 1), (text.text, finished));
     }
 }

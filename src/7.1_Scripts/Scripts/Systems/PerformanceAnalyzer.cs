@@ -98,6 +98,7 @@ namespace PerfTools
         private float[] _memSamplesMb;
         private int _memSampleHead;
         private int _memSampleCount;
+        private bool _memGrowthReported;
 
         // Last scene-transition reclaim, reported through ReportSceneTransition.
         // Null until the first transition.
@@ -260,9 +261,12 @@ namespace PerfTools
 
             // Run sustained growth detection here, not just on stutter — a
             // leak steadily banked below the per-frame budget still counts as
-            // the same failure mode once it's been held long enough.
-            if (autoReportOnMemoryGrowth && _memSampleCount == _memSamplesMb.Length && ComputeSustainedGrowthMbPerSec() >= sustainedGrowthMbPerSecCrit)
+            // the same failure mode once it's been held long enough. One report
+            // per episode: growth has to drop below the threshold to report again.
+            bool growing = _memSampleCount == _memSamplesMb.Length && ComputeSustainedGrowthMbPerSec() >= sustainedGrowthMbPerSecCrit;
+            if (autoReportOnMemoryGrowth && growing && !_memGrowthReported)
                 WriteReport("memory-growth");
+            _memGrowthReported = growing;
         }
 
         // Compares the slopes of the two halves of the window (older half ->

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading;
 using UnityEngine.Events;
 
@@ -5,17 +6,19 @@ using UnityEngine.Events;
 public class ExtendedUnityEvent : UnityEvent
 {
     private int listenerCount = 0;
+    private readonly List<UnityAction> _addedListeners = new List<UnityAction>();
 
     public void AddListener(UnityAction call)
     {
         base.AddListener(call);
+        _addedListeners.Add(call);
         Interlocked.Increment(ref listenerCount);
     }
 
     public void RemoveListener(UnityAction call)
     {
         base.RemoveListener(call);
-        Interlocked.Decrement(ref listenerCount);
+        if (_addedListeners.Remove(call)) Interlocked.Decrement(ref listenerCount);
     }
 
     public int GetListenersCount()

@@ -234,7 +234,7 @@ public class Clock : MonoBehaviour
             return;
         }
 
-        if (_passTime.hours > 0)
+        if (_passTime.hours > 0 || _passTime.minutes > 0 || _passTime.seconds > 0)
         {
             //Animate to the correct rotation
             //rotation is (passTime.hours + (passTime.minutes/60) + (passTime.seconds/3600)) * degrees per hour

@@ -244,6 +244,7 @@ public class ExpandableEncyclopediaEntryButton : MonoBehaviour,
 
         if (show)
         {
+            bool wasShown = go.activeSelf;
             go.SetActive(true);
             group.blocksRaycasts = true;
             group.interactable = true;
@@ -254,7 +255,7 @@ public class ExpandableEncyclopediaEntryButton : MonoBehaviour,
                 return;
             }
 
-            group.alpha = 0f;
+            if (!wasShown) group.alpha = 0f;
             group.DOFade(1f, _animationDuration).SetEase(_expandEase);
         }
         else

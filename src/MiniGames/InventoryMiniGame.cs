@@ -113,7 +113,7 @@ public class InventoryMiniGame : MonoBehaviour, IPointerEnterHandler, IPointerEx
             slot.UpdateColorInstant(_unselectedSlot);
             _slotsByID.Add(slot);
             RectTransform slotRect = slot.transform as RectTransform;
-            if (slotRect != null)
+            if (slotRect != null && _spriteSizeReference != null)
             {
                 _spriteSizeReference.AddItemSize(slot.SlotID, new Vector2(slotRect.rect.width, slotRect.rect.height));
             }
@@ -300,6 +300,7 @@ public class InventoryMiniGame : MonoBehaviour, IPointerEnterHandler, IPointerEx
                     UpdateSlotColor(true, _currentSlot);
                     _currentSlot = null;
                 }
+                return;
             }
 
             InventorySlot currentSlot = _currentSlot;
@@ -476,7 +477,7 @@ public class InventoryMiniGame : MonoBehaviour, IPointerEnterHandler, IPointerEx
         if (_selectedItem != item)
         {
             ConDebug.LogError("End drag called by a different item than begin drag, this shouldn't happen! Caqched item " +
-                _selectedItem.name + ", called by item " + item.name);
+                (_selectedItem != null ? _selectedItem.name : "none") + ", called by item " + item.name);
         }
         if (_currentSlot != null)
         {

@@ -70,7 +70,7 @@ public class InventorySlot : MonoBehaviour, IDropHandler, IPointerEnterHandler, 
         // Distortion
         if (_shaderDistortion)
         {
-            _material = _image.material;
+            _material = _image.material = new Material(_image.material);
         }
         // Name tag
         if (_hasNameTxt)

@@ -38,6 +38,10 @@ title: AfterCloset
 ---
 Vanessa: Ready.
 ===
+title: Dress
+---
+<<changeClothes false MC GrandmaError AfterCloset>>
+===
 title: Leave
 ---
 <<leaveScene>>
@@ -58,7 +62,7 @@ Vanessa: I'm wearing the blouse.
     static readonly (Kind kind, Style style)[] Clothes =
     {
         (Kind.Head, Style.Pajamas), (Kind.Top, Style.Pajamas), (Kind.Top, Style.Traditional), (Kind.Top, Style.EGirl),
-        (Kind.Bottom, Style.Pajamas), (Kind.Bottom, Style.SmartCasual), (Kind.Shoes, Style.Pajamas), (Kind.Shoes, Style.EGirl),
+        (Kind.Bottom, Style.Pajamas), (Kind.Bottom, Style.SmartCasual), (Kind.Shoes, Style.Pajamas), (Kind.Shoes, Style.EGirl), (Kind.Head, Style.EGirl),
     };
 
     readonly YarnProject _project = StandIn.Yarn.Project(Yarn);
@@ -180,7 +184,7 @@ Vanessa: I'm wearing the blouse.
         var wardrobe = Panel("Wardrobe", ui.transform, 300, 540, 400, 1000);
         int row = 0;
         foreach (var (kind, style, stat) in new[] { (Kind.Top, Style.Pajamas, 10), (Kind.Top, Style.Traditional, 10), (Kind.Top, Style.EGirl, 10),
-                     (Kind.Bottom, Style.SmartCasual, 10), (Kind.Shoes, Style.EGirl, 5) })
+                     (Kind.Bottom, Style.SmartCasual, 10), (Kind.Shoes, Style.EGirl, 5), (Kind.Head, Style.EGirl, 5) })
         {
             var button = Panel($"{style} {kind} Button", wardrobe.transform, 300, 900 - 150 * row++, 100, 100).AddComponent<Button>();
             var garment = Panel($"{style} {kind} Garment", button.transform, button.transform.position.x, button.transform.position.y, 80, 80);
@@ -204,6 +208,7 @@ Vanessa: I'm wearing the blouse.
             new() { id = HaterID.Grandma, triggers = new() { Style.EGirl, Style.StreetWear } },
             new() { id = HaterID.OldMan, triggers = new() { Style.Traditional } },
             new() { id = HaterID.Worker, triggers = new() { Style.SmartCasual, Style.EGirl } },
+            new() { id = HaterID.MC, triggers = new() },
         });
         Engine.Set(_manager, "_linearChapter", false);
         Engine.Set(_manager, "_vanessa", _vanessa);
@@ -265,9 +270,9 @@ Vanessa: I'm wearing the blouse.
         Assert.True(Engine.RunUntil(() => !Runner.IsDialogueRunning, 1200), node);
     }
 
-    void OpenCloset()
+    void OpenCloset(string node = "Bedroom")
     {
-        RunNode("Bedroom");
+        RunNode(node);
         Assert.True(Engine.RunUntil(_manager.IsClosetSceneActive, 300));
         Engine.RunSeconds(1f);
     }
@@ -395,5 +400,36 @@ Vanessa: I'm wearing the blouse.
         Log.Lines.Clear();
         RunNode("Ask");
         Assert.Equal(new[] { "Vanessa: Grandma would let me go.", "Vanessa: I'm wearing the blouse." }, Log.Lines);
+    }
+
+    [Fact]
+    public void VanessaDressedForHerselfLeavesTheReopenedClosetWithoutChanging()
+    {
+        OpenCloset("Dress");
+        foreach (var (style, kind) in new[] { (Style.EGirl, Kind.Head), (Style.Traditional, Kind.Top), (Style.SmartCasual, Kind.Bottom), (Style.EGirl, Kind.Shoes) })
+            DoubleClick(style, kind);
+        Exit();
+        Assert.False(_manager.IsClosetSceneActive());
+
+        OpenCloset("Dress");
+        Exit();
+        Assert.False(_manager.IsClosetSceneActive());
+        Assert.DoesNotContain("Grandma: You can't go out like this!", Log.Lines);
+    }
+
+    [Fact]
+    public void WithTextInsteadOfImagesAndNoPortraitTheRefusedExitPlaysTheErrorNode()
+    {
+        var closet = _o["Closet"].GetComponent<Closet>();
+        var approval = Engine.UIObject("Approval", _o["Closet UI"].transform);
+        Engine.Set(closet, "_npcTextField", Engine.UIObject("Hater Name", approval.transform).AddComponent<TMPro.TextMeshProUGUI>());
+        Engine.Set(closet, "_npcApprovalTextField", Engine.UIObject("Approval Value", approval.transform).AddComponent<TMPro.TextMeshProUGUI>());
+        Engine.Set(closet, "_useImages", false);
+        Engine.Set(closet, "_haterSprite", null);
+        OpenCloset();
+        Exit();
+        Assert.True(_manager.IsClosetSceneActive());
+        Assert.Equal(new[] { "Grandma: You can't go out like this!" }, Log.Lines);
+        Assert.Empty(Engine.Exceptions);
     }
 }

@@ -16,9 +16,10 @@ public class MushroomBasketTests : System.IDisposable
     readonly ItemsStage _s;
     readonly List<ItemID.ID> _assigned = new();
     Sprite _boletus;
+    readonly Material _ripple = new(Shader.Find("UI/Ripple"));
 
     /// <summary>A forest with a boletus and the mushroom basket: the minigame's canvas holds the basket panel (a
-    /// Russula slot and an open slot), Vanessa's hand with the draggable mushroom, and a close button.</summary>
+    /// Russula slot and an open slot, both distorted through the one ripple material), Vanessa's hand with the draggable mushroom, and a close button.</summary>
     public MushroomBasketTests()
     {
         _s = new ItemsStage(@"
@@ -40,8 +41,12 @@ Vanessa: The basket is full.
             var game = basket.AddComponent<InventoryMiniGame>();
             var russula = s.Panel("Russula Slot", basket.transform, new Vector2(760, 400), new Vector2(100, 100));
             Engine.Set(russula.AddComponent<MushroomID>(), "_id", M.Russula);
-            russula.AddComponent<InventorySlot>();
-            s.Panel("Open Slot", basket.transform, new Vector2(1160, 400), new Vector2(100, 100)).AddComponent<InventorySlot>();
+            var open = s.Panel("Open Slot", basket.transform, new Vector2(1160, 400), new Vector2(100, 100));
+            foreach (var slot in new[] { russula, open })
+            {
+                slot.GetComponent<Image>().material = _ripple;
+                Engine.Set(slot.AddComponent<InventorySlot>(), "_shaderDistortion", true);
+            }
 
             var hand = s.Panel("Hand", canvas.transform, new Vector2(960, 900), new Vector2(300, 200));
             var item = s.Panel("Mushroom In Hand", hand.transform, new Vector2(960, 900), new Vector2(50, 50)).AddComponent<DraggableItem>();
@@ -123,5 +128,18 @@ Vanessa: The basket is full.
         Engine.RunFrames(2);
         Assert.True(_s.Shown("Boletus Mesh"));
         Assert.Empty(_s.Events);
+    }
+
+    [Fact]
+    public void EachSlotRipplesItsOwnCopyOfTheSharedMaterial()
+    {
+        _s.PickUp("Boletus");
+        ItemsStage.DragAndDrop(Hand, UI.CenterOf(_s["Open Slot"]));
+        Engine.RunSeconds(5f);
+        float Ripple(string slot) => Slot(slot).material.GetFloat("_RippleStrength");
+        Assert.Equal(0f, Ripple("Open Slot"));
+        Assert.True(Ripple("Russula Slot") > 1f);
+        Assert.Equal(0f, _ripple.GetFloat("_RippleStrength"));
+        CloseBasket();
     }
 }

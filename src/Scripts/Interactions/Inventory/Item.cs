@@ -80,7 +80,10 @@ public class Item : MonoBehaviour, IResettable
         {
             foreach (GameObject obj in _gameObjectsToHide)
             {
-                obj.SetActive(false);
+                if (obj != null)
+                {
+                    obj.SetActive(false);
+                }
             }
         }
 

@@ -557,7 +557,6 @@ public class ClothingChapterManager : MonoBehaviour, IReloadable
             if(conditional == null)
             {
                 ConDebug.Log("No conditional in scene.... Should there be one?");
-                return;
             }
             else
             {
@@ -798,7 +797,7 @@ public class ClothingChapterManager : MonoBehaviour, IReloadable
 
     private void OnDestroy()
     {
-        ConDebug.Log("${name} called onDestroy.");
+        ConDebug.Log($"{name} called onDestroy.");
         UnityEngine.SceneManagement.SceneManager.sceneUnloaded -= OnSceneUnloaded;
         UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnSceneLoaded;
         var canvas = GameObject.FindGameObjectWithTag("ClothingMiniGameCanvas");

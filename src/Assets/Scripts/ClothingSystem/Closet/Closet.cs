@@ -173,7 +173,7 @@ public class Closet : MonoBehaviour
 
         _activeHater = hater;
         _currentErrorNode = errorNode;
-        _requirementsMet = false;
+        _requirementsMet = CheckRequirements(hater, false);
         _currHaterApproval = 0;
         _wrongClothesWarningPlayed = false;
 
@@ -516,7 +516,7 @@ public class Closet : MonoBehaviour
             ConDebug.LogError("Error when trying to load node "+ _currentErrorNode);
         }
 
-        Animator animator = _haterSprite.GetComponent<Animator>();
+        Animator animator = _haterSprite != null ? _haterSprite.GetComponent<Animator>() : null;
         if (animator != null)
         {
             animator.SetTrigger("Warning");
@@ -641,7 +641,7 @@ public class Closet : MonoBehaviour
                     rect.DOComplete();
                     DOTween.To(()=> rect.localScale,
                         x=> rect.localScale = x,
-                        new Vector3(fillAmount, 1, 1),_haterChangeFillAmountDuration).SetEase(_haterChangeFillAmountEase);
+                        new Vector3(fillAmount, 1, 1),_haterChangeFillAmountDuration).SetEase(_haterChangeFillAmountEase).SetTarget(rect);
                 }                
                 else if ( _npcApprovalTextField != null)
                 {

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
 
-// J15: agent commands.
+// Agent commands.
 public class AgentEventsTests
 {
     AgentController _guard;

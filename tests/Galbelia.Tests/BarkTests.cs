@@ -10,7 +10,7 @@ using UnityEngine.UI;
 using Xunit;
 using Yarn.Unity;
 
-// J11: barks.
+// Barks.
 public class BarkTests
 {
     const string BarkVoice = "event:/VO/Bark";

@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 using static MediaStage;
 
-// J30: camera.
+// Camera.
 public class CameraTests : System.IDisposable
 {
     public void Dispose() => Assert.True(Engine.Exceptions.Count == 0, string.Join("\n", Engine.Exceptions));

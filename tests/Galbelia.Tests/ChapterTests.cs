@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-// J2: chapters.
+// Chapters.
 public class ChapterTests
 {
     class KeptAcrossScenes : MonoBehaviour, IReloadable

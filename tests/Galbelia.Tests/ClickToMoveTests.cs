@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using Xunit;
 using Yarn.Unity;
 
-// J12: click to move and interact.
+// Click to move and interact.
 public class ClickToMoveTests
 {
     static GoalIndicator Goal => Object.FindAnyObjectByType<GoalIndicator>();

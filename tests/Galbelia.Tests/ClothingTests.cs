@@ -12,7 +12,7 @@ using static ClothingChapterManager;
 using Style = ClothingID.ClothingStyle;
 using Kind = ClothingID.ClothingType;
 
-// J26: the clothing chapter: the closet minigame opened by Yarn, the hater scenes and their endings.
+// The clothing chapter: the closet minigame opened by Yarn, the hater scenes and their endings.
 public class ClothingTests : System.IDisposable
 {
     public void Dispose() => Assert.Empty(Engine.Exceptions);

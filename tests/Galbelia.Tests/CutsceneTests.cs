@@ -8,7 +8,7 @@ using Xunit;
 using Yarn.Unity;
 using static MediaStage;
 
-// J31: illustrated cutscene.
+// Illustrated cutscene.
 public class CutsceneTests : System.IDisposable
 {
     public void Dispose() => Assert.True(Engine.Exceptions.Count == 0, string.Join("\n", Engine.Exceptions));

@@ -12,7 +12,7 @@ using UnityEngine.UI;
 using Xunit;
 using static MediaStage;
 
-// J35: developer tools.
+// Developer tools.
 public class DevToolTests : System.IDisposable
 {
     public void Dispose() => Assert.True(Engine.Exceptions.Count == 0, string.Join("\n", Engine.Exceptions));

@@ -4,7 +4,7 @@ using StandIn;
 using UnityEngine;
 using Xunit;
 
-// J6: the main dialogue box (HorizontalLinePresenter, Typewriter, HorizontalPresenterButtonHandler, HorizontalOptionsPresenter).
+// The main dialogue box (HorizontalLinePresenter, Typewriter, HorizontalPresenterButtonHandler, HorizontalOptionsPresenter).
 public class DialogueBoxTests
 {
     const string TwoLines = @"title: Start

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 using Yarn.Unity;
 
-// J28: the dice check from Yarn (DiceEvents, DiceRoller).
+// The dice check from Yarn (DiceEvents, DiceRoller).
 public class DiceTests
 {
     const string Roll = "{dca5b061-fbb1-46da-9c1e-4994bb8e907c}", Win = "{e8629362-25e4-4766-896d-5a6430cdcf85}",

@@ -10,7 +10,7 @@ using Xunit;
 using Yarn.Unity;
 using static FlatID;
 
-// J27: flat hunting (FlatChapterManager kept across scenes, the map menu, flat scenes, FlatEvents).
+// Flat hunting (FlatChapterManager kept across scenes, the map menu, flat scenes, FlatEvents).
 public class FlatTests
 {
     FlatChapterManager _manager;

@@ -5,7 +5,7 @@ using Xunit;
 using Yarn.Unity;
 using static GameStateMachine;
 
-// J3: input lock during dialogue.
+// Input lock during dialogue.
 public class GameStateTests
 {
     [Fact]

@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using Xunit;
 using static GameStateMachine;
 
-// J25: the grocery store: the basket drag-and-drop (GroceryDragNDrop), the checklist, the store's Yarn events.
+// The grocery store: the basket drag-and-drop (GroceryDragNDrop), the checklist, the store's Yarn events.
 public class GroceryStoreTests : System.IDisposable
 {
     public void Dispose() => Assert.Empty(Engine.Exceptions);

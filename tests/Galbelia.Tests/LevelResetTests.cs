@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 using Yarn.Unity;
 
-// J5: the level reset from Yarn (resetLevel, waitForReset, enoughSceneTimeForReset) and the Destroyer.
+// The level reset from Yarn (resetLevel, waitForReset, enoughSceneTimeForReset) and the Destroyer.
 public class LevelResetTests
 {
     class NeverResets : MonoBehaviour, IResettable

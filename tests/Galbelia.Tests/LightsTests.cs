@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using Xunit;
 
-// J18: lights and scene-object commands; J17's light-switch interaction and security start.
+// Lights and scene-object commands; the security tutorial's light-switch interaction and security start.
 public class LightsTests
 {
     World _world;

@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using Xunit;
 using M = MushroomID.Mushroom;
 
-// J24: the mushroom basket's drag-and-drop minigame (InventoryMiniGame), opened by picking a mushroom up.
+// The mushroom basket's drag-and-drop minigame (InventoryMiniGame), opened by picking a mushroom up.
 public class MushroomBasketTests : System.IDisposable
 {
     public void Dispose() => Assert.Empty(Engine.Exceptions);

@@ -6,7 +6,7 @@ using UnityEngine.AI;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-// J20: navigation meshes.
+// Navigation meshes.
 public class NavigationTests
 {
     [Fact]

@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
 
-// J14: NPC behaviours.
+// NPC behaviours.
 public class NpcTests
 {
     static WanderBehaviour Wanderer(World w, Vector3 at, params Vector3[] targets)

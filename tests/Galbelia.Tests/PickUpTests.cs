@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 using G = GroceryID.Grocery;
 
-// J23: picking up items into an inventory (the grocery basket and its shopping list).
+// Picking up items into an inventory (the grocery basket and its shopping list).
 public class PickUpTests : System.IDisposable
 {
     public void Dispose() => Assert.Empty(Engine.Exceptions);

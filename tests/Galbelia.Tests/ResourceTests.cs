@@ -9,7 +9,7 @@ using UnityEngine.UI;
 using Xunit;
 using Yarn.Unity;
 
-// J16: the player's resources (Resource, Endurance, TimeResource, ResourceTracker, IntroTimeManager, HitScreen) and
+// The player's resources (Resource, Endurance, TimeResource, ResourceTracker, IntroTimeManager, HitScreen) and
 // their Yarn commands on StageEvents.
 public class ResourceTests
 {

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-// J1: scene load behind a black screen.
+// Scene load behind a black screen.
 public class SceneLoadingTests
 {
     readonly List<string> _log = new();

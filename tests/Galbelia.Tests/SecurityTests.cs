@@ -5,7 +5,7 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using Xunit;
 
-// J17: the security-guard tutorial.
+// The security-guard tutorial.
 public class SecurityTests
 {
     static readonly Sprite Calm = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 using Yarn.Unity;
 
-// J8: smartphone chat.
+// Smartphone chat.
 public class SmartphoneTests
 {
     static readonly Color VanessaColor = new(0.9f, 0.3f, 0.3f), MarieColor = new(0.2f, 0.4f, 0.9f);

@@ -10,7 +10,7 @@ using SoundType = Enums.SoundType;
 using PlayType = Enums.SoundPlayType;
 using StartOn = Enums.StartOn;
 
-// J29: sound.
+// Sound.
 public class SoundTests : System.IDisposable
 {
     public void Dispose() => Assert.True(Engine.Exceptions.Count == 0, string.Join("\n", Engine.Exceptions));

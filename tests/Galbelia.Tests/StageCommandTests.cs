@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using Xunit;
 using Yarn.Unity;
 
-// J4: stage commands from a "Dialogue" runner (StageEvents, CutsceneEvents).
+// Stage commands from a "Dialogue" runner (StageEvents, CutsceneEvents).
 public class StageCommandTests
 {
     readonly List<string> _log = new();

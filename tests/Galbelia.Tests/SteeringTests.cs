@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
 
-// J13: stick/keyboard steering.
+// Stick/keyboard steering.
 public class SteeringTests
 {
     [Fact]

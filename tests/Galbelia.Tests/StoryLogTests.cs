@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using Xunit;
 using Yarn.Unity;
 
-// J9: story-log dialogue with history.
+// Story-log dialogue with history.
 public class StoryLogTests
 {
     static readonly Color Narrator = new(1f, 0.9f, 0.5f), VanessaColor = new(0.9f, 0.3f, 0.3f),

@@ -7,7 +7,7 @@ using UnityEngine.InputSystem;
 using Xunit;
 using Input = StandIn.Input;
 
-// J22: top-down prototype controller.
+// Top-down prototype controller.
 public class TopDownTests
 {
     Transform _player;

@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-// J19: trail hike.
+// Trail hike.
 public class TrailTests
 {
     World _world;

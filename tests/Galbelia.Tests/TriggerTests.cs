@@ -4,7 +4,7 @@ using UnityEngine.AI;
 using UnityEngine.Events;
 using Xunit;
 
-// J21: trigger zones and obstacles.
+// Trigger zones and obstacles.
 public class TriggerTests
 {
     static GameObject Zone(string name, Vector3 at, Vector3 size)

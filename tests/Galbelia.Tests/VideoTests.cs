@@ -12,7 +12,7 @@ using UnityEngine.Video;
 using Xunit;
 using static MediaStage;
 
-// J32: video cutscene with subtitles.
+// Video cutscene with subtitles.
 public class VideoTests : System.IDisposable
 {
     public void Dispose() => Assert.True(Engine.Exceptions.Count == 0, string.Join("\n", Engine.Exceptions));

@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using Yarn.Unity;
 
-// J10: voice-over of dialogue lines.
+// Voice-over of dialogue lines.
 public class VoiceOverTests
 {
     const string Voice = "event:/VO/Dialogue";

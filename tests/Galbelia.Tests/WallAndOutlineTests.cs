@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 using static MediaStage;
 
-// J33: wall fading and outlines.
+// Wall fading and outlines.
 public class WallAndOutlineTests : System.IDisposable
 {
     public void Dispose() => Assert.True(Engine.Exceptions.Count == 0, string.Join("\n", Engine.Exceptions));

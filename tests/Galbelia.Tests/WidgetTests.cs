@@ -10,7 +10,7 @@ using UnityEngine.UI;
 using Xunit;
 using static MediaStage;
 
-// J34: UI panels and widgets.
+// UI panels and widgets.
 public class WidgetTests : System.IDisposable
 {
     public void Dispose() => Assert.True(Engine.Exceptions.Count == 0, string.Join("\n", Engine.Exceptions));

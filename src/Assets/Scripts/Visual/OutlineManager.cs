@@ -165,10 +165,10 @@ public class OutlineManager : MonoBehaviour
                 continue;
             }
 
-            OutlineEntry out0 = CreateEntryForMesh(mf.sharedMesh, mr.transform, mr);
-            if (out0 != null)
+            OutlineEntry entry = CreateEntryForMesh(mf.sharedMesh, mr.transform, mr);
+            if (entry != null)
             {
-                entries.Add(out0);
+                entries.Add(entry);
             }
         }
 

@@ -12,9 +12,9 @@ public class Destroyer : MonoBehaviour
 
     private void MarkDestroyables()
     {
-        var tlc = (from x in FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None) where x is IDestroyable select (IDestroyable) x);
-        ConDebug.LogWarning($"Theres {tlc.Count()} objects to destroy.");
-        foreach(var d in tlc) d.MarkForDestruction();
+        var destroyables = (from x in FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None) where x is IDestroyable select (IDestroyable) x);
+        ConDebug.LogWarning($"Theres {destroyables.Count()} objects to destroy.");
+        foreach(var d in destroyables) d.MarkForDestruction();
     }
 
     

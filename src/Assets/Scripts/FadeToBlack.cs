@@ -49,7 +49,7 @@ public class FadeToBlack : MonoBehaviour
         }
     }
 
-    public async YarnTask FadeIn(float fadeIn = 0.5f)
+    public async YarnTask FadeIn(float fadeIn = _fadeInTime)
     {
         if (_canvasGroup == null)
         {

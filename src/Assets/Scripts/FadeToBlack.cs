@@ -19,7 +19,7 @@ public class FadeToBlack : MonoBehaviour
         _canvasGroup = GetComponent<CanvasGroup>();
     }
 
-    public async YarnTask FadeOut(float fadeOut = _fadeOutTime, float _startDelayInSeconds = 0f)
+    public async YarnTask FadeOut(float fadeOut = _fadeOutTime, float startDelayInSeconds = 0f)
     {
         if (_canvasGroup == null)
         {
@@ -28,9 +28,9 @@ public class FadeToBlack : MonoBehaviour
 
         _canvasGroup.DOComplete();
         ActivateBlackScreen();
-        if (_startDelayInSeconds > 0)
+        if (startDelayInSeconds > 0)
         {
-            await YarnTask.Delay(System.TimeSpan.FromSeconds(_startDelayInSeconds));
+            await YarnTask.Delay(System.TimeSpan.FromSeconds(startDelayInSeconds));
         }
 
         if (_destroyed)

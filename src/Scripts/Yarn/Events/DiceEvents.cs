@@ -17,8 +17,7 @@ public class DiceEvents : YarnEvents
 
 		public async YarnTask RollDie(int threshold, int bonus, bool alwaysFail = false)
 		{
-			bool result = await diceRoller.RollDie(threshold, bonus, alwaysFail);
-			_result = result;
+			_result = await diceRoller.RollDie(threshold, bonus, alwaysFail);
 			_rolled = true;
 		}
 

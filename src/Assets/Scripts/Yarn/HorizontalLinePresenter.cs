@@ -229,10 +229,10 @@ public class HorizontalLinePresenter : DialoguePresenterBase
         if (_dr != null && _dr.Dialogue.CurrentNode != null)
         {
             var tags = _dr.Dialogue.GetHeaderValue(_dr.Dialogue.CurrentNode, "tags");
-            var t2 = tags?.Split(" ");
-            if (t2 != null)
+            var splitTags = tags?.Split(" ");
+            if (splitTags != null)
             {
-                foreach (var t in t2)
+                foreach (var t in splitTags)
                 {
                     ConDebug.Log("Tag: " + t + ".");
                     if (t == "NoCameraSwitching")

@@ -629,7 +629,7 @@ public class VerticalHistoryDialoguePresenter : DialoguePresenterBase
         }
 
         // tmp caches the raw text. line text contains {pauses} that won't be counted by startindex :((((
-        var visibleCharacterCount = (int)entry.GetTextInfo(entry.text).characterCount;
+        var visibleCharacterCount = entry.GetTextInfo(entry.text).characterCount;
 
         // Add NS to the initial delay to immediately show the first char
         double accumulatedDelay = secondsPerCharacter;
@@ -671,7 +671,7 @@ public class VerticalHistoryDialoguePresenter : DialoguePresenterBase
         }
 
         // Always finish with the entire line visible.
-        entry.maxVisibleCharacters = (int)visibleCharacterCount;
+        entry.maxVisibleCharacters = visibleCharacterCount;
     }
 
     private void HighlightOption(GameObject selectedGO)

@@ -163,13 +163,13 @@ public class SmartphonePresenter : DialoguePresenterBase
             return;
         }
         
-        Character _curCharacter = null;
+        Character currentCharacter = null;
         SmartphoneChatBubble bubblePrefabToShow = _bubblePrefabPlayer;
         if (line.CharacterName != null)
         {
             if (_charTracker != null)
             {
-                _curCharacter = _charTracker.RequestCharacter(line.CharacterName);
+                currentCharacter = _charTracker.RequestCharacter(line.CharacterName);
             }
         }
         if (line.CharacterName != null)
@@ -222,7 +222,7 @@ public class SmartphonePresenter : DialoguePresenterBase
 
         // Display the line's text until the line view
         // finishes showing the entire line
-        await view.ShowText(line.TextWithoutCharacterName.Text, _curCharacter, _colorSetting, token.NextLineToken);
+        await view.ShowText(line.TextWithoutCharacterName.Text, currentCharacter, _colorSetting, token.NextLineToken);
         
         foreach (var handler in ActionMarkupHandlers)
         {

@@ -186,7 +186,7 @@ public class InputHandler : MonoBehaviour
             }
         }
 
-        var interType = (Enums.ClickType)(context.interaction is HoldInteraction ? 1 : 0);
+        var interType = context.interaction is HoldInteraction ? Enums.ClickType.Hold : Enums.ClickType.SingleClick;
 
         if (_holdInteractionUI != null)
         {

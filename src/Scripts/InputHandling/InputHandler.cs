@@ -438,33 +438,33 @@ public class InputHandler : MonoBehaviour
     /// <summary>
     /// Changes the agent controlled by the player.
     /// </summary>
-    public void AssignAgent(AgentController _agent)
+    public void AssignAgent(AgentController agent)
     {
-        AssignAgent(_agent, true);
+        AssignAgent(agent, true);
     }
 
     /// <summary>
     /// Changes the agent controlled by the player.
     /// </summary>
-    public void AssignAgent(AgentController _agent, bool retainPrevAgentBehaviour)
+    public void AssignAgent(AgentController agent, bool retainPrevAgentBehaviour)
     {
         DismissCurrentAgent(retainPrevAgentBehaviour);
 
-        Behaviour agBehav = _agent.GetComponent<Behaviour>();
+        Behaviour agBehav = agent.GetComponent<Behaviour>();
         if (agBehav != null)
         {
             agBehav.ToggleBehaviour(false);
         }
         
-        _controlledAgent = _agent;
+        _controlledAgent = agent;
         // set this agent's tracking target to the main camera
         if (_mainCinCamera != null)
         {
-            _mainCinCamera.Target.TrackingTarget = _agent.GetTrackingTarget();
+            _mainCinCamera.Target.TrackingTarget = agent.GetTrackingTarget();
         }
         else
         {
-            ConDebug.LogError($"{name}: No main Cinemachine camera assigned - can't set tracking target for {_agent.name}, but control assignment will continue.");
+            ConDebug.LogError($"{name}: No main Cinemachine camera assigned - can't set tracking target for {agent.name}, but control assignment will continue.");
         }
 
         _controlledAgent.SetStoppingDistance(_playerStoppingDistance);
@@ -476,7 +476,7 @@ public class InputHandler : MonoBehaviour
 
         if (onAgentChanged != null)
         {
-            onAgentChanged(_agent);
+            onAgentChanged(agent);
         }
     }
 

@@ -142,7 +142,7 @@ public class Interactable : MonoBehaviour, IResettable
     {
         if (enabled && _highlight != null)
         {
-            AgentController currentState = _inputHandler.GetActiveAgent();
+            AgentController activeAgent = _inputHandler.GetActiveAgent();
             bool updated = false;
 
             if (_highlight != null)
@@ -150,13 +150,13 @@ public class Interactable : MonoBehaviour, IResettable
                 updated = _highlight.UpdatePosition();
             }
 
-            if (currentState != null && updated)
+            if (activeAgent != null && updated)
             {
                 if (_inputHandler != null)
                 {
                     //update if the player sees the interactable
                     Vector2 screenPoint = RectTransformUtility.WorldToScreenPoint(Camera.main, _objects.transform.position);
-                    Vector2 characterScreenPoint = RectTransformUtility.WorldToScreenPoint(Camera.main, currentState.transform.position);
+                    Vector2 characterScreenPoint = RectTransformUtility.WorldToScreenPoint(Camera.main, activeAgent.transform.position);
 
                     if (screenPoint == characterScreenPoint)
                     {

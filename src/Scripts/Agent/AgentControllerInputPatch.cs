@@ -393,14 +393,14 @@ public class AgentControllerInputPatch : MonoBehaviour
         if (_navAgent != null)
             _navAgent.autoBraking = _cachedAutoBraking;
 
-        Vector3 near = _navAgent != null ? _navAgent.velocity : Vector3.zero;
-        near.y = 0f;
-        if (near.sqrMagnitude > 0.01f)
+        Vector3 flatVelocity = _navAgent != null ? _navAgent.velocity : Vector3.zero;
+        flatVelocity.y = 0f;
+        if (flatVelocity.sqrMagnitude > 0.01f)
         {
             // Minimum physical stopping distance the agent needs to brake to zero from its current
             // speed (v^2 / 2a). The stop point must be at least this far ahead, or the agent keeps
             // sliding past it.
-            float speed = near.magnitude;
+            float speed = flatVelocity.magnitude;
             float travelAccel = _navAgent != null ? Mathf.Max(_navAgent.acceleration, 0.01f) : 8f;
             float stopAccel = travelAccel * Mathf.Max(stopBrakingMultiplier, 1f);
             // No boost: brake at the agent's own configured acceleration (stopAccel
@@ -418,7 +418,7 @@ public class AgentControllerInputPatch : MonoBehaviour
             // Contact stop: find the nearest other character along the travel direction and cap
             // the stop distance so this character's body stops short of it. The cap only ever
             // SHORTENS the stop.
-            float roomAhead = GetRoomAheadBeforeCharacter(near.normalized);
+            float roomAhead = GetRoomAheadBeforeCharacter(flatVelocity.normalized);
             if (roomAhead < stopAhead)
             {
                 if (roomAhead <= physicalStop + 0.05f)
@@ -432,7 +432,7 @@ public class AgentControllerInputPatch : MonoBehaviour
             }
 
             const float movingHeadroom = 1f;
-            if (NavMesh.SamplePosition(transform.position + near.normalized * stopAhead, out NavMeshHit hit,
+            if (NavMesh.SamplePosition(transform.position + flatVelocity.normalized * stopAhead, out NavMeshHit hit,
                     movingHeadroom, NavMesh.AllAreas))
             {
                 _agentController.MoveAgent(hit.position, default).Forget();

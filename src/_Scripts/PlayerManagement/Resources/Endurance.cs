@@ -82,10 +82,10 @@ public class Endurance : Resource
     public override void UpdateResourceValue(float val)
     {
         base.UpdateResourceValue(val);
-        var isPositive = false;
+        var isNegative = false;
         if (val < 0)
         {
-            isPositive = true;
+            isNegative = true;
             val = -val;
         }
 
@@ -94,7 +94,7 @@ public class Endurance : Resource
             var mappedValue = MathUtils.MapZero(val, _hitMaxReference, 1);
             ConDebug.Log($"Mapped intensity from {val} to {mappedValue}.");
             if (mappedValue > 1) mappedValue = 1;
-            _enduranceHitScreen.ShowHitScreen(mappedValue, isPositive);
+            _enduranceHitScreen.ShowHitScreen(mappedValue, isNegative);
         }
     }
 

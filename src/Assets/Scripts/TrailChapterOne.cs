@@ -59,10 +59,10 @@ public class TrailChapterOne : MonoBehaviour
 
         foreach (Hiker hiker in _hikers)
         {
-            pendingTasks.Add(ActivateAgentAfterParent(hiker));
+            pendingTasks.Add(RegisterHiker(hiker));
         }
 
-        pendingTasks.Add(ActivateAgentAfterParent(_player));
+        pendingTasks.Add(RegisterHiker(_player));
 
         // Change mode
         _player.GetComponent<Character>().EnterWalkMode();
@@ -105,7 +105,7 @@ public class TrailChapterOne : MonoBehaviour
         _inputHandler.AssignAgent(_player.GetComponent<AgentController>());
     }
 
-    static async YarnTask ActivateAgentAfterParent(Hiker hiker)
+    static async YarnTask RegisterHiker(Hiker hiker)
     {
         await hiker.Register();
     }

@@ -244,14 +244,14 @@ public class WanderBehaviour : Behaviour
     /// <returns></returns>
     private bool VisitedAllTargets()
     {
-        int cant = 0;
+        int visitedCount = 0;
 
         foreach (var target in _wanderTargets)
         {
-            if (target.importance <= 0) cant++;
+            if (target.importance <= 0) visitedCount++;
         }
 
-        return cant == _wanderTargets.Count;
+        return visitedCount == _wanderTargets.Count;
     }
 
     #endregion

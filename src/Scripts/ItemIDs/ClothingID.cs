@@ -84,20 +84,20 @@ public class ClothingID : ItemID
             default:
                 break;
             case ClothingType.Head:
-                _mainStat = _mainStat > 0 ? _mainStat : 5;
-                _offStat = _offStat > 0 ? _offStat : 0;
+                _mainStat = _mainStat > 0 ? _mainStat : GALBELIA_CONST.HEAD_MAIN_ATT;
+                _offStat = _offStat > 0 ? _offStat : GALBELIA_CONST.HEAD_OFF_ATT;
                 break;
             case ClothingType.Top:
-                _mainStat = _mainStat > 0 ? _mainStat : 10;
-                _offStat = _offStat > 0 ? _offStat : 0;
+                _mainStat = _mainStat > 0 ? _mainStat : GALBELIA_CONST.TOP_MAIN_ATT;
+                _offStat = _offStat > 0 ? _offStat : GALBELIA_CONST.TOP_OFF_ATT;
                 break;
             case ClothingType.Bottom:
-                _mainStat = _mainStat > 0 ? _mainStat : 10;
-                _offStat = _offStat > 0 ? _offStat : 0;
+                _mainStat = _mainStat > 0 ? _mainStat : GALBELIA_CONST.BOT_MAIN_ATT;
+                _offStat = _offStat > 0 ? _offStat : GALBELIA_CONST.BOT_OFF_ATT;
                 break;
             case ClothingType.Shoes:
-                _mainStat = _mainStat > 0 ? _mainStat : 5;
-                _offStat = _offStat > 0 ? _offStat : 0;
+                _mainStat = _mainStat > 0 ? _mainStat : GALBELIA_CONST.SHOES_MAIN_ATT;
+                _offStat = _offStat > 0 ? _offStat : GALBELIA_CONST.SHOES_OFF_ATT;
                 break;
         }
     }

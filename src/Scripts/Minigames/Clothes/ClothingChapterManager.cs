@@ -615,7 +615,7 @@ public class ClothingChapterManager : MonoBehaviour, IReloadable
         if (resourceTracker == null) { return false; }
 
 
-        return resourceTracker.GetResourceValue(ResourceType.Endurance) <= 20f;
+        return resourceTracker.GetResourceValue(ResourceType.Endurance) <= GALBELIA_CONST.LOW_ENDURANCE_TRESHOLD;
     }
 
 

@@ -76,11 +76,11 @@ public class FlatsMapManager : MonoBehaviour
         return week.Flats;
     }
 
-    public async YarnTask<List<Flat>> PrepareFinalWeek(List<FlatID.ID> _acquiredFlatIDs)
+    public async YarnTask<List<Flat>> PrepareFinalWeek(List<FlatID.ID> acquiredFlatIDs)
     {
         List<Flat> flats = null;
 
-        if (_acquiredFlatIDs != null && _acquiredFlatIDs.Count > 0)
+        if (acquiredFlatIDs != null && acquiredFlatIDs.Count > 0)
         {
             flats = new List<Flat>();
 
@@ -93,7 +93,7 @@ public class FlatsMapManager : MonoBehaviour
                 return null;
             }
 
-            foreach (FlatID.ID flatID in _acquiredFlatIDs)
+            foreach (FlatID.ID flatID in acquiredFlatIDs)
             {
                 // Search manager
                 foreach (Week week in _weeks)
@@ -109,7 +109,7 @@ public class FlatsMapManager : MonoBehaviour
             }
 
             // Check if we found them all
-            if (flats.Count != _acquiredFlatIDs.Count) ConDebug.LogError($"Wrong amount of flats found, saved acquired flats: {_acquiredFlatIDs.Count}, found {flats.Count} flats.");
+            if (flats.Count != acquiredFlatIDs.Count) ConDebug.LogError($"Wrong amount of flats found, saved acquired flats: {acquiredFlatIDs.Count}, found {flats.Count} flats.");
 
             // Reparent to the final week
             foreach (Flat flat in flats)

@@ -222,18 +222,18 @@ public class Inventory : MonoBehaviour, IResettable
                 if (_onlyOnList)
                 {
                     ConDebug.Log("Checking items on list.");
-                    bool soInTheList = true;
-                    foreach (ItemInInventory item2 in _items)
+                    bool allCollected = true;
+                    foreach (ItemInInventory inventoryItem in _items)
                     {
-                        if (item2.collected <= 0)
+                        if (inventoryItem.collected <= 0)
                         {
-                            ConDebug.Log("Item " + item2.id + " not on list.");
-                            soInTheList = false;
+                            ConDebug.Log("Item " + inventoryItem.id + " not on list.");
+                            allCollected = false;
                             break;
                         }
                     }
 
-                    if (soInTheList)
+                    if (allCollected)
                     {
                         _onInventoryFilled.Interact();
                     }
@@ -242,9 +242,9 @@ public class Inventory : MonoBehaviour, IResettable
                 {
                     ConDebug.Log("Checking amount of collected items.");
                     int collected = 0;
-                    foreach (ItemInInventory item2 in _items)
+                    foreach (ItemInInventory inventoryItem in _items)
                     {
-                        collected += item2.collected;
+                        collected += inventoryItem.collected;
                     }
 
                     ConDebug.Log(String.Format("Required {0} items. Collected {1} items.", _noRequiredItems, collected));

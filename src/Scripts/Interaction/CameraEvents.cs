@@ -55,18 +55,18 @@ public class CameraEvents : YarnEvents
             return;
         }
 
-        FindCamera(camTag, out CinemachineCamera _cinCamera);
+        FindCamera(camTag, out CinemachineCamera cinCamera);
 
-        if (_cinCamera == null)
+        if (cinCamera == null)
         {
             GameObject obj = GameObject.FindWithTag(camTag);
             if (obj != null && obj.GetComponent<CinemachineCamera>())
             {
-                _cinCamera = obj.GetComponent<CinemachineCamera>();
+                cinCamera = obj.GetComponent<CinemachineCamera>();
             }
         }
 
-        if (_cinCamera == null)
+        if (cinCamera == null)
 		{
             ConDebug.LogError("There's no such camera with tag " + camTag + " saved in CameraEvents, or tagged in scene.");
             return;
@@ -74,7 +74,7 @@ public class CameraEvents : YarnEvents
 
         CinemachineCamera cinemachineCamera = _brain.ActiveVirtualCamera as CinemachineCamera;
         if (cinemachineCamera != null) cinemachineCamera.gameObject.SetActive(false);
-        _cinCamera.gameObject.SetActive(true);
+        cinCamera.gameObject.SetActive(true);
     }
 
     private void FindCamera(string camTag, out CinemachineCamera camera)
